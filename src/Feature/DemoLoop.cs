@@ -156,7 +156,7 @@ internal sealed class DemoLoop
         }
 
         // BMP = BITMAPFILEHEADER (14 bytes) + DIB. The loader takes the DIB.
-        var image = IndexedImage.FromDib(bytes.AsSpan(14), flipVertically: true);
+        var image = IndexedImage.FromDib(bytes.AsSpan(14), storedTopDown: false);
         // A bitmap without a palette falls back to a default Palette.
         var palette = (image.Palette ?? new Palette()).Colors;
         // Four bytes per pixel, so a 320 × 200 card takes 256,000 bytes.

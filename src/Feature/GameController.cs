@@ -262,7 +262,7 @@ internal sealed class GameController : IGameHost, IDisposable
     public void RedrawStatic()
     {
         if (!Game.SessionActive && !Game.MoviePlaying) Game.DrawTitleScreen();
-        else if (Game.Player.PlayState == PlayState.TableList) Game.RedrawScoreScreen();
+        else if (Game.Player.PlayState == PlayerState.LevelOver) Game.RedrawScoreScreen();
     }
 
     public bool HasResolution(ArtResolution resolution) => ResourceLibrary.Exists(DataDirectory, resolution);

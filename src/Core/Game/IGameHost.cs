@@ -21,7 +21,7 @@ internal interface IGameHost
     void ShowMessage(string text, string caption);
 
     // Picks the game to start from the saved progress, then the start difficulty.
-    int? ChooseGame(IReadOnlyList<(int LevelsCompleted, int Index)> progress, int lastDifficulty);
+    int? ChooseGame(IReadOnlyList<(int World, int Level)> progress, int lastDifficulty);
     /// <summary>
     /// Takes the current difficulty so the host can preselect it, and returns the chosen one.
     /// </summary>

@@ -36,6 +36,15 @@ internal sealed class PlayerState
     public const int DirUp = 4;
     public const int DirDown = 8;
 
+    /// <summary>PlayState values: the level runs, the player died, the player reached the exit,
+    /// the score screen shows, and the two steps at the end of a world.</summary>
+    public const int Running = 0;
+    public const int Died = 1;
+    public const int Beat = 2;
+    public const int LevelOver = 3;
+    public const int EndOfWorld = 4;
+    public const int EndOfWorld2 = 5;
+
     public int X, Y;
     public int Form;
     public int Frame;        // -1 = no frame (valid even though fields are unsigned)

@@ -1,8 +1,6 @@
 using System.Runtime.CompilerServices;
 using Thexder.Core.Assets;
 using Thexder.Core.Engine;
-using Thexder.Core.Entity;
-using Thexder.Core.IO;
 
 namespace Thexder.Core.Game;
 
@@ -11,39 +9,6 @@ namespace Thexder.Core.Game;
 /// </summary>
 internal sealed partial class ThexderGame
 {
-    private readonly partial record struct SceneOp
-    {
-        /// <summary>
-        /// Source position of the sprite frame, in screen pixels.
-        /// </summary>
-        public int X { get; init; }
-
-        public int Y { get; init; }
-
-        public int W { get; init; }
-
-        public int H { get; init; }
-
-        public int Frame { get; init; }
-
-        /// <summary>
-        /// Per-op palette table, in the same form as the table that BlitFrameRemap takes.
-        /// </summary>
-        public byte[] Remap { get; init; }
-
-        public int X1 { get; init; }
-
-        public int Y1 { get; init; }
-
-        public bool Alt { get; init; }
-
-        public bool ZeroPad { get; init; }
-
-        public int OpCamX { get; init; }
-
-        public int OpCamY { get; init; }
-    }
-
     private readonly record struct ScenePlatform(int X, int Y, int W, int H);
 
     private enum SceneOpKind { Sprite, Number, Laser, Flash }

@@ -71,7 +71,7 @@ internal sealed partial class ThexderGame
                 9 => 37,
                 _ => 29
             };
-            Sounds.Play(sound, looping: false);
+            Sounds.Play(sound, loop: false);
         }
         // This resets even when nothing played, so an inactive session or a non-zero PlayState
         // still restarts the wait.
@@ -452,7 +452,7 @@ internal sealed partial class ThexderGame
         if (Procedural != null)
         {
             // The running level is saved as suspended before EndProcedural tears it down.
-            if (SessionActive && Player.PlayState == 0) SaveSnapshot(suspend: true);
+            if (SessionActive && Player.PlayState == 0) SaveSnapshot(continueSlot: true);
             EndProcedural();
         }
         // This balances the PauseCount++ in NetJoin. It keys off NetMode, so it must run before
@@ -698,7 +698,7 @@ internal sealed partial class ThexderGame
         LevelGfxReady = true;
         // The player fields below are set after PostLoad and ApplyDifficulty, so they are the
         // values the session starts with.
-        PostLoad(newGame: true);
+        PostLoad(fresh: true);
         ApplyDifficulty();
         PlayerState pl = Player;
         pl.Form = 0;
@@ -766,7 +766,7 @@ internal sealed partial class ThexderGame
         WeaponCursor = AltWeaponCursor = pl.Weapon - 1;
         pl.PlayState = 0;
         pl.AltWeapon = 0;
-        Sounds.Play(141, looping: false);
+        Sounds.Play(141, loop: false);
         // Clears the top bit of B1 on every cell.
         for (int i = 0; i < Map.Count; i++)
             Map.SetB1(i, (byte)(Map.B1(i) & 0x7F));

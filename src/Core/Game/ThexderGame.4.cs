@@ -92,7 +92,7 @@ internal sealed partial class ThexderGame
         colorYellowGreen = Nearest(p, 0x7F, 0xBB, 0x00);
         colorDarkGray = Nearest(p, 0x40, 0x40, 0x40);
     }
-    static byte Nearest(Thexder.Core.Assets.Palette pal, int r, int g, int b)
+    internal static byte Nearest(Thexder.Core.Assets.Palette pal, int r, int g, int b)
     {
         int best = 0, bestD = int.MaxValue;
         // Squared RGB distance; strict < keeps the lowest index on ties. White against (FF,FF,F0)

@@ -1,7 +1,6 @@
 using Thexder.Core.Assets;
 using Thexder.Core.Audio;
 using Thexder.Core.Engine;
-using Thexder.Core.Simulation;
 
 namespace Thexder.Core.Game;
 
@@ -705,7 +704,7 @@ internal sealed partial class ThexderGame
     }
 
     // trash_player, with take_hit's damage clamped and the shield/invulnerable states passing the hit by.
-    public void DamagePlayer(int damage, bool raw)
+    public void DamagePlayer(int damage, bool raw = false)
     {
         PlayerState p = Player;
         uint st = p.StateFlags;

@@ -319,7 +319,7 @@ sealed partial class ThexderGame
         // This runs before both the cancel and the Es Fendis paths, so each starts with the Es
         // Fendis form rules and no snapshot prefix.
         EndProcedural();
-        if (choice.Kind == GameModeKind.Cancelled)
+        if (choice.Kind == GameModeKind.Cancel)
         {
             RealGame = false;
             // Cancelling leaves the game paused at least once and returns to the title.
@@ -780,7 +780,7 @@ sealed partial class ThexderGame
     }
 
     public void DrawPopupNumber(int value, int x, int y, int digits,
-        bool alt, bool zeroPad)
+        bool alt, bool zeroPad = false)
     {
         // A number whose top lies within 8 pixels of the playfield's bottom is not drawn at all.
         if (y + 8 >= ViewHeightPx)
@@ -794,7 +794,7 @@ sealed partial class ThexderGame
         Screen.Clip = new Rect(0, 0, Screen.Width, Screen.Height);
     }
 
-    public void MapPlot(int x, int y, int w, int h, byte color)
+    public void MapPlot(int x, int y, int w, int h, byte color = 0)
         => MapSurface.FillRect(x, y, w, h, color);
 
     private void MapPlotCell(int x, int y, byte color)

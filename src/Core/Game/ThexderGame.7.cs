@@ -49,7 +49,7 @@ internal sealed partial class ThexderGame
             if (banner is not null)
             {
                 Screen.FillRect(0, 0, ViewWidthPx, ViewHeightPx, 0);
-                Screen.BlitFrame(banner, (ViewWidthPx - 320) >> 1, (ViewHeightPx - 272) >> 1, 320, 272);
+                Screen.BlitFrame(banner, (ViewWidthPx - 320) >> 1, (ViewHeightPx - 272) >> 1, 320, 272, 0);
                 ShakeOffset = (0, 0);
                 DrawHud();
                 SceneInvalidate();

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Concurrent;
-using Thexder.Core.Data;
 using Thexder.Core.Engine;
 
 namespace Thexder.Core.Game
@@ -463,8 +462,8 @@ namespace Thexder.Core.Game
                     y0 += sdy;
                 }
             }
-            SceneAdd(new SceneOp(SceneOpKind.Laser, x0: s.X0, y0: s.Y0, x1: x0, y1: y0,
-                a: stoppedByHit ? 1 : 0, d: null, sx2: s.X1, sy2: s.Y1));
+            SceneAdd(new SceneOp(SceneOpKind.Laser, 0, 0, null, s.X0, s.Y0, x0, y0,
+                stoppedByHit ? 1 : 0, null, s.X1, s.Y1));
             // X and Y hold the blocked pixel, or the endpoint if nothing blocked.
             s.X = x0; s.Y = y0;
         }
@@ -857,9 +856,10 @@ namespace Thexder.Core.Game
             if (!sceneOpen) return;
             // Each op carries the tag and camera of the moment it was added, so ops after a camera
             // move keep their own offset.
-            op.Entity = sceneEntity; op.Fallback = sceneFallback;
-            op.OpCamX = CamX * S; op.OpCamY = CamY * S;
-            sceneBuilding.Ops.Add(op);
+            sceneBuilding.Ops.Add(op with
+            {
+                Entity = sceneEntity, Fallback = sceneFallback, OpCamX = CamX * S, OpCamY = CamY * S
+            });
         }
 
         void SceneTag(int entity, int fallback = 0)

@@ -4,9 +4,7 @@ using System.Collections.Generic;
 using System.Text.Json;
 using Thexder.Core.Assets;
 using Thexder.Core.Audio;
-using Thexder.Core.Config;
 using Thexder.Core.Engine;
-using Thexder.Core.Input;
 
 namespace Thexder.Core.Game;
 

@@ -1,8 +1,6 @@
 using System;
 using System.Runtime.CompilerServices;
 using Thexder.Core.Assets;
-using Thexder.Core.Net;
-using Thexder.Core.Runtime;
 
 namespace Thexder.Core.Game;
 
@@ -1041,4 +1039,56 @@ internal sealed partial class ThexderGame
            || BlockedU(x, y, w, h, false, false) || BlockedUL(x, y, w, h, false, false)
            || BlockedL(x, y, w, h, false, false) || BlockedDL(x, y, w, h, false, false)
            || BlockedD(x, y, w, h, false, false) || BlockedDR(x, y, w, h, false, false);
+
+    /// <summary>One step of the frame's box in direction dir, at the frame's speed.</summary>
+    private (int, int) EnemyStep(int dir, EnemyAIFrame fc)
+        => MoveBox(fc.x, fc.y, dir, fc.speed, fc.w, fc.h, fc.t, fc.isPlatform);
+
+    /// <summary>Turns the heading's horizontal part toward the player; the vertical part stays.</summary>
+    private static void EnemyMirrorDir(ref int dir, ref EnemyAIFrame fc)
+        => dir = dir & ~3 | (fc.pcx < fc.tcx ? 1 : 2);
+
+    /// <summary>
+    /// A random one of the eight headings that the probe finds open for the box, tried clockwise
+    /// from a random start. When all eight are blocked the heading stays.
+    /// </summary>
+    private void EnemyRandomDir(ref int dir, ref EnemyAIFrame fc)
+    {
+        int start = Random.Next() & 7;
+        for (int i = 0; i < 8; i++)
+        {
+            int d = EnemyClockwise[(start + i) & 7];
+            if (!EnemyProbe(d, fc.x, fc.y, fc.w, fc.h, fc.t, fc.isPlatform))
+            {
+                dir = d;
+                return;
+            }
+        }
+    }
+
+    /// <summary>
+    /// Turret frames. Out of an attack the frame points at the player: the 16-way direction's
+    /// frame (EnemyDir16Frame) scaled to the enemy's frame count. An attack starts at frame 0 and
+    /// sets the latch, then the frames advance once per animDelay ticks until the caller releases
+    /// the latch at the attack's last frame. With face, the heading turns toward the player, which
+    /// sets the side the shots leave from.
+    /// </summary>
+    private void EnemyAttackScan(ref int frame, ref int dir, bool face, EnemyAIFrame fc)
+    {
+        EnemyRecord r = fc.r;
+        if (face) EnemyMirrorDir(ref dir, ref fc);
+        if (r.Attacking == 0)
+            frame = EnemyDir16Frame[Dir16(fc.tcx, fc.tcy, fc.pcx, fc.pcy)] * Math.Max(1, r.NFrames) / 16;
+        else if (r.AtkLatch == 0)
+        {
+            r.AtkLatch = 1;
+            r.AnimTick = 0;
+            frame = 0;
+        }
+        else if ((r.AnimTick = r.AnimTick + 1 & 0xFFFF) % fc.animDelay == 0)
+        {
+            r.AnimTick = 0;
+            frame = frame + 1 & 0xFFFF;
+        }
+    }
 }

@@ -182,10 +182,10 @@ internal sealed partial class ThexderGame
     private int hudBossHpDrawn = -1;
     public string SaveDirectory { get; set; } = "";
     public string PlayerName { get; set; } = "";
-    public (int, int)[] Progress { get; } = Enumerable.Repeat((1, 1), 5).ToArray();
+    public (int World, int Level)[] Progress { get; } = Enumerable.Repeat((1, 1), 5).ToArray();
     public int[] KeyBindings { get; } = (int[])DefaultKeyBindings.Clone();
     public WorldStart[] WorldStarts { get; } = Enumerable.Range(0, LevelCount).Select(_ => new WorldStart()).ToArray();
-    public (uint, uint)[] LevelScores { get; } = new (uint, uint)[LevelCount];
+    public (uint Score, uint Par)[] LevelScores { get; } = new (uint, uint)[LevelCount];
     public string SnapshotPrefix { get; set; } = "";
     private SceneFrame sceneBuilding = new();
     private SceneFrame sceneCurrent = new();

@@ -1,5 +1,3 @@
-using Thexder.Core.Player;
-
 namespace Thexder.Core.Game;
 
 /// <summary>Captured per-world starting state.</summary>

@@ -1126,16 +1126,16 @@ internal sealed class Architect
         // tile indexes.
         if (CountTiles(76, 77, 78, 82, 83, 84) >= 15)
         {
-            kinds.Add(Mat.Slide);
+            kinds.Add(Mat.Acid);
         }
         if (CountTiles(67, 68, 69, 70, 71, 72) >= 15)
         {
-            kinds.Add(Mat.Puck);
-            kinds.Add(Mat.Nephrite);
+            kinds.Add(Mat.ConveyorRight);
+            kinds.Add(Mat.ConveyorLeft);
         }
         if (CountTiles(59, 60, 61, 62, 63, 64, 65, 66) >= 40)
         {
-            kinds.Add(Mat.Acid);
+            kinds.Add(Mat.Slide);
         }
         if (kinds.Count == 0)
         {

@@ -36,7 +36,7 @@ internal sealed class Decorator
     {
         foreach (Part part in bp.Parts.ToList())
         {
-            if (part.Kind is Mat.DeckTop or Mat.SideLadder && part.W >= 6)
+            if (part.Kind is Mat.Beam or Mat.Thin && part.W >= 6)
             {
                 UnderGirder(part);
             }
@@ -55,7 +55,7 @@ internal sealed class Decorator
     /// Put skips any cell that fails this check, so props never overwrite tiles. Whatever is placed
     /// first keeps the cell.
     /// </summary>
-    private bool Free(int x, int y) => bp.In(x, y) && bp.At(x, y) == Mat.None && cells[(y * bp.W + x) * 4] == 0 &&
+    private bool Free(int x, int y) => bp.In(x, y) && bp.At(x, y) == Mat.Air && cells[(y * bp.W + x) * 4] == 0 &&
         // Keep clear of the exit and the player start.
         !(x >= bp.ExitX - 1 && x < bp.ExitX + 7 && y >= bp.ExitY - 1 && y < bp.ExitY + 6) &&
         !(x >= bp.StartX && x < bp.StartX + 4 && y >= bp.StartY && y < bp.StartY + 6);

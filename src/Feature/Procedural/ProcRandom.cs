@@ -71,7 +71,7 @@ internal sealed class ProcRandom
     public T Pick<T>(IReadOnlyList<T> items) => items[Next(items.Count)];
 
     /// <summary>Picks an index with probability proportional to <paramref name="weights"/>.</summary>
-    public int Weighted(IReadOnlyList<double> weights)
+    public int Weighted(params IReadOnlyList<double> weights)
     {
         // Negative weights count as zero. When every weight is zero the roll is 0, nothing goes
         // below it, and the last index is returned.

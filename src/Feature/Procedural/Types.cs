@@ -8,8 +8,6 @@ namespace Thexder.Feature.Procedural
 
     internal enum Perch { Floor, Ceiling, Air, Wall }
 
-    internal enum MapSize { Small, Standard, Large, Huge, Giant }
-
     /// <summary>
     /// Byte-backed, so each material fits in one byte.
     /// </summary>

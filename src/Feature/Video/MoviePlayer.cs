@@ -78,9 +78,9 @@ internal sealed class MoviePlayer : IDisposable
     public bool Update()
     {
         if (avi is null || decoder is null) return false;
-        // Time is the audio's when there is any (the mixer's played-frame clock); the wall clock otherwise.
+        // Time is the audio's once the mixer has played some (its played-frame clock); the wall clock otherwise.
         double now = audioRate > 0 ? (double)mixer.StreamFramesPlayed / audioRate : clock.Elapsed.TotalSeconds;
-        if (audioRate > 0 && mixer.StreamFramesPlayed == 0) now = Math.Min(now, clock.Elapsed.TotalSeconds);
+        if (audioRate > 0 && mixer.StreamFramesPlayed == 0) now = clock.Elapsed.TotalSeconds;
 
         bool any = false;
         // A caller that falls behind decodes every due frame in turn, because each one builds on
