@@ -726,6 +726,7 @@ public partial class MainWindow : FluentWindow, IGameView
         if (result is null) return null;
         Settings.ProcSize = (int)result.Size;
         Settings.ProcDifficulty = result.Difficulty;
+        Settings.ProcTheme = result.Theme;
         Settings.ProcBoss = result.Boss;
         SaveSettingsNow();
         var g = ProcGame.Create(result, lib, Game.SaveDirectory, Game.PlayerName, Game.PlanetName);
