@@ -1,6 +1,8 @@
 using Thexder.Core.Assets;
 using Thexder.Core.Game;
+using Thexder.Feature;
 using Thexder.Feature.Procedural;
+using Thexder.Services;
 using Xunit;
 
 namespace Game.Tests;
@@ -87,5 +89,49 @@ public class ProceduralTests
         Assert.Equal(level.Width * level.Height, pixels.Length);
         Assert.Equal(0xFF46E070u, pixels[level.StartY * level.Width + level.StartX]);
         Assert.Equal(0xFFFFB000u, pixels[level.ExitY * level.Width + level.ExitX]);
+    }
+
+    [Fact]
+    public void AGameIsSavedAndLoadedWithItsProgressAndInventory()
+    {
+        var dir = TestData.DataDirectory();
+        using var controller = new GameController(new GameSettings { Sound = false, Music = false }, dir, null, new FakeView());
+        var game = controller.Game;
+        game.ProcWorldStart.Weapon = 3;
+        game.ProcWorldStart.Energy = 77;
+        game.ProcWorldStart.MaxEnergy = 150;
+        game.ProcWorldStart.Inventory.Count[5] = 9;
+        var lib = ClassicLibrary.For(dir);
+        var saved = ProcGame.Create(new ProcSave { Kind = ProcKind.Campaign, Seed = 11, Length = 3 }, lib, dir, "ann", w => "");
+        saved.Finish(40);
+        saved.Save(game);
+
+        var loaded = ProcGame.Load(lib, dir, "ann", ProcKind.Campaign, w => "")!;
+        Assert.False(loaded.IsNew);
+        Assert.Equal((1, 2, 40L), (loaded.World, loaded.Level, loaded.Settings.TotalScore));
+        Assert.Null(ProcGame.Load(lib, dir, "ann", ProcKind.Single, w => ""));
+        game.ProcWorldStart.Inventory.Count[5] = 0;
+        loaded.RestoreInto(game);
+        Assert.Equal((3, 77, 150, 9), (game.ProcWorldStart.Weapon, game.ProcWorldStart.Energy,
+            game.ProcWorldStart.MaxEnergy, game.ProcWorldStart.Inventory.Count[5]));
+    }
+
+    [Fact]
+    public void TheGamePlaysAGeneratedLevelFromItsStart()
+    {
+        var dir = TestData.DataDirectory();
+        var view = new FakeView();
+        using var controller = new GameController(new GameSettings { Sound = false, Music = false }, dir, null, view);
+        controller.Game.SaveDirectory = dir;
+        var proc = ProcGame.Create(new ProcSave { Kind = ProcKind.Single, Seed = 9, Size = MapSize.Small }, ClassicLibrary.For(dir), dir, "ann", w => "");
+        var level = proc.BuildLevel();
+        view.Mode = new GameModeChoice(GameModeKind.Procedural, proc);
+        controller.Start();
+        controller.Update(0);
+        controller.Login("ann");
+        Assert.True(controller.Game.SessionActive);
+        Assert.True(controller.Game.LevelGenerated);
+        Assert.Equal((level.StartX, level.StartY), (controller.Game.Player.X, controller.Game.Player.Y));
+        Assert.Equal(level.Cells, controller.Game.Map.Data[..level.Cells.Length]);
     }
 }

@@ -24,6 +24,7 @@ internal sealed class MidiSequencer : IDisposable {
 
     public MidiSequencer(Action<int> send) {
         this.send = send;
+        Array.Fill(songVolumes, 100);
     }
 
     public bool IsPlaying {
