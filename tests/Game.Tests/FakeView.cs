@@ -23,6 +23,7 @@ internal sealed class FakeView : IGameView
     public readonly List<string> Questions = new();
     public bool ScoreButtons;
     public (int World, int Level) HallOfFame;
+    public (byte[] Bgra, int Width, int Height) Card;
 
     public int Count(string call) => Calls.Count(c => c == call);
 
@@ -79,7 +80,11 @@ internal sealed class FakeView : IGameView
         HallOfFame = (world, level);
     }
 
-    public void ShowDemoCard(byte[] bgra, int width, int height) => Calls.Add(nameof(ShowDemoCard));
+    public void ShowDemoCard(byte[] bgra, int width, int height)
+    {
+        Calls.Add(nameof(ShowDemoCard));
+        Card = (bgra, width, height);
+    }
 
     public GameModeChoice ChooseGameMode()
     {

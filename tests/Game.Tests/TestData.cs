@@ -349,6 +349,25 @@ internal static class TestData
         Bitmap(600, new IndexedImage(40 * s, 7 * s)),
     ];
 
+    // ---- Scripted demos (kiosk) ----
+
+    /// <summary>
+    /// A scripted demo file: the saved game image (signature, the player record at 5014, the rest
+    /// blank) and then the input script.
+    /// </summary>
+    public static byte[] Demo(Action<PlayerState>? player, params byte[] script)
+    {
+        var file = new byte[ThexderGame.SwapSize + script.Length];
+        "SWAPGAME1\0"u8.CopyTo(file);
+        var state = new PlayerState();
+        player?.Invoke(state);
+        state.Write(file.AsSpan(5014, PlayerState.RecordSize));
+        script.CopyTo(file, ThexderGame.SwapSize);
+        return file;
+    }
+
+    // ---- end of scripted demos ----
+
     private static string CreateRoot()
     {
         string root = Path.Combine(Path.GetTempPath(), $"game-tests-{Environment.ProcessId}");
