@@ -73,6 +73,10 @@ internal sealed class NetGame : IDisposable
         // State is cleared before Lost is raised, so handlers already see Connected as false.
         s.Disconnected += reason =>
         {
+            // What the host sent before the link dropped is read first: its goodbye ends the game
+            // through NetEnded, and then the loss is no news.
+            game.NetReceive();
+            if (session == null) return;
             game.NetLeave();
             Close();
             Lost?.Invoke(reason);

@@ -510,7 +510,7 @@ sealed partial class ThexderGame
     }
 
     /// <summary>Handles every pending message; stale messages from known players are skipped.</summary>
-    void NetReceive()
+    public void NetReceive()
     {
         while (netLink != null && netLink.TryReceive(out int from, out byte[] packet))
         {

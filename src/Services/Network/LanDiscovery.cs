@@ -56,17 +56,19 @@ internal static class LanDiscovery
     }
 
     /// <summary>Busca sesiones en la red local durante <paramref name="wait" />.</summary>
+    /// <remarks><paramref name="targets" /> fija las direcciones preguntadas; por defecto, las
+    /// de broadcast y el propio equipo.</remarks>
     public static async Task<IReadOnlyList<NetSessionInfo>> FindAsync(int port, TimeSpan wait,
-        CancellationToken cancel = default)
+        CancellationToken cancel = default, IEnumerable<IPAddress>? targets = null)
     {
         Dictionary<Guid, NetSessionInfo> found = new();
         using UdpClient udp = new(AddressFamily.InterNetwork) { EnableBroadcast = true };
         // Port 0 takes any free local port, and hosts send their answers back to it.
-        udp.Client.Bind(new IPEndPoint(IPAddress.Any, 0));
+        udp.Client.Bind(new IPEndPoint(targets != null && targets.All(IPAddress.IsLoopback) ? IPAddress.Loopback : IPAddress.Any, 0));
         byte[] question = Encoding.ASCII.GetBytes(Question);
         // Broadcast (que el SO no siempre envía) y también cada dirección de broadcast de
         // las interfaces locales, y el propio equipo.
-        foreach (IPAddress target in BroadcastAddresses())
+        foreach (IPAddress target in targets ?? BroadcastAddresses())
             try { await udp.SendAsync(question, new IPEndPoint(target, port), cancel).ConfigureAwait(false); }
             catch (SocketException) { }
 

@@ -654,6 +654,8 @@ internal sealed class NetSession : INetLink, IDisposable
                 {
                     stream.Write(frame);
                 }
+
+                Client.Dispose();                  // closed once the frames queued before Dispose are out
             }
             catch (Exception ex) when (ex is IOException or SocketException or ObjectDisposedException or InvalidOperationException)
             {
@@ -665,7 +667,6 @@ internal sealed class NetSession : INetLink, IDisposable
         public void Dispose()
         {
             outbox.CompleteAdding();
-            Client.Dispose();
         }
     }
 }
