@@ -377,4 +377,39 @@ internal static class TestData
         };
         return root;
     }
+
+    // ---- Enemy sprites (enemy tests) ----
+
+    /// <summary>
+    /// A blank strip for every sprite the enemy types name, of the frame size and count the type
+    /// gives it (walk, attack, death and remains, flinch, turn), frames in one row.
+    /// </summary>
+    public static IEnumerable<Resource> EnemySprites(int s)
+    {
+        var strips = new Dictionary<string, (int W, int H, int Frames)>();
+        void Add(string? name, int w, int h, int frames)
+        {
+            if (name != null && w > 0 && h > 0)
+                strips[name] = (w, h, Math.Max(Math.Max(1, frames), strips.GetValueOrDefault(name).Frames));
+        }
+        foreach (var t in Enumerable.Range(0, EnemyTypeTable.Count).Select(id => EnemyTypeTable.Build(id, s))
+                     .Append(EnemyTypeTable.BuildFlyingSphinx(s)))
+        {
+            Add(t.SprL, t.W, t.H, t.Frames);
+            Add(t.SprR, t.W, t.H, t.Frames);
+            Add(t.SprTurn, t.W, t.H, 2 * t.TurnFrames);
+            Add(t.SprDieL, t.DieW, t.DieH, Math.Max(t.DieFrames, t.RemFrame + 1));
+            Add(t.SprDieR, t.DieW, t.DieH, t.DieFrames);
+            Add(t.SprFlinchL, t.W, t.H, 2);
+            Add(t.SprFlinchR, t.W, t.H, 2);
+            foreach (var a in t.Attacks)
+            {
+                Add(a.SprL, a.W, a.H, a.Frames);
+                Add(a.SprR, a.W, a.H, a.Frames);
+            }
+        }
+        return strips.Select(p => Bitmap(p.Key, new IndexedImage(p.Value.Frames * p.Value.W * s, p.Value.H * s)));
+    }
+
+    // ---- end of enemy sprites ----
 }

@@ -655,13 +655,18 @@ internal sealed class NetSession : INetLink, IDisposable
                     stream.Write(frame);
                 }
 
-                Client.Dispose();                  // closed once the frames queued before Dispose are out
+                Client.Client.Shutdown(SocketShutdown.Send);   // the frames queued before Dispose go out first
             }
             catch (Exception ex) when (ex is IOException or SocketException or ObjectDisposedException or InvalidOperationException)
             {
-                // The reader loop sees the close and drops the player.
-                Client.Dispose();
+                // The reader loop sees the close and drops the player. It still reads what arrived
+                // before the close, so the socket stays open until Dispose.
+                foreach (var _ in outbox.GetConsumingEnumerable())
+                {
+                }
             }
+
+            Client.Dispose();
         }
 
         public void Dispose()
