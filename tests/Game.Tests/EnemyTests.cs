@@ -52,6 +52,30 @@ public sealed class EnemyTests : IDisposable
     }
 
     [Fact]
+    public void AWandererInACorridor_AlwaysTakesAnOpenWay()
+    {
+        // A 2×2 wanderer in a corridor two cells high: up and down are always blocked, so every
+        // heading it picks must be left or right, and it moves on every frame.
+        var game = Play([Enemy(44, 1, 60, 10)], map: m =>
+        {
+            for (int x = 59; x <= 90; x++)
+            {
+                m.SetTile(m.Index(x, 9), 1);
+                m.SetTile(m.Index(x, 12), 1);
+            }
+            for (int y = 10; y <= 11; y++) m.SetTile(m.Index(59, y), 1);
+        });
+
+        for (int frame = 0; frame < 12; frame++)
+        {
+            var before = Places(game, 1)[0];
+            game.GameFrame();
+            var after = Places(game, 1)[0];
+            Assert.Equal((1, 10), (Math.Abs(after.X - before.X), after.Y));
+        }
+    }
+
+    [Fact]
     public void GroundModes_FallToTheFloor_WalkToThePlayer_AndSlideOffALedge()
     {
         var game = Play([
