@@ -20,8 +20,9 @@ public class ProceduralTests
     {
         var lib = Library();
         var first = Generate(lib, 42);
-        Assert.Equal(first.Cells, Generate(lib, 42).Cells);
-        Assert.Equal((first.StartX, first.ExitX, first.Enemies.Count), (Generate(lib, 42).StartX, Generate(lib, 42).ExitX, Generate(lib, 42).Enemies.Count));
+        var again = Generate(lib, 42);
+        Assert.Equal(first.Cells, again.Cells);
+        Assert.Equal((first.StartX, first.ExitX, first.Enemies.Count), (again.StartX, again.ExitX, again.Enemies.Count));
         Assert.NotEqual(first.Cells, Generate(lib, 43).Cells);
     }
 
