@@ -49,20 +49,13 @@ public sealed class ClassicGameTests : IDisposable
         };
         string dir = TestData.DataDirectory(art: s =>
         [
-            TestData.Bitmap(600, Filled(40 * s, 7 * s, Ink)),
-            TestData.Bitmap("GAMEOVER", Filled(320, 272, Banner)),
+            TestData.Bitmap(600, TestData.Filled(40 * s, 7 * s, Ink)),
+            TestData.Bitmap("GAMEOVER", TestData.Filled(320, 272, Banner)),
             .. new[] { 0, 2 }.Select(type => EnemyTypeTable.Build(type, s)).Select((t, i) =>
-                TestData.Bitmap(t.SprL, Filled(16 * t.W * s, t.H * s, EnemyColours[i]))),
+                TestData.Bitmap(t.SprL, TestData.Filled(16 * t.W * s, t.H * s, EnemyColours[i]))),
         ], files: files);
         if (intro) AviWriter.Write(Path.Combine(dir, "2w0.avi"), 16, 16, 100, [Array.Empty<byte>()]);
         return dir;
-    }
-
-    private static IndexedImage Filled(int width, int height, byte colour)
-    {
-        var image = new IndexedImage(width, height);
-        Array.Fill(image.Pixels, colour);
-        return image;
     }
 
     private static readonly byte[] EnemyColours = [40, 80];

@@ -326,7 +326,7 @@ public sealed class EnemyTests : IDisposable
             [new EnemyRecord(), .. enemies],
             p => p.Form = form);
         string data = TestData.DataDirectory(
-            art: s => [.. TestData.EnemySprites(s), TestData.Bitmap("Plane", Inked(16 * 5 * s, 5 * s))],
+            art: s => [.. TestData.EnemySprites(s), TestData.Bitmap("Plane", TestData.Filled(16 * 5 * s, 5 * s, 1))],
             files: new Dictionary<string, byte[]> { ["W01L01.THL"] = level });
         var controller = new GameController(new GameSettings(), data, null, new FakeView());
         controllers.Add(controller);
@@ -340,9 +340,6 @@ public sealed class EnemyTests : IDisposable
 
     private static EnemyRecord Enemy(int type, int mode, int x, int y, int dir = 1, int hp = 4, int range = 60) =>
         new() { State = EnemyRecord.Alive, Type = type, Mode = mode, X = x, Y = y, Dir = dir, Hp = hp, Range = range, Speed = 1 };
-
-    private static IndexedImage Inked(int width, int height) =>
-        new(width, height, Enumerable.Repeat((byte)1, width * height).ToArray());
 
     private static void Run(ThexderGame game, int frames)
     {

@@ -109,7 +109,7 @@ public sealed class MovieTests : IDisposable
     public void PlayMovie_OfAFileThatWillNotOpen_MovesTheGameOnAtOnce()
     {
         var data = TestData.DataDirectory(files: new Dictionary<string, byte[]> { ["2w0.avi"] = [1, 2, 3] });
-        var view = new View();
+        var view = new FakeView();
         using var controller = new GameController(new GameSettings(), data, null, view);
 
         controller.Start();
@@ -124,7 +124,7 @@ public sealed class MovieTests : IDisposable
     {
         var data = TestData.DataDirectory();
         File.Copy(path, Path.Combine(data, "2w0.avi"));
-        var view = new View();
+        var view = new FakeView();
         using var controller = new GameController(new GameSettings(), data, null, view);
 
         controller.Start();
@@ -189,43 +189,5 @@ public sealed class MovieTests : IDisposable
         chroma.CopyTo(payload[(48 + luma.Length)..]);
         chroma.CopyTo(payload[(48 + luma.Length + chroma.Length)..]);
         return frame;
-    }
-
-    /// <summary>The view as far as a movie concerns it: the calls it gets, by name.</summary>
-    private sealed class View : IGameView
-    {
-        public List<string> Calls { get; } = [];
-
-        public void ShowTitle(IReadOnlyList<string> players, string? lastPlayer) => Calls.Add(nameof(ShowTitle));
-
-        public void MovieStarted() => Calls.Add(nameof(MovieStarted));
-
-        public void MovieStopped() => Calls.Add(nameof(MovieStopped));
-
-        public void HideTitle() { }
-
-        public void ShowScoreButtons(bool show) { }
-
-        public string? AskCodeword() => null;
-
-        public bool AskYesNo(string text, string caption) => false;
-
-        public void ShowMessage(string text, string caption) { }
-
-        public int? ChooseGame(IReadOnlyList<(string Plane, string Caption)> rows, int preselect) => null;
-
-        public int ChooseDifficulty(IReadOnlyList<string> names, int current) => current;
-
-        public void ShowHallOfFame(int world, int level) { }
-
-        public void ShowDemoCard(byte[] bgra, int width, int height) { }
-
-        public GameModeChoice ChooseGameMode() => GameModeChoice.Cancel;
-
-        public void ProceduralFinished() { }
-
-        public void HideDemoCard() { }
-
-        public void Quit() { }
     }
 }

@@ -265,6 +265,14 @@ internal static class TestData
         return dib;
     }
 
+    /// <summary>An image of one colour throughout.</summary>
+    public static IndexedImage Filled(int width, int height, byte colour)
+    {
+        var image = new IndexedImage(width, height);
+        Array.Fill(image.Pixels, colour);
+        return image;
+    }
+
     /// <summary>A .BMP file: the 14-byte file header and a bottom-up DIB.</summary>
     public static byte[] Bmp(IndexedImage image)
     {
