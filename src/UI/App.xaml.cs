@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows;
 using Serilog;
 using Thexder.Services;
@@ -5,8 +6,8 @@ using Thexder.Services;
 namespace Thexder.UI;
 
 /// <summary>
-/// The start: logging, the command line, the check of the data files beside the program, then the
-/// main window.
+/// The start: logging, the command line, the check of the data files in the working directory,
+/// then the main window.
 /// </summary>
 public partial class App : Application
 {
@@ -25,10 +26,20 @@ public partial class App : Application
             Shutdown(1);
             return;
         }
-        string dataDir = AppContext.BaseDirectory;
-        RepairData(dataDir);
-        CompactMenus.Register(this);
-        MainWindow = new MainWindow(dataDir, options);
+        string dataDir = Environment.CurrentDirectory;
+        try
+        {
+            RepairData(dataDir);
+            CompactMenus.Register(this);
+            MainWindow = new MainWindow(dataDir, options);
+        }
+        catch (Exception ex) when (ex is IOException or InvalidDataException)
+        {
+            Log.Error(ex, "Could not read the data files in {DataDir}", dataDir);
+            MessageBox.Show($"{ex.Message}\n\nData folder: {dataDir}", "Data files", MessageBoxButton.OK, MessageBoxImage.Error);
+            Shutdown(1);
+            return;
+        }
         MainWindow.Show();
     }
 

@@ -15,5 +15,5 @@ namespace Thexder.UI
     internal sealed record ProcSetup(Thexder.Feature.Procedural.ProcSave Settings, bool Resume);
 
     /// <summary>A map preview: Bgra32 pixels, Width × Height, and a line describing the map.</summary>
-    internal sealed record MapPicture(uint[] Pixels, int Width, int Height, string Info);
+    internal sealed record MapPicture(uint[] Pixels, int Width, int Height, string Caption);
 }

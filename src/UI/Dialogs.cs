@@ -1003,7 +1003,7 @@ internal static class Dialogs
             // A frozen bitmap can't be changed afterwards and can be shared freely.
             source.Freeze();
             picture.Source = source;
-            caption.Text = shown.Info;
+            caption.Text = shown.Caption;
         }
         // Each change restarts the 250 ms timer, so a burst of edits, such as holding a spin key
         // or dragging through the combo, builds the map once, after the last change.
