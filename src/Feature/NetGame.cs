@@ -38,8 +38,9 @@ internal sealed class NetGame : IDisposable
         answering = new();
         string detail = $"Game {parameters.GameNumber:00000} · {(parameters.CreateEnemies ? parameters.EnemyCount : 0)} enemies"
                       + (parameters.ScoreLimit > 0 ? $" · to {parameters.ScoreLimit}" : "");
-        // Not awaited: it runs until the token is cancelled in Close.
-        LanDiscovery.AnswerAsync(s, port, detail, answering.Token, address);
+        // Not awaited: it runs until the token is cancelled in Close. Searches go to the default
+        // port whatever the game's own port, which the answer carries.
+        LanDiscovery.AnswerAsync(s, NetSession.DefaultPort, detail, answering.Token, address);
         Log.Information("Hosting network game {Name}, {Parameters}", sessionName, parameters);
     }
 

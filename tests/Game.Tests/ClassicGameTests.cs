@@ -178,6 +178,15 @@ public sealed class ClassicGameTests : IDisposable
     }
 
     [Fact]
+    public void Login_NameThatCleansToNothing_PutsTheTitleBack()
+    {
+        Login("!!!");
+
+        Assert.Equal(["ShowTitle", "HideTitle", "ShowTitle"], view.Calls.Where(c => c.Contains("Title")));
+        Assert.False(Game.SessionActive);
+    }
+
+    [Fact]
     public void Play_KeysMoveTransformFireAndSelect_PickupsAndSmoothFrame()
     {
         Login();
@@ -278,6 +287,20 @@ public sealed class ClassicGameTests : IDisposable
         Assert.False(Game.SessionActive);
         Assert.Equal("ShowTitle", view.Calls[^1]);
         Assert.Equal(["Ann"], view.Players);
+    }
+
+    [Fact]
+    public void LoadLevel_OfAFileThatWillNotLoad_LeavesTheGameAsItWas()
+    {
+        Login();
+        string broken = Path.Combine(dir, "broken.thl");
+        File.WriteAllBytes(broken, [1, 2, 3]);
+
+        Assert.Throws<InvalidDataException>(() => Game.MenuLoadLevel(broken, 3));
+        Assert.Equal((1, 1, 2, true), (Game.World, Game.Level, Game.Difficulty, Game.RealGame));
+        Hold(Right, 2);
+        Game.MenuReplay();
+        Assert.Equal((StartX, StartY), (Game.Player.X, Game.Player.Y));
     }
 
     [Fact]

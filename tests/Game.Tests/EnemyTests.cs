@@ -284,6 +284,17 @@ public sealed class EnemyTests : IDisposable
     }
 
     [Fact]
+    public void Slot26_WithoutTheStatue_IsTheSameAfterAResolutionChange()
+    {
+        var game = Play([Enemy(26, 1, 90, 20)]);
+        string? before = game.EnemyTypes[26]?.Name;
+
+        controllers[^1].SetResolution(ArtResolution.Low);
+
+        Assert.Equal(before, game.EnemyTypes[26]?.Name);
+    }
+
+    [Fact]
     public void EveryType_LivesFightsAndDies()
     {
         for (int first = 0; first < EnemyTypeTable.Count; first += 8)

@@ -139,6 +139,38 @@ public sealed class MovieTests : IDisposable
         Assert.Equal(["MovieStarted", "MovieStopped", "ShowTitle"], view.Calls.Distinct());
     }
 
+    [Fact]
+    public void PlayMovie_WhoseSoundEndsFirst_FinishesWhileADeviceReadsTheMixer()
+    {
+        // 3 frames at 10 fps last 0.3 s, 3307.5 samples at 11025 Hz; the sound is one sample short.
+        var data = TestData.DataDirectory();
+        AviWriter.Write(Path.Combine(data, "2w0.avi"), 16, 16, 10,
+            [Frame(0, 0x0004, 0, 0x00, KeyLuma, KeyChroma), [], []], new byte[3307], 11_025);
+        var view = new FakeView();
+        using var audio = new AudioService();
+        using var controller = new GameController(new GameSettings(), data, audio, view);
+        bool done = false;
+        var device = new Thread(() =>
+        {
+            var buffer = new float[882];
+            while (!Volatile.Read(ref done)) { audio.Mixer.Read(buffer, 0, buffer.Length); Thread.Sleep(20); }
+        });
+        device.Start();
+
+        controller.Start();
+        var clock = Stopwatch.StartNew();
+        while (controller.Movie.IsPlaying && clock.Elapsed < TimeSpan.FromSeconds(5))
+        {
+            controller.Update(clock.ElapsedMilliseconds);
+            Thread.Sleep(1);
+        }
+        Volatile.Write(ref done, true);
+        device.Join();
+
+        Assert.Equal(3307, audio.Mixer.StreamFramesPlayed);
+        Assert.Equal("ShowTitle", view.Calls[^1]);
+    }
+
     private static int KeyPicture(int x, int y) => x >= 4 ? 64 : y == 0 ? KeyTop[x] : KeyRest[x];
 
     private static int InterPicture(int x, int y) => x switch

@@ -86,12 +86,12 @@ public sealed class NetworkTests : IDisposable
     }
 
     [Fact]
-    public async Task DiscoveryAnswersWithNameAddressAndPlayers()
+    public async Task DiscoveryOnTheDefaultPortAnswersWithNameAddressAndPlayers()
     {
         host.Net.Host("Loop game", Parameters, port, loopbackOnly: true);
         await guest.Net.JoinAsync(new IPEndPoint(IPAddress.Loopback, port));
 
-        var found = Assert.Single(await Find(port));
+        var found = Assert.Single(await Find(NetSession.DefaultPort));
         Assert.Equal(("Loop game", new IPEndPoint(IPAddress.Loopback, port), 2), (found.Name, found.Host, found.Players));
     }
 

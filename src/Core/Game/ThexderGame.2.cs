@@ -676,10 +676,10 @@ internal sealed partial class ThexderGame
     public void Login(string name)
     {
         // The name is cut to 51 characters, other characters become spaces, and the result is
-        // trimmed. "a.b" becomes "a b". A blank result starts no session.
+        // trimmed. "a.b" becomes "a b". A blank result starts no session and puts the title back.
         string cleaned = new string(name.Take(51).Select(c =>
             char.IsLetterOrDigit(c) || c == '-' || c == '_' ? c : ' ').ToArray()).Trim();
-        if (cleaned.Length == 0) return;
+        if (cleaned.Length == 0) { TitleScreen(); return; }
         PlayerName = cleaned;
         SessionActive = true;
         DrawBlack();
@@ -1091,11 +1091,13 @@ internal sealed partial class ThexderGame
     /// <summary>Editor "load a new level".</summary>
     public void MenuLoadLevel(string path, int difficulty)
     {
+        // A file that does not load throws here, before the game changes.
+        var level = Thexder.Core.Assets.LevelFile.Load(path);
         EndProcedural();
         Difficulty = difficulty;
         ParseLevelName(Path.GetFileName(path));
         LevelGfxReady = true;
-        LoadLevel(path, false);
+        LoadLevel(path, false, level);
         ResetLevelStart(true);
         Player.Energy = EnemyCount;
         RealGame = false;

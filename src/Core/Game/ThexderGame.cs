@@ -343,13 +343,14 @@ internal sealed partial class ThexderGame
     }
 
     /// <summary>Loads a level file; a full reset also takes the player and clears the inventory, otherwise only facing and form carry over from the file.</summary>
-    public void LoadLevel(string fileName, bool fullReset)
+    public void LoadLevel(string fileName, bool fullReset, LevelFile? level = null)
     {
+        // Relative names resolve against the data directory. The file is read before anything
+        // changes, so one that does not load leaves the game as it was.
+        level ??= LevelFile.Load(Path.IsPathRooted(fileName) ? fileName : Path.Combine(dataDirectory, fileName));
         CurrentLevelFile = fileName;
         LevelGenerated = false;
         EnemyReserve.Clear();
-        // Relative names resolve against the data directory.
-        var level = LevelFile.Load(Path.IsPathRooted(fileName) ? fileName : Path.Combine(dataDirectory, fileName));
         Header.Load(level.Header);
         SetMapSize(320, 68);
         Map.Load(level.Cells);

@@ -18,6 +18,7 @@ internal sealed class MoviePlayer : IDisposable
     private Indeo3Decoder? decoder;
     private int nextFrame;
     private int audioRate;
+    private long audioFrames;
     private byte[] frameBuffer = [];
     private readonly Stopwatch clock = new();
     
@@ -54,6 +55,7 @@ internal sealed class MoviePlayer : IDisposable
             {
                 audioRate = (int)fmt.SamplesPerSecond;
                 byte[] audio = avi.ReadAllAudio();
+                audioFrames = audio.Length;
                 var samples = new float[audio.Length];
                 // The samples are unsigned with silence at 128: 0 maps to -1, 128 to 0 and 255 to
                 // about 0.992.
@@ -78,9 +80,10 @@ internal sealed class MoviePlayer : IDisposable
     public bool Update()
     {
         if (avi is null || decoder is null) return false;
-        // Time is the audio's once the mixer has played some (its played-frame clock); the wall clock otherwise.
+        // Time is the audio's while the mixer plays it (its played-frame clock); the wall clock
+        // before the sound starts and once it has played to its end.
         double now = audioRate > 0 ? (double)mixer.StreamFramesPlayed / audioRate : clock.Elapsed.TotalSeconds;
-        if (audioRate > 0 && mixer.StreamFramesPlayed == 0) now = clock.Elapsed.TotalSeconds;
+        if (audioRate > 0 && (mixer.StreamFramesPlayed == 0 || mixer.StreamFramesPlayed >= audioFrames)) now = clock.Elapsed.TotalSeconds;
 
         bool any = false;
         // A caller that falls behind decodes every due frame in turn, because each one builds on
