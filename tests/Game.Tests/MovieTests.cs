@@ -129,12 +129,7 @@ public sealed class MovieTests : IDisposable
 
         controller.Start();
         Assert.Equal(["MovieStarted"], view.Calls);
-        var clock = Stopwatch.StartNew();
-        while (controller.Movie.IsPlaying && clock.Elapsed < TimeSpan.FromSeconds(5))
-        {
-            controller.Update(clock.ElapsedMilliseconds);
-            Thread.Sleep(1);
-        }
+        PlayToTheEnd(controller);
 
         Assert.Equal(["MovieStarted", "MovieStopped", "ShowTitle"], view.Calls.Distinct());
     }
@@ -158,17 +153,23 @@ public sealed class MovieTests : IDisposable
         device.Start();
 
         controller.Start();
+        PlayToTheEnd(controller);
+        Volatile.Write(ref done, true);
+        device.Join();
+
+        Assert.Equal(3307, audio.Mixer.StreamFramesPlayed);
+        Assert.Equal("ShowTitle", view.Calls[^1]);
+    }
+
+    /// <summary>Updates the controller as the window's timer does until its movie ends, for at most five seconds.</summary>
+    private static void PlayToTheEnd(GameController controller)
+    {
         var clock = Stopwatch.StartNew();
         while (controller.Movie.IsPlaying && clock.Elapsed < TimeSpan.FromSeconds(5))
         {
             controller.Update(clock.ElapsedMilliseconds);
             Thread.Sleep(1);
         }
-        Volatile.Write(ref done, true);
-        device.Join();
-
-        Assert.Equal(3307, audio.Mixer.StreamFramesPlayed);
-        Assert.Equal("ShowTitle", view.Calls[^1]);
     }
 
     private static int KeyPicture(int x, int y) => x >= 4 ? 64 : y == 0 ? KeyTop[x] : KeyRest[x];
