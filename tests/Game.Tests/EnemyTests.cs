@@ -251,6 +251,28 @@ public sealed class EnemyTests : IDisposable
     }
 
     [Fact]
+    public void EnemyShots_WalkerFanAimsAtTheViewEdges_RubbleDropsDownTheTargetColumn()
+    {
+        var game = Play([Enemy(42, 24, 60, Floor - 8, hp: 60)]);
+        var targets = new Dictionary<int, (int, int)>();
+        for (int frame = 0; frame < 200 && targets.Count < 5; frame++)
+        {
+            game.GameFrame();
+            foreach (var shot in game.Shots.Where(s => s.State == 1 && s.Owner == 1)) targets.TryAdd(shot.Serial, (shot.X1, shot.Y1));
+        }
+        // Facing left with the view at cell 12,10, 60 by 34 cells of 8 pixels: up, up-left, left,
+        // down-left and down, in map pixels.
+        (int left, int top, int bottom) = (12 * 8, 10 * 8, 44 * 8);
+        Assert.Equal([(512, top), (left, top), (left, 200), (left, bottom), (512, bottom)], targets.Values.Take(5));
+
+        game = Play([Enemy(0, 0, 50, 27)]);
+        game.FireEvent(21, 1, 0, 30 * 8, 10 * 8);
+        game.GameFrame();
+        var rubble = game.Shots.First(s => s.Type == 21);
+        Assert.Equal((30 * 8, 10 * 8 + 12), (rubble.X, rubble.Y));
+    }
+
+    [Fact]
     public void Bosses_KeepTheExitShutUntilTheLastOfThemDies()
     {
         int[] bosses = [27, 30, 38, 41, 42];

@@ -69,6 +69,16 @@ public sealed class GameArtTests
     }
 
     [Fact]
+    public void Blit_RightOfTheClipOverTheBottomRows_DrawsNothing()
+    {
+        var fb = new FrameBuffer(80, 40);
+
+        fb.DrawImage(TestData.Filled(8, 8, 5), 84, 36, transparent: false);
+
+        Assert.All(fb.Pixels, p => Assert.Equal(0, p));
+    }
+
+    [Fact]
     public void Tint_KeepsZeroTransparentAndMapsToTheNearestTintedEntry()
     {
         var tints = new TintTables(TestData.Colors());

@@ -190,9 +190,8 @@ internal sealed class FrameBuffer
         if (x + width > c.Right) width = c.Right - x;
         if (y + height > c.Bottom) height = c.Bottom - y;
 
-        // Fully clipped blits can leave negative sizes here, and zero stops the callers' row and
-        // column loops from running.
-        if (width < 0) width = 0;
-        if (height < 0) height = 0;
+        // Fully clipped blits can leave negative sizes here; both become zero so the callers' row
+        // loops do not run (a row span could start past the end of the buffer).
+        if (width <= 0 || height <= 0) { width = 0; height = 0; }
     }
 }

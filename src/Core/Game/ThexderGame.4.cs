@@ -517,7 +517,7 @@ internal sealed partial class ThexderGame
             if (!TryShootAwayCell(p, mx, my, camX, camY, viewW, viewH, out tx, out ty)) { tx = p.Facing == 2 ? ViewWidthPx : 0; ty = my; if (p.Form == 1) AimAlong(p.LastDir, mx, my, ref tx, ref ty); }
         }
         else if (p.Form == 1) AimAlong(p.LastDir, mx, my, ref tx, ref ty);
-        else if (p.Form != 0 || !Aimable(p.Weapon)) { tx = scanL; ty = scanR; }
+        else if (p.Form != 0 || !Aimable(p.Weapon)) { tx = p.Facing == 2 ? ViewWidthPx : 0; ty = my; }
         else AimAlong(aimDir, mx, my, ref tx, ref ty);
 
         // tx/ty are view pixels; adding the camera offset in pixels makes them world pixels.

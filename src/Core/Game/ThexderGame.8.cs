@@ -159,14 +159,15 @@ namespace Thexder.Core.Game
                 if (e.Type == 42)                               // the walker fires a fan
                 {
                     bool faceLeft = (e.Flags & 4) != 0;
-                    int tx = 0, ty = 0;
+                    // The fan aims at the view's edges, in map pixels like the origin.
+                    int tx = S * camX, ty = S * camY;
                     switch (e.Frame)
                     {
-                        case 0: case 1: case 2: tx = sx; ty = 0; break;
-                        case 3: case 4: case 5: tx = faceLeft ? 0 : viewW; ty = 0; break;
-                        case 6: case 7: case 8: tx = faceLeft ? 0 : viewW; ty = sy; break;
-                        case 9: case 10: case 11: tx = faceLeft ? 0 : viewW; ty = viewH; break;
-                        case 12: case 13: case 14: tx = sx; ty = viewH; break;
+                        case 0: case 1: case 2: tx = sx; break;
+                        case 3: case 4: case 5: tx += faceLeft ? 0 : viewW; break;
+                        case 6: case 7: case 8: tx += faceLeft ? 0 : viewW; ty = sy; break;
+                        case 9: case 10: case 11: tx += faceLeft ? 0 : viewW; ty += viewH; break;
+                        case 12: case 13: case 14: tx = sx; ty += viewH; break;
                     }
                     return ((short)sx, (short)sy, (short)tx, (short)ty, damage);
                 }
@@ -283,7 +284,7 @@ namespace Thexder.Core.Game
             else if (type is >= 21 and <= 26)
             {
                 // A drifter drops straight down through the target column.
-                s.X0 = s.X1 = x1; s.Y0 = y1; s.Y1 = ViewHeightPx + y1; s.Dx = 0; s.Dy = 1;
+                s.X0 = s.X1 = s.X = x1; s.Y0 = s.Y = y1; s.Yf = y1; s.Y1 = ViewHeightPx + y1; s.Dx = 0; s.Dy = 1;
             }
 
             if (ShotTypes_IsDirectional(type)) s.Frame = Direction8(s.Dx, s.Dy);
@@ -472,7 +473,7 @@ namespace Thexder.Core.Game
         // repeating the exact operation lets the previous laser erase itself.
         bool PlotPixel(int x, int y, bool destroy, ShotRecord s)
         {
-            if (x > S * MapW || y > S * MapH || x < 0 || y < 0) return false;
+            if (x >= S * MapW || y > S * MapH || x < 0 || y < 0) return false;
             // A blocking cell ends the trace before the flip, so the blocked pixel is never
             // inverted.
             if (CellCollide(x, y, destroy, s)) return false;
@@ -590,10 +591,10 @@ namespace Thexder.Core.Game
 
                 // Leaving the map ends the flight without drawing and without saving the new
                 // position.
-                if (x > S * MapW || y > S * MapH || x < 0 || y < 0) // out of the cell map
+                if (x >= S * MapW || y > S * MapH || x < 0 || y < 0) // out of the cell map
                 {
                     EndFlight(s, t);
-                    return hit;
+                    return true;
                 }
 
                 hit = CellCollide(x, (int)y, destroy: true, s);
