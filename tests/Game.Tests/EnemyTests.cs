@@ -107,6 +107,29 @@ public sealed class EnemyTests : IDisposable
     }
 
     [Fact]
+    public void Mode1WithTurnFrames_FleesThePlayerForItsWidthOnly()
+    {
+        // A drone wandering in mode 1 on the player, 3 wide at speed 2, given turn frames.
+        var game = Play([Enemy(0, 1, 40, Floor - 3)]);
+        var (drone, t) = (game.Enemies[1], game.EnemyTypes[0]);
+        drone.Speed = 2;
+        game.EnemyTypes[0] = new EnemyType
+        {
+            Name = t.Name, W = t.W, H = t.H, Frames = t.Frames, Weapon = -1, Attacks = t.Attacks,
+            SprL = t.SprL, SprR = t.SprR, TurnFrames = 1,
+        };
+
+        // Aux counts the 3 pixels down by 2 a step: 3, 1, then 0, not past it.
+        var aux = new List<int>();
+        for (int frame = 0; frame < 3; frame++)
+        {
+            game.GameFrame();
+            aux.Add(drone.Aux);
+        }
+        Assert.Equal([3, 1, 0], aux);
+    }
+
+    [Fact]
     public void PatrolModes_KeepTheirLine_AndTurnBackWhenBlocked()
     {
         var game = Play([

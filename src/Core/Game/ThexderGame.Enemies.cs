@@ -354,7 +354,7 @@ internal sealed partial class ThexderGame
                             r.Aux = r.W;
                     }
                     else
-                        r.Aux = r.Aux - fc.speed & 0xFFFF;
+                        r.Aux = r.Aux - fc.speed < 1 ? 0 : r.Aux - fc.speed;
                     (nx, ny) = EnemyStep(dir, fc);
                 }
                 break;
