@@ -123,6 +123,22 @@ public sealed class NetworkTests : IDisposable
         Assert.False(guest.Net.Connected);
     }
 
+    [Fact]
+    public void ClientStateCutShortInTheObjectBits_IsDroppedAndTheNextMessageIsRead()
+    {
+        var link = new Inbox();
+        host.Game.NetHost(link, Parameters);
+        List<string> heard = [];
+        host.Game.NetChatReceived += (_, text) => heard.Add(text);
+
+        // Ship, no fires, the 30 enemy positions and 6 of the 13 object bytes; then a chat.
+        link.Packets.Enqueue([2, 0, 0, .. new byte[9 + 1 + 30 * 4 + 6]]);
+        link.Packets.Enqueue([4, 0, 0, 2, (byte)'h', (byte)'i']);
+        host.Game.NetReceive();
+
+        Assert.Equal(["hi"], heard);
+    }
+
     /// <summary>Hosts, joins and steps both games until the joiner has started the host's map.</summary>
     private async Task Meet()
     {
@@ -166,6 +182,19 @@ public sealed class NetworkTests : IDisposable
         for (int b = 0; b < 16; b++)
             map.SetTile(map.Index((b & 7) * 40, b < 8 ? 0 : 34), (byte)(first + b));
     });
+
+    /// <summary>A link that hands over queued messages, all from player 2.</summary>
+    private sealed class Inbox : INetLink
+    {
+        public readonly Queue<byte[]> Packets = new();
+        public int LocalId => 1;
+        public void Send(int to, ReadOnlySpan<byte> data) { }
+        public bool TryReceive(out int from, out byte[] data)
+        {
+            from = 2;
+            return Packets.TryDequeue(out data!);
+        }
+    }
 
     private static int FreePort()
     {

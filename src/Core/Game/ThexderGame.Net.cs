@@ -503,6 +503,8 @@ sealed partial class ThexderGame
     static bool[] ReadObjects(BinaryReader r)
     {
         byte[] bits = r.ReadBytes(13);
+        if (bits.Length < 13)
+            throw new EndOfStreamException();
         bool[] present = new bool[EnemyCount];
         for (int i = 0; i < EnemyCount; i++)
             present[i] = (bits[i >> 3] & (1 << (i & 7))) != 0;
