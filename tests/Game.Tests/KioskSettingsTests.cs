@@ -101,6 +101,21 @@ public sealed class KioskSettingsTests : IDisposable
         PlayOutToNextCard(controller, 5000);
     }
 
+    [Fact]
+    public void ADemoStartedOverALargerMap_GivesThatMapBackWhenItStops()
+    {
+        string dir = TestData.DataDirectory(files: new Dictionary<string, byte[]> { [Script(1)] = TestData.Demo(null, 0, 0xFF) });
+        var game = Controller(dir).Game;
+        game.SetMapSize(640, 68);
+        game.Map.SetTile(game.Map.Index(600, 60), 1);
+
+        Assert.True(game.StartDemo(1));
+        Assert.Equal((320, 68), (game.Map.Width, game.Map.Height));
+        game.StopDemo();
+
+        Assert.Equal((640, 68, 1), (game.Map.Width, game.Map.Height, game.Map.Tile(600, 60)));
+    }
+
     // ---- settings ----
 
     [Fact]

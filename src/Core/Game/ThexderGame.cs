@@ -605,6 +605,7 @@ internal sealed partial class ThexderGame
     public event Action? DemoFinished;
     public bool KioskMode { get; private set; }
     private byte[]? demoSwap;
+    private (int W, int H) demoSwapMap;
     private byte[]? demoScript;
     private int demoPosition;
 
@@ -655,7 +656,8 @@ internal sealed partial class ThexderGame
         if (!backup.AsSpan(0, SwapSignature.Length).SequenceEqual(SwapSignature))
             return false;
 
-        demoSwap = new byte[SwapSize];
+        demoSwap = new byte[SwapSize - CellMap.ClassicByteSize + Map.ByteSize];
+        demoSwapMap = (Map.Width, Map.Height);
         // The running game is saved before the file's image is loaded over it. StopDemo restores
         // from this copy, so these two steps must not swap order.
         WriteSwap(demoSwap);
@@ -674,7 +676,7 @@ internal sealed partial class ThexderGame
         // With no saved image there is nothing to restore, so this does nothing outside playback.
         if (demoScript == null || demoSwap == null)
             return;
-        ReadSwap(demoSwap);
+        ReadSwap(demoSwap, demoSwapMap.W, demoSwapMap.H);
         SessionActive = true;
         LevelGfxReady = true;
         EnemyLevelSetup(true);
@@ -698,7 +700,7 @@ internal sealed partial class ThexderGame
     /// <summary>Snapshot of the current level swap image.</summary>
     internal byte[] CaptureSwap()
     {
-        var image = new byte[SwapSize];
+        var image = new byte[SwapSize - CellMap.ClassicByteSize + Map.ByteSize];
         WriteSwap(image);
         return image;
     }
@@ -721,12 +723,12 @@ internal sealed partial class ThexderGame
         for (int i = 0; i < Timed.Length; i++)
             Timed[i].Write(w.Slice(11598 + i * 22, 22));
         WriteSelection(w.Slice(12698, 32));
-        // The map fills the last 87040 bytes: 320 x 68 cells at 4 bytes each, and 12730 + 87040 =
-        // 99770 fills the image exactly.
+        // The map fills the rest: 320 x 68 cells at 4 bytes each make 87040 bytes, and 12730 +
+        // 87040 = 99770 fills a SwapSize image exactly. Another map size changes the length.
         Map.Data.CopyTo(w.Slice(12730));
     }
 
-    private void ReadSwap(ReadOnlySpan<byte> r)
+    private void ReadSwap(ReadOnlySpan<byte> r, int mapW = 320, int mapH = 68)
     {
         for (int i = 0; i < Enemies.Length; i++)
             Enemies[i].Read(r.Slice(14 + i * 50, 50));
@@ -734,13 +736,12 @@ internal sealed partial class ThexderGame
         Inv.Read(r.Slice(5080, 264));
         for (int i = 0; i < Shots.Length; i++)
             Shots[i].Read(r.Slice(5348 + i * 59, 59));
-        // The swap image holds a 320x68 map.
-        SetMapSize(320, 68);
+        // A demo file's swap image holds a 320x68 map; the saved running game's, the map it had.
+        SetMapSize(mapW, mapH);
         LevelGenerated = false;
         EnemyReserve.Clear();
-        // These offsets must match WriteSwap. The map size is set first so Load sees the 320x68
-        // shape.
-        Map.Load(r.Slice(12730, 87040));
+        // These offsets must match WriteSwap. The map size is set first so Load sees its shape.
+        Map.Load(r.Slice(12730, Map.ByteSize));
         for (int i = 0; i < Objects.Length; i++)
             Objects[i].Read(r.Slice(8298 + i * 18, 18));
         for (int i = 0; i < Platforms.Length; i++)
