@@ -69,6 +69,8 @@ internal sealed class GameArt : IDisposable
         }
         if (tile != tileSheetId)
         {
+            if (tileSheetId >= 0)
+                Library.Evict(tileSheetId);
             tileSheet = Library.Bitmap(tile);
             tileSheetId = tile;
         }

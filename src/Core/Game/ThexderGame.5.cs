@@ -361,6 +361,7 @@ internal sealed partial class ThexderGame
                     }
                     else { p.X = destX; p.Y = destY; }
                     Sounds.Play(141, false);
+                    return;
                 }
         }
     }

@@ -77,9 +77,9 @@ sealed partial class ThexderGame
         EnemyContact(p, w, h);
         if (p.Form == 2 && PhysicsOn)
         {
-            // This is the column just outside the body on the side it faces: facing 1 looks left,
-            // and any other facing looks right.
-            int col = p.Facing == 1 ? Math.Max(p.X - 1, 0) : Math.Min(p.X + FormW[2], MapW);
+            // This is the column just outside the body on the side it faces, kept inside the map:
+            // facing 1 looks left, and any other facing looks right.
+            int col = p.Facing == 1 ? Math.Max(p.X - 1, 0) : Math.Min(p.X + FormW[2], MapW - 1);
             bool broke = false;
             for (int y = 0; y < FormH[2]; y++)
             {

@@ -449,7 +449,7 @@ internal sealed partial class ThexderGame
 
     private bool EnemySameBitmap(string a, string b)
     {
-        return Art.Sprite(a) == null && Art.Sprite(b) == null;
+        return Art.Sprite(a) == Art.Sprite(b);
     }
 
     private bool EnemyHasBitmap(string name)
