@@ -123,7 +123,7 @@ internal sealed class DemoLoop
     private bool Play()
     {
         // Plays only when this loop's pause is the only one held.
-        if (!game.StartDemo(number) || game.PauseCount != 1)
+        if (game.PauseCount != 1 || !game.StartDemo(number))
         {
             return false;
         }

@@ -39,6 +39,19 @@ public class ProceduralTests
     }
 
     [Fact]
+    public void ATankDroppingFromALedgeToTheMapFootRollsOnToTheExit()
+    {
+        // A ledge beside a shaft four columns wide (too narrow for the plane) down to the map's
+        // foot, then a tunnel three rows tall to the exit: only the tank gets through.
+        var level = new LevelData(30, 12) { ExitX = 24, ExitY = 6 };
+        for (int y = 0; y < 12; y++)
+            for (int x = 0; x < 30; x++)
+                if (!(x < 10 && y < 6 || x is >= 6 and < 10 || y >= 9))
+                    level.Cells[(y * 30 + x) * 4] = 1;
+        Assert.True(LevelGenerator.Finishable(level, 3));
+    }
+
+    [Fact]
     public void AStyleWithOnlyAcidTilesGetsNoSlideTiles()
     {
         // World 1's classic level has acid tiles (76-84) among its solid tiles and no slide tiles

@@ -806,7 +806,9 @@ internal sealed class Architect
         {
             if (ReferenceEquals(room, bp.ArenaRoom))
             {
+                int begin = bp.Parts.Count;
                 FurnishArena(room);
+                furnished[room] = (begin, bp.Parts.Count);
             }
             return;
         }

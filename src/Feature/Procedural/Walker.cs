@@ -131,7 +131,7 @@ internal sealed class Walker
         while (!TankSupported(x, y))
         {
             if (!TankClear(x, y + 1)) return y;
-            if ((++y) + 4 > h) return -1;
+            if ((++y) + 3 > h) return -1;
         }
         return y;
     }
