@@ -530,6 +530,8 @@ internal static class Dialogs
             if (!string.IsNullOrWhiteSpace(address.Text))
             {
                 target = await ParseAddress(address.Text.Trim());
+                // Cancel, or an earlier Join, may have closed the window while the name was looked up.
+                if (!window.IsVisible) return;
                 if (target is null)
                 { Message(window, "\"" + address.Text.Trim() + "\" is not a computer this one can find.", "Network Games", DialogIcon.Warning); return; }
             }

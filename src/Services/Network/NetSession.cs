@@ -293,6 +293,8 @@ internal sealed class NetSession : INetLink, IDisposable
 
     private async Task Admit(TcpClient client)
     {
+        NetPlayer joined = null!;
+
         try
         {
             var stream = client.GetStream();
@@ -318,7 +320,6 @@ internal sealed class NetSession : INetLink, IDisposable
             }
 
             List<NetPlayer> list = [];
-            NetPlayer joined = null!;
             var admitted = false;
 
             // Checking the count and taking an id under one lock means two joiners racing for the
@@ -365,6 +366,13 @@ internal sealed class NetSession : INetLink, IDisposable
             {
                 // From here on, Route and the Joined/Left broadcasts include this player.
                 peers[joined.Id] = peer;
+
+                // Players admitted after the Welcome's roster was taken may have told the others
+                // before this peer was there to hear it.
+                foreach (var late in players.Values.Except(list))
+                {
+                    peer.Send(Kind.Joined, w => { w.Write(late.Id); w.Write(late.Name); });
+                }
             }
 
             // Tell the others.
@@ -379,9 +387,21 @@ internal sealed class NetSession : INetLink, IDisposable
             // This task then lives as the player's reader until the link ends.
             await ReadLoop(peer).ConfigureAwait(false);
         }
-        catch (Exception ex) when (ex is IOException or SocketException or ObjectDisposedException)
+        catch (Exception ex) when (ex is IOException or SocketException or ObjectDisposedException or InvalidDataException)
         {
             client.Dispose();
+
+            // A joiner lost before its reader started is still on the roster, and players
+            // admitted since then had it in their Welcome.
+            if (joined is not null && !disposed)
+            {
+                RemovePlayer(joined.Id);
+
+                foreach (var other in OtherPeers(joined.Id))
+                {
+                    other.Send(Kind.Left, w => w.Write(joined.Id));
+                }
+            }
         }
     }
 
@@ -478,7 +498,7 @@ internal sealed class NetSession : INetLink, IDisposable
                 }
             }
         }
-        catch (Exception ex) when (ex is IOException or SocketException or ObjectDisposedException or InvalidDataException)
+        catch (Exception ex) when (ex is IOException or SocketException or ObjectDisposedException or InvalidDataException or ArgumentOutOfRangeException)
         {
             reason = IsHost ? $"player {peer.Id} is gone" : "lost the link to the host";
         }
