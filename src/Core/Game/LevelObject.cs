@@ -2,10 +2,9 @@ using System.Buffers.Binary;
 
 namespace Thexder.Core.Game;
 
-/// <summary>SublevelObjectRecordType: a pickup or a layout bomb, not an enemy.
-/// Offsets match GameStructs.pas ObjectPointer.
+/// <summary>A pickup or a layout bomb, not an enemy.
 /// This is a reference type (class, not struct) because several code paths keep
-/// references across frames - in the Pascal these are real pointers into S.Objects.</summary>
+/// references across frames.</summary>
 internal sealed class LevelObject
 {
     /// <summary>

@@ -2,8 +2,6 @@ using System.Buffers.Binary;
 
 namespace Thexder.Core.Game;
 
-/// <summary>Offsets match GameConstants.pas PlayerType.
-/// Cloned into S.Player[] so both players can be simulated per frame.</summary>
 internal sealed class PlayerState
 {
     /// <summary>
@@ -77,8 +75,7 @@ internal sealed class PlayerState
     public uint LevelFrames;
 
     /// <summary>True while the level loop is not running this player: transporting,
-    /// transforming, dying, circ-turning. ExecPlayer finishes those in
-    /// a private loop before main play resumes, so the world must stand still.</summary>
+    /// transforming, dying, circ-turning.</summary>
     public bool Busy => (StateFlags & (FlagTransforming | FlagTurning
         | FlagDying | FlagTransportIn | FlagTransportOut)) != 0;
 

@@ -2,17 +2,15 @@ using System.Buffers.Binary;
 
 namespace Thexder.Core.Game;
 
-/// <summary>Offsets match GameStructs.pas ShotPointer.
-/// This is a reference type (class, not struct) because tile collision and
-/// bomb bookkeeping keep references across frames - in the Pascal these are
-/// real pointers into S.Shots.</summary>
+/// <summary>This is a reference type (class, not struct) because tile collision and
+/// bomb bookkeeping keep references across frames.</summary>
 internal sealed class ShotRecord
 {
     /// <summary>
     /// The 59-byte image is packed: FaceRight takes one byte at 52, so the last three 16-bit fields
     /// sit at odd offsets 53, 55 and 57.
     /// </summary>
-    public const int Size = 59;  // Packed record in GameStructs.pas.
+    public const int Size = 59;
     public const int Count = 50;
 
     /// <summary>

@@ -3,8 +3,7 @@ namespace Thexder.Core.Game;
 /// <summary>One explosion entry of a shot type.</summary>
 internal sealed record ShotExplosion(string Sprite, int W, int H, int XOff, int YOff, int Frames, int Sound);
 
-/// <summary>One entry of the ShotType array. Ported from ShotDefinesIn.pas /
-/// ShotDefinesRubble.pas.</summary>
+/// <summary>One entry of the ShotType array.</summary>
 internal sealed class ShotType
 {
     /// <summary>
@@ -63,8 +62,7 @@ internal static class ShotTypes
     public static bool IsRubble(int type) => type is
         >= 21 and <= 26;
 
-    /// <summary>SetupShotTypes: the type table. Indices follow the enum order of
-    /// ShotTypeConstantsIn.pas + ShotTypeConstantsRubble.pas. s is the sprite scale factor.</summary>
+    /// <summary>The type table. s is the sprite scale factor.</summary>
     public static ShotType[] Build(int s)
     {
         // Every slot is filled first, so a lookup of an undefined type gets an empty entry rather

@@ -2,9 +2,8 @@ using System.Buffers.Binary;
 
 namespace Thexder.Core.Game;
 
-/// <summary>Offsets match GameConstants.pas TimedObjectPointer.
-/// This is a reference type (class, not struct) because bomb bookkeeping keeps
-/// references across frames - in the Pascal these are real pointers into S.TimedObjects.</summary>
+/// <summary>This is a reference type (class, not struct) because bomb bookkeeping keeps
+/// references across frames.</summary>
 internal sealed class TimedObject
 {
     /// <summary>
