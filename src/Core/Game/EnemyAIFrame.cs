@@ -12,5 +12,5 @@ internal struct EnemyAIFrame
     public int animDelay;
     public bool isPlatform;
     /// <summary>Whether the enemy is live (State 1), so that steps check other enemies.</summary>
-    public bool t;
+    public bool checkEnemy;
 }

@@ -281,7 +281,7 @@ internal sealed partial class ThexderGame
         // Animate defaults on; modes that pick their own frame clear it.
         r.Animate = 1;
 
-        fc.t = r.State == 1;
+        fc.checkEnemy = r.State == 1;
         // Clamped to at least 1 so the AnimTick % animDelay tests never divide by zero.
         fc.animDelay = Math.Max(1, typeEntry?.AnimDelay ?? 1);
         int atkFrames = typeEntry?.Attacks[r.AtkIdx & 1].Frames ?? 0;
@@ -485,7 +485,7 @@ internal sealed partial class ThexderGame
                     r.Frame = 2;
                     dir = 8;
                     (nx, ny) = MoveBox(fc.x, fc.y, 8,
-                        typeEntry?.Speed ?? fc.speed, fc.w, fc.h, fc.t, fc.isPlatform);
+                        typeEntry?.Speed ?? fc.speed, fc.w, fc.h, fc.checkEnemy, fc.isPlatform);
                 }
                 else
                 {
@@ -597,7 +597,7 @@ internal sealed partial class ThexderGame
                 }
                 // Ground is tested with the type's own size when it has one. While airborne, the
                 // last frame is held.
-                bool flat13 = BlockedD(x13, y13, typeEntry?.W ?? fc.w, typeEntry?.H ?? fc.h, fc.t, fc.isPlatform);
+                bool flat13 = BlockedD(x13, y13, typeEntry?.W ?? fc.w, typeEntry?.H ?? fc.h, fc.checkEnemy, fc.isPlatform);
                 if (!flat13)
                 {
                     frame = r.NFrames - 1 & 0xFFFF;
@@ -1042,7 +1042,7 @@ internal sealed partial class ThexderGame
 
     /// <summary>One step of the frame's box in direction dir, at the frame's speed.</summary>
     private (int, int) EnemyStep(int dir, EnemyAIFrame fc)
-        => MoveBox(fc.x, fc.y, dir, fc.speed, fc.w, fc.h, fc.t, fc.isPlatform);
+        => MoveBox(fc.x, fc.y, dir, fc.speed, fc.w, fc.h, fc.checkEnemy, fc.isPlatform);
 
     /// <summary>Turns the heading's horizontal part toward the player; the vertical part stays.</summary>
     private static void EnemyMirrorDir(ref int dir, ref EnemyAIFrame fc)
@@ -1058,7 +1058,7 @@ internal sealed partial class ThexderGame
         for (int i = 0; i < 8; i++)
         {
             int d = EnemyClockwise[(start + i) & 7];
-            if (!EnemyProbe(d, fc.x, fc.y, fc.w, fc.h, fc.t, fc.isPlatform))
+            if (!EnemyProbe(d, fc.x, fc.y, fc.w, fc.h, fc.checkEnemy, fc.isPlatform))
             {
                 dir = d;
                 return;
