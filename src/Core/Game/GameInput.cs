@@ -13,8 +13,8 @@ internal sealed class GameInput
     /// <summary>
     /// Both arrays are sized by ActionCount, so every GameAction value must stay below 19.
     /// </summary>
-    private readonly bool[] held = new bool[19];
-    private readonly bool[] pressedSincePoll = new bool[19];
+    private readonly bool[] held = new bool[ActionCount];
+    private readonly bool[] pressedSincePoll = new bool[ActionCount];
     private readonly HashSet<int> heldKeys = new();
 
     // Set while the cheat key chord is held.

@@ -20,7 +20,7 @@ internal sealed class LevelData
     /// <summary>
     /// The player record defaults to 66 zero bytes until a loader replaces it.
     /// </summary>
-    public byte[] PlayerRecord { get; set; } = new byte[66];
+    public byte[] PlayerRecord { get; set; } = new byte[PlayerState.RecordSize];
 
     // Enemy spawn records.
     public List<EnemyRecord> Enemies { get; } = new();
