@@ -14,8 +14,7 @@ internal sealed class GameArt : IDisposable
         Library = library;
         S = library.CellSize;
 
-        var palette = library.Bitmap("PALETTE").Palette;
-        BasePalette = (Palette)palette.Clone();
+        BasePalette = library.Bitmap("PALETTE").Palette.Clone();
         Text = new GlyphText(library.Bitmap("BIGFONT"), library.Bitmap("SMALLFON"), library.Bitmap("NUMBERS"));
         Tints = new TintTables(BasePalette);
     }
