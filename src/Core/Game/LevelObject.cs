@@ -31,14 +31,14 @@ internal sealed class LevelObject
     /// </summary>
     public void Read(ReadOnlySpan<byte> r)
     {
-        Kind = (int)System.Buffers.Binary.BinaryPrimitives.ReadInt32LittleEndian(r);
-        X = (int)System.Buffers.Binary.BinaryPrimitives.ReadUInt16LittleEndian(r[4..]);
-        Y = (int)System.Buffers.Binary.BinaryPrimitives.ReadUInt16LittleEndian(r[6..]);
-        Type = (int)System.Buffers.Binary.BinaryPrimitives.ReadUInt16LittleEndian(r[8..]);
-        Amount = (int)System.Buffers.Binary.BinaryPrimitives.ReadUInt16LittleEndian(r[10..]);
-        DiffMask = (int)System.Buffers.Binary.BinaryPrimitives.ReadUInt16LittleEndian(r[12..]);
-        DestX1 = (int)System.Buffers.Binary.BinaryPrimitives.ReadUInt16LittleEndian(r[14..]);
-        DestY1 = (int)System.Buffers.Binary.BinaryPrimitives.ReadUInt16LittleEndian(r[16..]);
+        Kind = System.Buffers.Binary.BinaryPrimitives.ReadInt32LittleEndian(r);
+        X = System.Buffers.Binary.BinaryPrimitives.ReadUInt16LittleEndian(r[4..]);
+        Y = System.Buffers.Binary.BinaryPrimitives.ReadUInt16LittleEndian(r[6..]);
+        Type = System.Buffers.Binary.BinaryPrimitives.ReadUInt16LittleEndian(r[8..]);
+        Amount = System.Buffers.Binary.BinaryPrimitives.ReadUInt16LittleEndian(r[10..]);
+        DiffMask = System.Buffers.Binary.BinaryPrimitives.ReadUInt16LittleEndian(r[12..]);
+        DestX1 = System.Buffers.Binary.BinaryPrimitives.ReadUInt16LittleEndian(r[14..]);
+        DestY1 = System.Buffers.Binary.BinaryPrimitives.ReadUInt16LittleEndian(r[16..]);
     }
 
     /// <summary>

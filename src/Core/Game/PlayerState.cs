@@ -155,6 +155,6 @@ internal sealed class PlayerState
         System.Buffers.Binary.BinaryPrimitives.WriteUInt32LittleEndian(w[62..], LevelFrames);
     }
 
-    private static int U16(ReadOnlySpan<byte> r, int offset) => (int)System.Buffers.Binary.BinaryPrimitives.ReadUInt16LittleEndian(r[offset..]);
+    private static int U16(ReadOnlySpan<byte> r, int offset) => System.Buffers.Binary.BinaryPrimitives.ReadUInt16LittleEndian(r[offset..]);
     private static void W16(Span<byte> w, int offset, int value) => System.Buffers.Binary.BinaryPrimitives.WriteUInt16LittleEndian(w[offset..], (ushort)value);
 }

@@ -59,15 +59,15 @@ internal sealed class ShotRecord
     /// </summary>
     public void Read(ReadOnlySpan<byte> r)
     {
-        State = (int)System.Buffers.Binary.BinaryPrimitives.ReadInt32LittleEndian(r);
-        ViewBusy = (int)System.Buffers.Binary.BinaryPrimitives.ReadInt32LittleEndian(r[4..]);
-        NetPlayer = (int)System.Buffers.Binary.BinaryPrimitives.ReadInt32LittleEndian(r[8..]);
+        State = System.Buffers.Binary.BinaryPrimitives.ReadInt32LittleEndian(r);
+        ViewBusy = System.Buffers.Binary.BinaryPrimitives.ReadInt32LittleEndian(r[4..]);
+        NetPlayer = System.Buffers.Binary.BinaryPrimitives.ReadInt32LittleEndian(r[8..]);
         Reserved = S16(r, 12);
         Type = U16(r, 14);
         Owner = S16(r, 16);
         Damage = U16(r, 18);
         X0 = S16(r, 20); Y0 = S16(r, 22); X1 = S16(r, 24); Y1 = S16(r, 26);
-        HitTarget = (int)System.Buffers.Binary.BinaryPrimitives.ReadInt32LittleEndian(r[28..]);
+        HitTarget = System.Buffers.Binary.BinaryPrimitives.ReadInt32LittleEndian(r[28..]);
         HitEnemy = S16(r, 32);
         X = S16(r, 34);
         Y = S16(r, 36);
@@ -76,7 +76,7 @@ internal sealed class ShotRecord
         Dy = System.Buffers.Binary.BinaryPrimitives.ReadSingleLittleEndian(r[44..]);
         Speed = U16(r, 48);
         Frame = U16(r, 50);
-        FaceRight = (int)r[52];
+        FaceRight = r[52];
         ArcCounter = U16(r, 53);
         ExplVariant = U16(r, 55);
         NetCounter = U16(r, 57);
@@ -111,7 +111,7 @@ internal sealed class ShotRecord
         W16(w, 57, NetCounter);
     }
 
-    private static int U16(ReadOnlySpan<byte> r, int offset) => (int)System.Buffers.Binary.BinaryPrimitives.ReadUInt16LittleEndian(r[offset..]);
-    private static int S16(ReadOnlySpan<byte> r, int offset) => (int)System.Buffers.Binary.BinaryPrimitives.ReadInt16LittleEndian(r[offset..]);
+    private static int U16(ReadOnlySpan<byte> r, int offset) => System.Buffers.Binary.BinaryPrimitives.ReadUInt16LittleEndian(r[offset..]);
+    private static int S16(ReadOnlySpan<byte> r, int offset) => System.Buffers.Binary.BinaryPrimitives.ReadInt16LittleEndian(r[offset..]);
     private static void W16(Span<byte> w, int offset, int value) => System.Buffers.Binary.BinaryPrimitives.WriteUInt16LittleEndian(w[offset..], (ushort)value);
 }

@@ -37,14 +37,14 @@ internal sealed class TimedObject
     /// </summary>
     public void Read(ReadOnlySpan<byte> r)
     {
-        Active = (int)System.Buffers.Binary.BinaryPrimitives.ReadInt32LittleEndian(r);
-        NetOwner = (int)System.Buffers.Binary.BinaryPrimitives.ReadInt32LittleEndian(r[4..]);
-        Type = (int)System.Buffers.Binary.BinaryPrimitives.ReadUInt16LittleEndian(r[8..]);
-        ObjSlot = (int)System.Buffers.Binary.BinaryPrimitives.ReadUInt16LittleEndian(r[10..]);
-        Fuse = (int)System.Buffers.Binary.BinaryPrimitives.ReadUInt16LittleEndian(r[12..]);
-        Variant = (int)System.Buffers.Binary.BinaryPrimitives.ReadUInt16LittleEndian(r[14..]);
-        ExplLeft = (int)System.Buffers.Binary.BinaryPrimitives.ReadUInt16LittleEndian(r[16..]);
-        Triggered = (int)System.Buffers.Binary.BinaryPrimitives.ReadInt32LittleEndian(r[18..]);
+        Active = System.Buffers.Binary.BinaryPrimitives.ReadInt32LittleEndian(r);
+        NetOwner = System.Buffers.Binary.BinaryPrimitives.ReadInt32LittleEndian(r[4..]);
+        Type = System.Buffers.Binary.BinaryPrimitives.ReadUInt16LittleEndian(r[8..]);
+        ObjSlot = System.Buffers.Binary.BinaryPrimitives.ReadUInt16LittleEndian(r[10..]);
+        Fuse = System.Buffers.Binary.BinaryPrimitives.ReadUInt16LittleEndian(r[12..]);
+        Variant = System.Buffers.Binary.BinaryPrimitives.ReadUInt16LittleEndian(r[14..]);
+        ExplLeft = System.Buffers.Binary.BinaryPrimitives.ReadUInt16LittleEndian(r[16..]);
+        Triggered = System.Buffers.Binary.BinaryPrimitives.ReadInt32LittleEndian(r[18..]);
     }
 
     public void Write(Span<byte> w)
