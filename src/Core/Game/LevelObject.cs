@@ -31,14 +31,14 @@ internal sealed class LevelObject
     /// </summary>
     public void Read(ReadOnlySpan<byte> r)
     {
-        Kind = System.Buffers.Binary.BinaryPrimitives.ReadInt32LittleEndian(r);
-        X = System.Buffers.Binary.BinaryPrimitives.ReadUInt16LittleEndian(r[4..]);
-        Y = System.Buffers.Binary.BinaryPrimitives.ReadUInt16LittleEndian(r[6..]);
-        Type = System.Buffers.Binary.BinaryPrimitives.ReadUInt16LittleEndian(r[8..]);
-        Amount = System.Buffers.Binary.BinaryPrimitives.ReadUInt16LittleEndian(r[10..]);
-        DiffMask = System.Buffers.Binary.BinaryPrimitives.ReadUInt16LittleEndian(r[12..]);
-        DestX1 = System.Buffers.Binary.BinaryPrimitives.ReadUInt16LittleEndian(r[14..]);
-        DestY1 = System.Buffers.Binary.BinaryPrimitives.ReadUInt16LittleEndian(r[16..]);
+        Kind = BinaryPrimitives.ReadInt32LittleEndian(r);
+        X = BinaryPrimitives.ReadUInt16LittleEndian(r[4..]);
+        Y = BinaryPrimitives.ReadUInt16LittleEndian(r[6..]);
+        Type = BinaryPrimitives.ReadUInt16LittleEndian(r[8..]);
+        Amount = BinaryPrimitives.ReadUInt16LittleEndian(r[10..]);
+        DiffMask = BinaryPrimitives.ReadUInt16LittleEndian(r[12..]);
+        DestX1 = BinaryPrimitives.ReadUInt16LittleEndian(r[14..]);
+        DestY1 = BinaryPrimitives.ReadUInt16LittleEndian(r[16..]);
     }
 
     /// <summary>
@@ -54,13 +54,13 @@ internal sealed class LevelObject
 
     public void Write(Span<byte> w)
     {
-        System.Buffers.Binary.BinaryPrimitives.WriteInt32LittleEndian(w, Kind);
-        System.Buffers.Binary.BinaryPrimitives.WriteUInt16LittleEndian(w[4..], (ushort)X);
-        System.Buffers.Binary.BinaryPrimitives.WriteUInt16LittleEndian(w[6..], (ushort)Y);
-        System.Buffers.Binary.BinaryPrimitives.WriteUInt16LittleEndian(w[8..], (ushort)Type);
-        System.Buffers.Binary.BinaryPrimitives.WriteUInt16LittleEndian(w[10..], (ushort)Amount);
-        System.Buffers.Binary.BinaryPrimitives.WriteUInt16LittleEndian(w[12..], (ushort)DiffMask);
-        System.Buffers.Binary.BinaryPrimitives.WriteUInt16LittleEndian(w[14..], (ushort)DestX1);
-        System.Buffers.Binary.BinaryPrimitives.WriteUInt16LittleEndian(w[16..], (ushort)DestY1);
+        BinaryPrimitives.WriteInt32LittleEndian(w, Kind);
+        BinaryPrimitives.WriteUInt16LittleEndian(w[4..], (ushort)X);
+        BinaryPrimitives.WriteUInt16LittleEndian(w[6..], (ushort)Y);
+        BinaryPrimitives.WriteUInt16LittleEndian(w[8..], (ushort)Type);
+        BinaryPrimitives.WriteUInt16LittleEndian(w[10..], (ushort)Amount);
+        BinaryPrimitives.WriteUInt16LittleEndian(w[12..], (ushort)DiffMask);
+        BinaryPrimitives.WriteUInt16LittleEndian(w[14..], (ushort)DestX1);
+        BinaryPrimitives.WriteUInt16LittleEndian(w[16..], (ushort)DestY1);
     }
 }

@@ -87,7 +87,7 @@ internal sealed class PlayerState
         // The cast to short sign-extends, so the stored 0xFFFF comes back as -1, the no-frame
         // value; Write stores -1 as 0xFFFF again.
         Frame = (short)U16(r, 6);
-        StateFlags = System.Buffers.Binary.BinaryPrimitives.ReadUInt32LittleEndian(r[8..]);
+        StateFlags = BinaryPrimitives.ReadUInt32LittleEndian(r[8..]);
         TransformTarget = U16(r, 12);
         Speed = U16(r, 14);
         SavedSpeed = U16(r, 16);
@@ -106,18 +106,18 @@ internal sealed class PlayerState
         SpriteSet = U16(r, 42);
         // Read keeps whatever pointer bytes are stored, but Write always stores 0, so a Write then
         // Read round trip yields 0 here.
-        FramePointer = System.Buffers.Binary.BinaryPrimitives.ReadUInt32LittleEndian(r[44..]);
+        FramePointer = BinaryPrimitives.ReadUInt32LittleEndian(r[44..]);
         Weapon = U16(r, 48);
         Energy = U16(r, 50);
         AltWeapon = U16(r, 52);
-        Score = System.Buffers.Binary.BinaryPrimitives.ReadUInt32LittleEndian(r[54..]);
+        Score = BinaryPrimitives.ReadUInt32LittleEndian(r[54..]);
         // These four fields are single bytes: they read as 0..255 and Write keeps only the low 8
         // bits.
         HitFlash = r[58];
         MaxEnergy = r[59];
         Reserved = r[60];
         PlayState = r[61];
-        LevelFrames = System.Buffers.Binary.BinaryPrimitives.ReadUInt32LittleEndian(r[62..]);
+        LevelFrames = BinaryPrimitives.ReadUInt32LittleEndian(r[62..]);
     }
 
     public void Write(Span<byte> w)
@@ -126,7 +126,7 @@ internal sealed class PlayerState
         W16(w, 2, Y);
         W16(w, 4, Form);
         W16(w, 6, Frame);
-        System.Buffers.Binary.BinaryPrimitives.WriteUInt32LittleEndian(w[8..], StateFlags);
+        BinaryPrimitives.WriteUInt32LittleEndian(w[8..], StateFlags);
         W16(w, 12, TransformTarget);
         W16(w, 14, Speed);
         W16(w, 16, SavedSpeed);
@@ -143,18 +143,18 @@ internal sealed class PlayerState
         W16(w, 38, JumpCount);
         W16(w, 40, Landed);
         W16(w, 42, SpriteSet);
-        System.Buffers.Binary.BinaryPrimitives.WriteUInt32LittleEndian(w[44..], 0); // runtime sheet, rebound on load
+        BinaryPrimitives.WriteUInt32LittleEndian(w[44..], 0); // runtime sheet, rebound on load
         W16(w, 48, Weapon);
         W16(w, 50, Energy);
         W16(w, 52, AltWeapon);
-        System.Buffers.Binary.BinaryPrimitives.WriteUInt32LittleEndian(w[54..], Score);
+        BinaryPrimitives.WriteUInt32LittleEndian(w[54..], Score);
         w[58] = (byte)HitFlash;
         w[59] = (byte)MaxEnergy;
         w[60] = (byte)Reserved;
         w[61] = (byte)PlayState;
-        System.Buffers.Binary.BinaryPrimitives.WriteUInt32LittleEndian(w[62..], LevelFrames);
+        BinaryPrimitives.WriteUInt32LittleEndian(w[62..], LevelFrames);
     }
 
-    private static int U16(ReadOnlySpan<byte> r, int offset) => System.Buffers.Binary.BinaryPrimitives.ReadUInt16LittleEndian(r[offset..]);
-    private static void W16(Span<byte> w, int offset, int value) => System.Buffers.Binary.BinaryPrimitives.WriteUInt16LittleEndian(w[offset..], (ushort)value);
+    private static int U16(ReadOnlySpan<byte> r, int offset) => BinaryPrimitives.ReadUInt16LittleEndian(r[offset..]);
+    private static void W16(Span<byte> w, int offset, int value) => BinaryPrimitives.WriteUInt16LittleEndian(w[offset..], (ushort)value);
 }

@@ -59,21 +59,21 @@ internal sealed class ShotRecord
     /// </summary>
     public void Read(ReadOnlySpan<byte> r)
     {
-        State = System.Buffers.Binary.BinaryPrimitives.ReadInt32LittleEndian(r);
-        ViewBusy = System.Buffers.Binary.BinaryPrimitives.ReadInt32LittleEndian(r[4..]);
-        NetPlayer = System.Buffers.Binary.BinaryPrimitives.ReadInt32LittleEndian(r[8..]);
+        State = BinaryPrimitives.ReadInt32LittleEndian(r);
+        ViewBusy = BinaryPrimitives.ReadInt32LittleEndian(r[4..]);
+        NetPlayer = BinaryPrimitives.ReadInt32LittleEndian(r[8..]);
         Reserved = S16(r, 12);
         Type = U16(r, 14);
         Owner = S16(r, 16);
         Damage = U16(r, 18);
         X0 = S16(r, 20); Y0 = S16(r, 22); X1 = S16(r, 24); Y1 = S16(r, 26);
-        HitTarget = System.Buffers.Binary.BinaryPrimitives.ReadInt32LittleEndian(r[28..]);
+        HitTarget = BinaryPrimitives.ReadInt32LittleEndian(r[28..]);
         HitEnemy = S16(r, 32);
         X = S16(r, 34);
         Y = S16(r, 36);
-        Yf = System.Buffers.Binary.BinaryPrimitives.ReadSingleLittleEndian(r[38..]);
+        Yf = BinaryPrimitives.ReadSingleLittleEndian(r[38..]);
         Dx = S16(r, 42);
-        Dy = System.Buffers.Binary.BinaryPrimitives.ReadSingleLittleEndian(r[44..]);
+        Dy = BinaryPrimitives.ReadSingleLittleEndian(r[44..]);
         Speed = U16(r, 48);
         Frame = U16(r, 50);
         FaceRight = r[52];
@@ -88,21 +88,21 @@ internal sealed class ShotRecord
     /// </summary>
     public void Write(Span<byte> w)
     {
-        System.Buffers.Binary.BinaryPrimitives.WriteInt32LittleEndian(w, State);
-        System.Buffers.Binary.BinaryPrimitives.WriteInt32LittleEndian(w[4..], ViewBusy);
-        System.Buffers.Binary.BinaryPrimitives.WriteInt32LittleEndian(w[8..], NetPlayer);
+        BinaryPrimitives.WriteInt32LittleEndian(w, State);
+        BinaryPrimitives.WriteInt32LittleEndian(w[4..], ViewBusy);
+        BinaryPrimitives.WriteInt32LittleEndian(w[8..], NetPlayer);
         W16(w, 12, Reserved);
         W16(w, 14, Type);
         W16(w, 16, Owner);
         W16(w, 18, Damage);
         W16(w, 20, X0); W16(w, 22, Y0); W16(w, 24, X1); W16(w, 26, Y1);
-        System.Buffers.Binary.BinaryPrimitives.WriteInt32LittleEndian(w[28..], HitTarget);
+        BinaryPrimitives.WriteInt32LittleEndian(w[28..], HitTarget);
         W16(w, 32, HitEnemy);
         W16(w, 34, X);
         W16(w, 36, Y);
-        System.Buffers.Binary.BinaryPrimitives.WriteSingleLittleEndian(w[38..], Yf);
+        BinaryPrimitives.WriteSingleLittleEndian(w[38..], Yf);
         W16(w, 42, Dx);
-        System.Buffers.Binary.BinaryPrimitives.WriteSingleLittleEndian(w[44..], Dy);
+        BinaryPrimitives.WriteSingleLittleEndian(w[44..], Dy);
         W16(w, 48, Speed);
         W16(w, 50, Frame);
         w[52] = (byte)FaceRight;
@@ -111,7 +111,7 @@ internal sealed class ShotRecord
         W16(w, 57, NetCounter);
     }
 
-    private static int U16(ReadOnlySpan<byte> r, int offset) => System.Buffers.Binary.BinaryPrimitives.ReadUInt16LittleEndian(r[offset..]);
-    private static int S16(ReadOnlySpan<byte> r, int offset) => System.Buffers.Binary.BinaryPrimitives.ReadInt16LittleEndian(r[offset..]);
-    private static void W16(Span<byte> w, int offset, int value) => System.Buffers.Binary.BinaryPrimitives.WriteUInt16LittleEndian(w[offset..], (ushort)value);
+    private static int U16(ReadOnlySpan<byte> r, int offset) => BinaryPrimitives.ReadUInt16LittleEndian(r[offset..]);
+    private static int S16(ReadOnlySpan<byte> r, int offset) => BinaryPrimitives.ReadInt16LittleEndian(r[offset..]);
+    private static void W16(Span<byte> w, int offset, int value) => BinaryPrimitives.WriteUInt16LittleEndian(w[offset..], (ushort)value);
 }

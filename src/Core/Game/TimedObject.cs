@@ -37,25 +37,25 @@ internal sealed class TimedObject
     /// </summary>
     public void Read(ReadOnlySpan<byte> r)
     {
-        Active = System.Buffers.Binary.BinaryPrimitives.ReadInt32LittleEndian(r);
-        NetOwner = System.Buffers.Binary.BinaryPrimitives.ReadInt32LittleEndian(r[4..]);
-        Type = System.Buffers.Binary.BinaryPrimitives.ReadUInt16LittleEndian(r[8..]);
-        ObjSlot = System.Buffers.Binary.BinaryPrimitives.ReadUInt16LittleEndian(r[10..]);
-        Fuse = System.Buffers.Binary.BinaryPrimitives.ReadUInt16LittleEndian(r[12..]);
-        Variant = System.Buffers.Binary.BinaryPrimitives.ReadUInt16LittleEndian(r[14..]);
-        ExplLeft = System.Buffers.Binary.BinaryPrimitives.ReadUInt16LittleEndian(r[16..]);
-        Triggered = System.Buffers.Binary.BinaryPrimitives.ReadInt32LittleEndian(r[18..]);
+        Active = BinaryPrimitives.ReadInt32LittleEndian(r);
+        NetOwner = BinaryPrimitives.ReadInt32LittleEndian(r[4..]);
+        Type = BinaryPrimitives.ReadUInt16LittleEndian(r[8..]);
+        ObjSlot = BinaryPrimitives.ReadUInt16LittleEndian(r[10..]);
+        Fuse = BinaryPrimitives.ReadUInt16LittleEndian(r[12..]);
+        Variant = BinaryPrimitives.ReadUInt16LittleEndian(r[14..]);
+        ExplLeft = BinaryPrimitives.ReadUInt16LittleEndian(r[16..]);
+        Triggered = BinaryPrimitives.ReadInt32LittleEndian(r[18..]);
     }
 
     public void Write(Span<byte> w)
     {
-        System.Buffers.Binary.BinaryPrimitives.WriteInt32LittleEndian(w, Active);
-        System.Buffers.Binary.BinaryPrimitives.WriteInt32LittleEndian(w[4..], NetOwner);
-        System.Buffers.Binary.BinaryPrimitives.WriteUInt16LittleEndian(w[8..], (ushort)Type);
-        System.Buffers.Binary.BinaryPrimitives.WriteUInt16LittleEndian(w[10..], (ushort)ObjSlot);
-        System.Buffers.Binary.BinaryPrimitives.WriteUInt16LittleEndian(w[12..], (ushort)Fuse);
-        System.Buffers.Binary.BinaryPrimitives.WriteUInt16LittleEndian(w[14..], (ushort)Variant);
-        System.Buffers.Binary.BinaryPrimitives.WriteUInt16LittleEndian(w[16..], (ushort)ExplLeft);
-        System.Buffers.Binary.BinaryPrimitives.WriteInt32LittleEndian(w[18..], Triggered);
+        BinaryPrimitives.WriteInt32LittleEndian(w, Active);
+        BinaryPrimitives.WriteInt32LittleEndian(w[4..], NetOwner);
+        BinaryPrimitives.WriteUInt16LittleEndian(w[8..], (ushort)Type);
+        BinaryPrimitives.WriteUInt16LittleEndian(w[10..], (ushort)ObjSlot);
+        BinaryPrimitives.WriteUInt16LittleEndian(w[12..], (ushort)Fuse);
+        BinaryPrimitives.WriteUInt16LittleEndian(w[14..], (ushort)Variant);
+        BinaryPrimitives.WriteUInt16LittleEndian(w[16..], (ushort)ExplLeft);
+        BinaryPrimitives.WriteInt32LittleEndian(w[18..], Triggered);
     }
 }
