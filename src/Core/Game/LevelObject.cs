@@ -2,10 +2,9 @@ using System.Buffers.Binary;
 
 namespace Thexder.Core.Game;
 
-/// <summary>SublevelObjectRecordType: a pickup or a layout bomb, not an enemy.
-/// Offsets match GameStructs.pas ObjectPointer.
+/// <summary>A pickup or a layout bomb, not an enemy.
 /// This is a reference type (class, not struct) because several code paths keep
-/// references across frames - in the Pascal these are real pointers into S.Objects.</summary>
+/// references across frames.</summary>
 internal sealed class LevelObject
 {
     /// <summary>
@@ -32,14 +31,14 @@ internal sealed class LevelObject
     /// </summary>
     public void Read(ReadOnlySpan<byte> r)
     {
-        Kind = (int)System.Buffers.Binary.BinaryPrimitives.ReadInt32LittleEndian(r);
-        X = (int)System.Buffers.Binary.BinaryPrimitives.ReadUInt16LittleEndian(r[4..]);
-        Y = (int)System.Buffers.Binary.BinaryPrimitives.ReadUInt16LittleEndian(r[6..]);
-        Type = (int)System.Buffers.Binary.BinaryPrimitives.ReadUInt16LittleEndian(r[8..]);
-        Amount = (int)System.Buffers.Binary.BinaryPrimitives.ReadUInt16LittleEndian(r[10..]);
-        DiffMask = (int)System.Buffers.Binary.BinaryPrimitives.ReadUInt16LittleEndian(r[12..]);
-        DestX1 = (int)System.Buffers.Binary.BinaryPrimitives.ReadUInt16LittleEndian(r[14..]);
-        DestY1 = (int)System.Buffers.Binary.BinaryPrimitives.ReadUInt16LittleEndian(r[16..]);
+        Kind = BinaryPrimitives.ReadInt32LittleEndian(r);
+        X = BinaryPrimitives.ReadUInt16LittleEndian(r[4..]);
+        Y = BinaryPrimitives.ReadUInt16LittleEndian(r[6..]);
+        Type = BinaryPrimitives.ReadUInt16LittleEndian(r[8..]);
+        Amount = BinaryPrimitives.ReadUInt16LittleEndian(r[10..]);
+        DiffMask = BinaryPrimitives.ReadUInt16LittleEndian(r[12..]);
+        DestX1 = BinaryPrimitives.ReadUInt16LittleEndian(r[14..]);
+        DestY1 = BinaryPrimitives.ReadUInt16LittleEndian(r[16..]);
     }
 
     /// <summary>
@@ -55,13 +54,13 @@ internal sealed class LevelObject
 
     public void Write(Span<byte> w)
     {
-        System.Buffers.Binary.BinaryPrimitives.WriteInt32LittleEndian(w, Kind);
-        System.Buffers.Binary.BinaryPrimitives.WriteUInt16LittleEndian(w[4..], (ushort)X);
-        System.Buffers.Binary.BinaryPrimitives.WriteUInt16LittleEndian(w[6..], (ushort)Y);
-        System.Buffers.Binary.BinaryPrimitives.WriteUInt16LittleEndian(w[8..], (ushort)Type);
-        System.Buffers.Binary.BinaryPrimitives.WriteUInt16LittleEndian(w[10..], (ushort)Amount);
-        System.Buffers.Binary.BinaryPrimitives.WriteUInt16LittleEndian(w[12..], (ushort)DiffMask);
-        System.Buffers.Binary.BinaryPrimitives.WriteUInt16LittleEndian(w[14..], (ushort)DestX1);
-        System.Buffers.Binary.BinaryPrimitives.WriteUInt16LittleEndian(w[16..], (ushort)DestY1);
+        BinaryPrimitives.WriteInt32LittleEndian(w, Kind);
+        BinaryPrimitives.WriteUInt16LittleEndian(w[4..], (ushort)X);
+        BinaryPrimitives.WriteUInt16LittleEndian(w[6..], (ushort)Y);
+        BinaryPrimitives.WriteUInt16LittleEndian(w[8..], (ushort)Type);
+        BinaryPrimitives.WriteUInt16LittleEndian(w[10..], (ushort)Amount);
+        BinaryPrimitives.WriteUInt16LittleEndian(w[12..], (ushort)DiffMask);
+        BinaryPrimitives.WriteUInt16LittleEndian(w[14..], (ushort)DestX1);
+        BinaryPrimitives.WriteUInt16LittleEndian(w[16..], (ushort)DestY1);
     }
 }
