@@ -5,7 +5,7 @@ using Thexder.Core.Engine;
 namespace Thexder.Core.Game;
 
 /// <summary>
-/// Top-level Thexder game object.
+/// The types of the recorded scene: platforms, op kinds and frames.
 /// </summary>
 internal sealed partial class ThexderGame
 {

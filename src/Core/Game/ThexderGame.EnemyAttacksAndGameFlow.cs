@@ -5,7 +5,7 @@ using Thexder.Core.Audio;
 namespace Thexder.Core.Game;
 
 /// <summary>
-/// One play of THEXDER: the <c>ThxMain.cpp</c> application driver (gameplay, level loading, scoring).
+/// Enemy moves and attacks, and the flow of a game: title, login, scoring, level transitions, menus and movies.
 /// </summary>
 internal sealed partial class ThexderGame
 {

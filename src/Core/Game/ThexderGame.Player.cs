@@ -4,7 +4,7 @@ using Thexder.Core.Engine;
 
 namespace Thexder.Core.Game;
 
-/// <summary>Gameplay state — the inventory, map, view.</summary>
+/// <summary>The player: weapons, movement, floor effects, transformation, animation, drawing and damage.</summary>
 internal sealed partial class ThexderGame
 {
     /// <summary>

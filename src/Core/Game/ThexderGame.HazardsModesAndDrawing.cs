@@ -7,7 +7,7 @@ using Thexder.Core.Engine;
 
 namespace Thexder.Core.Game;
 
-/// <summary>Thexder's world state and per-frame simulation.</summary>
+/// <summary>Hazards and pickups, game modes and generated levels, and drawing of the playfield and HUD.</summary>
 sealed partial class ThexderGame
 {
     // ==================================================================
