@@ -8,7 +8,7 @@ namespace Thexder.Core.Game;
 internal sealed partial class ThexderGame
 {
     /// <summary>
-    ///     Scripted input for the attract-mode demo (ports DemoInput). Returns true when a
+    ///     Scripted input for the attract-mode demo. Returns true when a
     ///     script step was consumed, false when there is no script or the script has ended.
     /// </summary>
     private bool DemoInput()
@@ -140,7 +140,7 @@ internal sealed partial class ThexderGame
     }
 
     /// <summary>
-    ///     Scripted fire for the attract-mode demo (DemoFire). Returns true and consumes the
+    ///     Scripted fire for the attract-mode demo. Returns true and consumes the
     ///     step when the script calls for a shot.
     /// </summary>
     private bool DemoFire()
@@ -184,7 +184,7 @@ internal sealed partial class ThexderGame
     }
 
     /// <summary>
-    ///     Ports EnemyTypeLoad, including the flying sphinx's pairing onto slot 26.
+    ///     Loads or unloads an enemy type, including the flying sphinx's pairing onto slot 26.
     /// </summary>
     private void EnemyTypeLoad(int id, bool load)
     {
@@ -368,8 +368,6 @@ internal sealed partial class ThexderGame
         }
     }
 
-// ------------------------------ pass 1: think ------------------------------
-
     /// <summary>Cell of an enemy: its pending move clamped to the map, else its current cell.</summary>
     private (int X, int Y) EnemyCell(int i)
     {
@@ -438,9 +436,6 @@ internal sealed partial class ThexderGame
 
     private int EnemyPlayerCenterX => (ushort)((FormW[Player.Form] >> 1) + Player.X);
     private int EnemyPlayerCenterY => (ushort)((FormH[Player.Form] >> 1) + Player.Y);
-
-// ------------------------------ pass 2: draw ------------------------------
-
 
     private void EnemyPlaySound(int id, int x, int y)
     {
@@ -1126,7 +1121,7 @@ internal sealed partial class ThexderGame
         return frame;
     }
 
-    /// <summary>Ports EnemyPrimusWalkerDefeated: turns the player, or resets it to walker form.</summary>
+    /// <summary>Turns the player, or resets it to walker form.</summary>
     private void EnemyPrimusWalkerDefeated()
     {
         // In both branches StateFlags gets bit 64. Form 0 starts a turn; other forms are reset

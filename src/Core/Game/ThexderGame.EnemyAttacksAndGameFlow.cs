@@ -653,7 +653,7 @@ internal sealed partial class ThexderGame
         ShowIntroOrTitle();
     }
 
-    /// <summary>TwoEndCallBack between videos: first time plays the intro, afterwards the title screen.</summary>
+    /// <summary>Between videos: the first time plays the intro, afterwards the title screen.</summary>
     private void ShowIntroOrTitle()
     {
         if (IntroPending)
@@ -665,7 +665,7 @@ internal sealed partial class ThexderGame
             TitleScreen();
     }
 
-    /// <summary>SetUpTitleScreen: ends the session and shows the title screen.</summary>
+    /// <summary>Ends the session and shows the title screen.</summary>
     public void TitleScreen()
     {
         SessionActive = false;
@@ -688,7 +688,7 @@ internal sealed partial class ThexderGame
         ChooseMode();
     }
 
-    /// <summary>GameSelectProc: pick (or load) a saved game and start playing it.</summary>
+    /// <summary>Picks (or loads) a saved game and starts playing it.</summary>
     private bool GameSelect()
     {
         EndProcedural();
@@ -763,15 +763,15 @@ internal sealed partial class ThexderGame
         // transition.
         if (Player.PlayState == PlayerState.Died && NetActive)
         {
-            deathBannerFrames = 0;          // NetDieNow: re-arm the respawn timer
+            deathBannerFrames = 0;          // re-arms the respawn timer
             Player.Energy = EnemyCount;
             NetRespawn(false);
             return;
         }
         if (Player.PlayState == PlayerState.Died)
         {
-            deathBannerFrames = 0;          // DieFrameCt = 0 re-arms the death timer
-            pendingTransition = 1;          // LevelTransitionProc below
+            deathBannerFrames = 0;          // re-arms the death timer
+            pendingTransition = 1;
             LevelTransition(false);
         }
         else if (Player.PlayState == PlayerState.Beat)
@@ -781,7 +781,7 @@ internal sealed partial class ThexderGame
         }
     }
 
-    /// <summary>ScoreScreen: after beating a level, show the score/bonus screen.</summary>
+    /// <summary>After beating a level, shows the score/bonus screen.</summary>
     public void ScoreScreen()
     {
         Player.PlayState = PlayerState.LevelOver;
@@ -813,7 +813,7 @@ internal sealed partial class ThexderGame
         host.ShowScoreButtons(true);
     }
 
-    /// <summary>ExposeFunc over the score window: repaints the score graphic.</summary>
+    /// <summary>Repaints the score graphic when the score window is exposed.</summary>
     public void RedrawScoreScreen()
     {
         if (Player.PlayState == PlayerState.LevelOver && scoreComputed)
@@ -904,7 +904,7 @@ internal sealed partial class ThexderGame
         PlayMovie("2w1.avi");
     }
 
-    /// <summary>EndGame: level transition proc.</summary>
+    /// <summary>Ends the level: goes on to the next one, restores the snapshot or restarts the world, then resumes play.</summary>
     public void LevelTransition(bool revert)
     {
         bool nextLevel = true;
@@ -924,7 +924,7 @@ internal sealed partial class ThexderGame
             }
             else if (Player.PlayState == PlayerState.Running)
             {
-                // CurrentLevelModified: restore the last snapshot, no level advance
+                // Restore the last snapshot, no level advance
                 if (LoadSnapshot(false))
                     nextLevel = false;
                 else
@@ -1105,7 +1105,7 @@ internal sealed partial class ThexderGame
         Inv.Count[1] = EnemyCount;
     }
 
-    /// <summary>SanctionLeaveGame(true, false): confirm "do you wish to save," then save and exit to the title screen.</summary>
+    /// <summary>Confirms "do you wish to save," then saves and exits to the title screen.</summary>
     public void MenuNewGame()
     {
         if (RealGame && SessionActive && host.AskYesNo("Do you wish to save this game?", "Thexder"))
@@ -1118,19 +1118,19 @@ internal sealed partial class ThexderGame
         ShowIntroOrTitle();
     }
 
-    /// <summary>SanctionLeaveGame(true, true): confirm, save if the player says so, and show the game select screen.</summary>
+    /// <summary>Confirms, saves if the player says so, and shows the game select screen.</summary>
     public void MenuChangeMode()
     {
         if (RealGame && SessionActive && Player.PlayState == PlayerState.Running
             && host.AskYesNo("Do you wish to save this game?", "Thexder"))
             SaveSnapshot(true);
         // The pause is held across the menu and the dialog.
-        PauseCount++;   // TWO_CHOOSEMODE pauses across the menu and the dialog
+        PauseCount++;
         HideScoreButtons();
         ChooseMode();
     }
 
-    /// <summary>SanctionLeaveGame: Thexder may exit right now (kiosk mode, no pending play state or no session).</summary>
+    /// <summary>The game may exit right now (kiosk mode, no pending play state or no session).</summary>
     public bool CanExit => KioskMode || Player.PlayState == PlayerState.Running || !SessionActive;
 
     public void SaveOnExit()

@@ -543,7 +543,7 @@ sealed partial class ThexderGame
         => type < 56 && EnemyTypeTable.IsBossType(type);
 
     /// <summary>
-    /// Thexder's difficulty scaling for the un-activated enemies in a
+    /// The difficulty scaling for the un-activated enemies in a
     /// freshly-loaded level: wrong-difficulty creatures are dropped,
     /// easy mode cuts the rest to a third, and the parscore budget is
     /// topped up with their points.

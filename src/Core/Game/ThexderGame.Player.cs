@@ -32,8 +32,7 @@ internal sealed partial class ThexderGame
         }
     }
 
-    // DrawOnePlayer draws the figure at origin (x+3, y-6) of its 17x11 strip frame; +XXX on a fire
-    // frame is the barrel tip in strip pixels (XXX(AIM_POS,...) for the thrusting frames).
+    // Where the weapon's shot leaves the player's sprite, in view pixels.
     private (int X, int Y) Muzzle(PlayerState p, int weapon, int camX, int camY)
     {
         int left = (p.X - camX) * S, top = (p.Y - camY) * S;
@@ -116,16 +115,14 @@ internal sealed partial class ThexderGame
         }
         return false;
     }
-    // pxmove / pxmove_raw with the player as the moving body. PLAYER_MOVE_CHECK_ENEMY trips on a body
-    // cell the mover does not own; the bot's own marks never appear under its box, and a remote one is
-    // simulated apart, so the rule means nothing here and goes unchecked.
+    // Moves the player's body one frame: plans the step, moves the box and records the direction used.
     private void MovePlayer(int x0, int y0, int dir, int speed, int w, int h, bool isPlayer, bool checkEnemy, bool raw)
     {
         int trialDir = dir, trialW = w, x = x0, y = y0;
         bool busy = Player.Busy;
         int steps = speed;
         PlayerState p = Player;
-        // BodyIn and the BodyOut call at 141 share this same condition, so x is narrowed and
+        // BodyIn and the BodyOut call below share this same condition, so x is narrowed and
         // restored together; changing one without the other leaves the stored X one cell off.
         if (LevelGfxReady && !busy)
         {
@@ -133,7 +130,7 @@ internal sealed partial class ThexderGame
             // A refused plan leaves X, Y, LastDir and Falling as they were.
             if (!PlanPlayerStep(ref trialDir, ref steps, x, y, trialW, h, checkEnemy, raw)) return;
         }
-        // The state machine (transform / turn / bounce / crush / goal) leaves MOVE_ENABLE zero.
+        // While transforming, teleporting or dying the body makes no move of its own.
         if ((p.StateFlags & (1u | 16 | 32 | 8)) == 0)
             MoveSteps(ref trialDir, steps, ref x, ref y, trialW, h, true, checkEnemy, raw);
         // The plane presses straight up a wall on a fresh command to flip onto it: only an eighth or so
@@ -157,9 +154,8 @@ internal sealed partial class ThexderGame
         p.X = x; p.Y = y;
     }
 
-    // Steps 4 and 5 of move_player:  step 4 decides the direction, for the plane, a grounded tank, a
-    // falling tank and the fighter's jump; step 5 works the falling-tank and fighter physics out of
-    // it, dropping the tank onto its treads standing anywhere or stepping the climb counter up/down.
+    // Decides the direction, for the plane, a grounded tank, a falling tank and the fighter's jump,
+    // and works the falling and jumping out of it; false when the body makes no move of its own.
     private bool PlanPlayerStep(ref int dir, ref int steps, int x, int y, int w, int h, bool checkEnemy, bool raw)
     {
         PlayerState p = Player;
@@ -169,7 +165,7 @@ internal sealed partial class ThexderGame
 
         if (p.Form == 1)
         {
-            if (Inv.IsActive(30))    // ENEMY_PLANE: autopilot holds the heading it was set up with
+            if (Inv.IsActive(30))    // autopilot holds the heading it was set up with
             {
                 if (dir == 0) return false;
             }
@@ -217,8 +213,7 @@ internal sealed partial class ThexderGame
                     p.JumpCount = 0;
                     p.Jumping = 1;
                     p.SavedSpeed = p.Speed;
-                    // FormH + 3, not + 4: the original's jump arc runs two pixels short — AL is clamped
-                    // to 2 at most by jump_fall_table and INVENTORY_JUMP_BONUS adds 2, only 3 in all.
+                    // The jump rises FormH + 3 cells, plus the jump bonus of item 20.
                     jumpMax = FormH[p.Form] + 3;
                     p.Speed = 1;
                     if (Inv.IsActive(20)) jumpMax += Items[20].JumpBonus;
@@ -409,11 +404,11 @@ internal sealed partial class ThexderGame
         // at least the form's minimum.
         if ((p.StateFlags & 1) == 0 && to != p.Form && FormMinWorld[to] <= World)
         {
-            // pxmove_turn_allow: the tallest form (the fighter, 5x6) needs room to fit.
+            // The tallest form (the fighter, 5x6) needs room to fit.
             bool blocked = AreaBlocked5x6(p.X, p.Y) != 0;
             if (blocked)
             {
-                // prepare_height_change: try sliding the sprite a little, else the change is refused.
+                // Try sliding the sprite a little, else the change is refused.
                 for (int i = 0; i < TransformDx.Length; i++)
                 {
                     // Offsets are tried in table order and the first clear box wins. The player is
@@ -614,8 +609,7 @@ internal sealed partial class ThexderGame
         DrawSpriteCells(img, p.X, p.Y, set.W, set.H, frame, remap);
         if (p == Player)
         {
-            // DrawOnePlayer hands DrawSprite a truncated sprite width (BMP stride * 2), so the interlacing
-            // wraps at the bitmap's true row width; remember it for the pixel test.
+            // The strip's row width and frame origin are kept for the pixel test.
             p.SpriteStride = img.Width;
             drawnStrip = img;
             (drawnFrameX, drawnFrameY) = Thexder.Core.Engine.FrameBuffer.FrameOrigin(img, set.W * S, set.H * S, frame);
@@ -643,7 +637,7 @@ internal sealed partial class ThexderGame
         if ((st & 1) != 0) { if (++p.Frame > 11) TransformComplete(); }
         else if ((st & 4) != 0) // turn
         {
-            // pgm_turn animates the entering frames 5..turn_frame, then 0..5; same walk here.
+            // Facing left the turn counts the frames down, otherwise up.
             if (p.Facing == 1)
             {
                 // During dying or transport the turn stops at frame 3.
@@ -689,7 +683,7 @@ internal sealed partial class ThexderGame
         else if ((st & 64) != 0) { if (++p.Frame > 17) { p.PlayState = 4; PlayMovie("2Home.avi"); } } // won
     }
 
-    // Sprites are left-to-right interlaced (InterlaceFillBuffer): the left 8-pixel half and the right
+    // Sprites are left-to-right interlaced: the left 8-pixel half and the right
     // 9-pixel half start at the same column, so pairs of frame pixels share every byte.
     public bool PlayerPixelHit(int x, int y)
     {
@@ -704,7 +698,7 @@ internal sealed partial class ThexderGame
         return sx < drawnStrip.Width && sy < drawnStrip.Height && drawnStrip[sx, sy] != 0;
     }
 
-    // trash_player, with take_hit's damage clamped and the shield/invulnerable states passing the hit by.
+    // Damages the player, energy clamped at 0; item 29 and a teleport let the hit pass by.
     public void DamagePlayer(int damage, bool raw = false)
     {
         PlayerState p = Player;
@@ -728,7 +722,7 @@ internal sealed partial class ThexderGame
         p.Energy = p.Energy > damage ? p.Energy - damage : 0;
         p.HitFlash = 1;
         // The hurt sound follows energy bands: 61 and above, 31 to 60, 1 to 30.
-        if (p.Energy != 0) { Sounds.PlayChannel(p.Energy >= 61 ? 74 : p.Energy >= 31 ? 75 : 76, 1, false); p.StateFlags |= 2; return; } // player_hurt
+        if (p.Energy != 0) { Sounds.PlayChannel(p.Energy >= 61 ? 74 : p.Energy >= 31 ? 75 : 76, 1, false); p.StateFlags |= 2; return; }
         // Out of life; in a network game the death costs 25 points.
         if (p.PlayState != 0) { p.HitFlash = 1; return; } // already finished
         Sounds.Play(Random.Next() % 2 == 0 ? 27 : 32, false);

@@ -10,15 +10,15 @@ namespace Thexder.Core.Game;
 
 sealed partial class ThexderGame
 {
-    /// <summary>PlayerType/FormW: Thexder, flying plane, and tank.</summary>
+    /// <summary>Width in cells of each form: Thexder, flying plane, and tank.</summary>
     public static readonly int[] FormW = [4, 5, 4];
-    /// <summary>PlayerType/FormH.</summary>
+    /// <summary>Height in cells of each form.</summary>
     public static readonly int[] FormH = [6, 5, 3];
-    /// <summary>PlayerType/FormSpeed.</summary>
+    /// <summary>Speed of each form.</summary>
     public static readonly int[] FormSpeed = [2, 2, 1];
-    /// <summary>PlayerType/FormDamageDivisor: damage taken by Thexder, plane, tank.</summary>
+    /// <summary>Divisor of the damage taken by Thexder, plane, tank.</summary>
     public static readonly int[] FormDamageDivisor = [1, 1, 3];
-    /// <summary>PlayerType/FormDefaultWeapon by player type.</summary>
+    /// <summary>Default weapon of each form.</summary>
     public static readonly int[] FormDefaultWeapon = [1, 1, 6];
 
     static readonly byte[] SwapSignature = "SWAPGAME1\0"u8.ToArray();
@@ -320,7 +320,7 @@ sealed partial class ThexderGame
         }
     }
 
-    /// <summary>DrawBottom: bit-6 cells (walkway doors) over every body.</summary>
+    /// <summary>Draws the bit-6 cells (walkway doors) over every body.</summary>
     void DrawForegroundAt(FrameBuffer target, int camPxX, int camPxY)
     {
         int firstX = FloorDiv(camPxX, this.S), firstY = FloorDiv(camPxY, this.S);
