@@ -410,7 +410,7 @@ internal sealed partial class ThexderGame
         foreach ((int id, string name) in players) NetPlayerJoined(id, name);
         NetMode = 3;
         PauseCount++;   // hold the local simulation until the host's segment lands
-        NetSend(1, (byte)5, static _ => { });
+        NetSend(NetHostId, MsgRequestSetup, static _ => { });
     }
 
     public void NetPlayerJoined(int id, string name)
@@ -442,7 +442,7 @@ internal sealed partial class ThexderGame
         {
             // Only the host sends before leaving, and the send must happen before NetReset drops
             // netLink.
-            NetSend(0, (byte)1, static _ => { });
+            NetSend(0, MsgSessionOver, static _ => { });
         }
         NetReset();
     }
@@ -515,7 +515,7 @@ internal sealed partial class ThexderGame
         if ((NetMode is 1 or 2) && !string.IsNullOrWhiteSpace(text))
         {
             string line = text.Length > 80 ? text[..80] : text;
-            NetSend(to, 4, w => w.Write(line));
+            NetSend(to, MsgChat, w => w.Write(line));
         }
     }
 
@@ -562,7 +562,7 @@ internal sealed partial class ThexderGame
         {
             encs[f] = Enumerable.Range(0, EnemyCount).Select(i => Record<EnemyRecord>(seg[f].Enemies, i, 50)).ToArray();
             objs[f] = Enumerable.Range(0, EnemyCount).Select(i => Record<LevelObject>(seg[f].Objects, i, 18)).ToArray();
-            plats[f] = Enumerable.Range(0, NetEnemySlots).Select(i => Record<EnemyRecord>(seg[f].Platforms, i, 50)).ToArray();
+            plats[f] = Enumerable.Range(0, 30).Select(i => Record<EnemyRecord>(seg[f].Platforms, i, 50)).ToArray();
         }
 
         var picked = new List<int>();
@@ -707,8 +707,8 @@ internal sealed partial class ThexderGame
         Header.ExitOpen = 0;
         pl.Facing = 2;
         pl.Score = 0;
-        pl.Energy = EnemyCount;
-        pl.MaxEnergy = EnemyCount;
+        pl.Energy = 100;
+        pl.MaxEnergy = 100;
         HudFullRedraw = true;
         NetRespawn(instant: true);
     }

@@ -173,7 +173,7 @@ internal sealed partial class ThexderGame
     private void EnemyFire(int index, EnemyRecord r, EnemyType type)
     {
         bool fire = false;
-        int aim = 127;
+        int aim = EnemyAimAtPlayer;
         int targetX = 0;
         int targetY = 0;
         // % 6 keeps the index inside the six weapon slots.
@@ -708,9 +708,9 @@ internal sealed partial class ThexderGame
             World = 1; Level = 1;
             LevelGfxReady = true;
             LoadLevel("W01L01.THL", true);
-            // A new game starts with energy, max energy and shield (item 1) all at EnemyCount.
-            Player.Weapon = 1; Player.Energy = EnemyCount; Player.MaxEnergy = EnemyCount;
-            Inv.Count[1] = EnemyCount;
+            // A new game starts with energy, max energy and shield (item 1) all at 100.
+            Player.Weapon = 1; Player.Energy = 100; Player.MaxEnergy = 100;
+            Inv.Count[1] = 100;
             SaveWorldStart();
             SaveSnapshot(false);
         }
@@ -764,7 +764,7 @@ internal sealed partial class ThexderGame
         if (Player.PlayState == PlayerState.Died && NetActive)
         {
             deathBannerFrames = 0;          // re-arms the respawn timer
-            Player.Energy = EnemyCount;
+            Player.Energy = 100;
             NetRespawn(false);
             return;
         }
@@ -895,9 +895,9 @@ internal sealed partial class ThexderGame
         World = 1; Level = 1;
         LoadLevel("W01L01.THL", true);
         ResetLevelStart(true);
-        Player.Energy = EnemyCount;
-        Player.MaxEnergy = EnemyCount;
-        Inv.Count[1] = EnemyCount;
+        Player.Energy = 100;
+        Player.MaxEnergy = 100;
+        Inv.Count[1] = 100;
         SaveWorldStart();
         SaveSnapshot(false);
         Player.PlayState = PlayerState.EndOfWorld2;
@@ -941,8 +941,8 @@ internal sealed partial class ThexderGame
             {
                 nextLevel = false;
                 if (Inv.Count[18] != 0) Inv.Count[18]--;
-                if (Player.Energy < EnemyCount) Player.Energy = EnemyCount;
-                if (Inv.Count[1] < EnemyCount) Inv.Count[1] = EnemyCount; // Shield
+                if (Player.Energy < 100) Player.Energy = 100;
+                if (Inv.Count[1] < 100) Inv.Count[1] = 100; // Shield
                 saveSnapshot = true;
             }
         }
@@ -955,12 +955,12 @@ internal sealed partial class ThexderGame
             LoadCurrentLevel();
             ResetLevelStart(true);
             // Editor play that was not running, or a missing snapshot, refills energy, max energy
-            // and shield to EnemyCount.
+            // and shield to 100.
             if ((!RealGame && playState != PlayerState.Running) || noData)
             {
-                Player.Energy = EnemyCount;
-                Player.MaxEnergy = EnemyCount;
-                Inv.Count[1] = EnemyCount;
+                Player.Energy = 100;
+                Player.MaxEnergy = 100;
+                Inv.Count[1] = 100;
             }
         }
         else
@@ -1072,9 +1072,9 @@ internal sealed partial class ThexderGame
         LevelTransition(false);
         if (!RealGame)
         {
-            Player.Energy = EnemyCount;
-            Player.MaxEnergy = EnemyCount;
-            Inv.Count[1] = EnemyCount;
+            Player.Energy = 100;
+            Player.MaxEnergy = 100;
+            Inv.Count[1] = 100;
         }
     }
 
@@ -1099,10 +1099,10 @@ internal sealed partial class ThexderGame
         LevelGfxReady = true;
         LoadLevel(path, false, level);
         ResetLevelStart(true);
-        Player.Energy = EnemyCount;
+        Player.Energy = 100;
         RealGame = false;
-        Player.MaxEnergy = EnemyCount;
-        Inv.Count[1] = EnemyCount;
+        Player.MaxEnergy = 100;
+        Inv.Count[1] = 100;
     }
 
     /// <summary>Confirms "do you wish to save," then saves and exits to the title screen.</summary>

@@ -449,7 +449,7 @@ sealed partial class ThexderGame
 
         // The header is rebuilt from 98 zero bytes, so every field not set below is 0.
         Header.Load(new byte[98]);
-        Header.Version = 3;
+        Header.Version = LevelFileVersion;
         Header.StartX = data.StartX;
         Header.StartY = data.StartY;
         Header.ExitX = data.ExitX;
@@ -634,7 +634,7 @@ sealed partial class ThexderGame
         // Despite its name, active counts free slots. Waking stops once only six are left free.
         for (int slot = 1; slot < EnemyCount; slot++)
             if (Enemies[slot].State == 0) active++;
-        int bringLimit = 6;
+        int bringLimit = ReserveFreeSlots;
         int brought = 0;
         for (int i = 0; i < EnemyReserve.Count && active > bringLimit && brought < bringLimit; i++)
         {
@@ -994,10 +994,10 @@ sealed partial class ThexderGame
         if (cells != hudCellsDrawn) HudFullRedraw = true;
         if (HudFullRedraw)
         {
-            Screen.FillRect(0, hudY, Screen.Width, 64, 0);
+            Screen.FillRect(0, hudY, Screen.Width, HudHeight, 0);
             Screen.BlitFrame(Art.Energy, 0, hudY, 320, 34, 0);
             // The clip is widened to the HUD's 64 rows so the boss-energy frame is not cut.
-            Screen.Clip = new Rect(0, 0, Screen.Width, hudY + 64);
+            Screen.Clip = new Rect(0, 0, Screen.Width, hudY + HudHeight);
             Screen.BlitFrame(Art.BossEnergy, 0, hudY + 35, 320, 34, 0);
             Screen.Clip = new Rect(0, 0, Screen.Width, Screen.Height);
         }

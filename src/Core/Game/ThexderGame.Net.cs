@@ -275,7 +275,7 @@ sealed partial class ThexderGame
         foreach (NetRemote remote in netRemotes)
         {
             // 120000 clock units make the two-minute limit.
-            if (remote.Id != 0 && now > remote.LastHeard + 120000L)
+            if (remote.Id != 0 && now > remote.LastHeard + NetKickMs)
             {
                 remote.Clear();
                 NetPlayersChanged?.Invoke();
@@ -321,7 +321,7 @@ sealed partial class ThexderGame
     void NetSendClientState()
     {
         PlayerState player = Player;
-        NetSend(1, 2, w =>
+        NetSend(NetHostId, MsgClientState, w =>
         {
             // Field order must match OnClientState: x, y, sprite set, frame, score, then fires,
             // enemy positions, objects and bombs. Sprite set comes before frame here but after it
@@ -362,7 +362,7 @@ sealed partial class ThexderGame
             if (netObjGuard[i] != 0 && netObjGuard[i] < 10)
                 netObjGuard[i]--;
         }
-        NetSend(0, 3, w =>
+        NetSend(0, MsgWorldState, w =>
         {
             var ships = new List<(int Id, int X, int Y, uint Score, int Frame, int SpriteSet, int Colour)>
             {
@@ -541,31 +541,31 @@ sealed partial class ThexderGame
                 {
                     switch (packet[0])
                     {
-                        case 1:
+                        case MsgSessionOver:
                             // Returning stops the loop, so no further messages are handled after
                             // the reset.
                             NetReset();
                             NetEnded?.Invoke("The host ended the network game.");
                             return;
-                        case 2:
+                        case MsgClientState:
                             if (NetMode == 1)
                                 OnClientState(from, remote, reader);
                             break;
-                        case 3:
+                        case MsgWorldState:
                             if (NetMode == 2)
                                 OnWorldState(reader);
                             break;
-                        case 4:
+                        case MsgChat:
                             NetChatReceived?.Invoke(remote?.Name ?? $"Player {from}", reader.ReadString());
                             break;
-                        case 5:
+                        case MsgRequestSetup:
                         {
                             NetGameParameters parameters = NetParameters;
                             if (NetMode == 1 && parameters != null)
                             {
-                                // Field order and types must match case 6: three int32 values,
+                                // Field order and types must match case MsgSetup: three int32 values,
                                 // then three booleans.
-                                NetSend(0, 6, w =>
+                                NetSend(0, MsgSetup, w =>
                                 {
                                     w.Write(parameters.GameNumber);
                                     w.Write(parameters.EnemyCount);
@@ -577,7 +577,7 @@ sealed partial class ThexderGame
                             }
                             break;
                         }
-                        case 6:
+                        case MsgSetup:
                             // Mode 3 waits for parameters and becomes a client (mode 2) once they
                             // arrive. The method returns, so the rest of the queue waits for the
                             // next call.

@@ -7,10 +7,10 @@ internal sealed partial class ThexderGame
         switch (item)
         {
             case 27:
-                MapPlot(Header.ExitX, Header.ExitY, 6, 6, on ? (byte)(115) : (byte)0);
+                MapPlot(Header.ExitX, Header.ExitY, 6, 6, on ? (byte)115 : (byte)0);
                 for (int i = 0; i < Map.Count; i++)
                 {
-                    if ((Map.B3(i) & 63) != 0) MapPlot(i % MapW, i / MapW, 2, 2, on ? (byte)(16) : (byte)0);
+                    if ((Map.B3(i) & 63) != 0) MapPlot(i % MapW, i / MapW, 2, 2, on ? (byte)16 : (byte)0);
                 }
 
                 ViewObjectsActive = on;
@@ -68,7 +68,7 @@ internal sealed partial class ThexderGame
     /// </summary>
     static Thexder.Core.Engine.Rect R(int l, int t, int r, int b) => new(l, t, r - l, b - t);
     public string ItemName(int id) => ExeStrings.TryGetValue(309 + id, out string s) ? s : "";
-    public string PlanetName(int world) => world >= 1 && world <= NetSlots && ExeStrings.TryGetValue(299 + world, out string s) ? s : "Thexder";
+    public string PlanetName(int world) => world >= 1 && world <= 10 && ExeStrings.TryGetValue(299 + world, out string s) ? s : "Thexder";
     public string DifficultyName(int d) => ExeStrings.TryGetValue(400 + d, out string s) ? s : $"Difficulty {d + 1}";
     public string MapTitle
     {
@@ -136,8 +136,8 @@ internal sealed partial class ThexderGame
     {
         PreparePanelColors();
         var s = EquipmentPanel; var t = Art.Text; s.Clear(0);
-        s.BlitFrame(Art.UiBitmap, 20, 16, ReserveParkY, 16, equipLeftLit ? 2 : 0);
-        s.BlitFrame(Art.UiBitmap, 79, 16, ReserveParkY, 16, equipRightLit ? 3 : 1);
+        s.BlitFrame(Art.UiBitmap, 20, 16, 44, 16, equipLeftLit ? 2 : 0);
+        s.BlitFrame(Art.UiBitmap, 79, 16, 44, 16, equipRightLit ? 3 : 1);
         for (int n = EquipmentListFirst + 1; n < EquipmentListFirst + 9; n++)
         {
             var f = SlotRects[(n - EquipmentListFirst) + 1];
@@ -313,7 +313,7 @@ internal sealed partial class ThexderGame
                 int i = y * MapW + x;
                 // 127 in the low seven bits marks a cell under the player's box; the mark is
                 // cleared with bit 7 kept, which is the bit that TryShootAwayCell looks for.
-                if (i < Map.Count && (Map.B2(i) & 127) == 127) Map.SetB2(i, (byte)(Map.B2(i) & 128));
+                if (i < Map.Count && (Map.B2(i) & 127) == PlayerMark) Map.SetB2(i, (byte)(Map.B2(i) & 128));
             }
         }
         if (deferredTankY is not 0) { p.Y = deferredTankY; deferredTankY = 0; }
@@ -477,7 +477,7 @@ internal sealed partial class ThexderGame
     {
         if (!Usable(p.Weapon, p.Form)) return;
         if (Inv.Count[p.Weapon] == 0) { Sounds.Play(95, false); return; }
-        if (Inv.Count[p.Weapon] == NetSlots) Sounds.Play(152, false);
+        if (Inv.Count[p.Weapon] == 10) Sounds.Play(152, false);
         // Ammo is taken before the bomb branch, so dropped bombs use a count too.
         Inv.Count[p.Weapon] -= 1;
         if (p.Weapon is 6 or 7) { DropBomb(p.Weapon); return; }

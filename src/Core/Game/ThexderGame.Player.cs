@@ -224,8 +224,8 @@ internal sealed partial class ThexderGame
         if (PhysicsOn && p.Jumping == 0 && Inv.IsActive(17))
         {
             steps += Items[17].JetpackBonus;
-            // Jetpack steps are capped at NetSlots.
-            if (steps >= NetSlots) steps = NetSlots;
+            // Jetpack steps are capped at 10.
+            if (steps >= 10) steps = 10;
         }
         return true;
     }
@@ -389,7 +389,7 @@ internal sealed partial class ThexderGame
                     int i = row * MapW + col;
                     if (Map.IsSolid(i)) blocked |= 1;
                     int mark = Map.B2(i) & 127;
-                    if (mark != 127) blocked |= mark;
+                    if (mark != PlayerMark) blocked |= mark;
                 }
                 else blocked = 1;
             }
@@ -492,7 +492,7 @@ internal sealed partial class ThexderGame
                 if (col >= MapW || row < 0 || row * MapW >= Map.Count || col < 0) continue;
                 int i = row * MapW + col;
                 // Only the player's own mark (127) is cleared; the top bit is kept.
-                if ((Map.B2(i) & 127) == 127) Map.SetB2(i, (byte)(Map.B2(i) & 128));
+                if ((Map.B2(i) & 127) == PlayerMark) Map.SetB2(i, (byte)(Map.B2(i) & 128));
                 MapSurface.Pixels[i] = 0;
             }
     }
@@ -505,7 +505,7 @@ internal sealed partial class ThexderGame
                 int i = row * MapW + col;
                 // Only empty cells take the 127 mark, so another body's mark is never overwritten.
                 // Pixel 16 shows the player on the map surface.
-                if ((Map.B2(i) & 127) == 0) Map.SetB2(i, (byte)(Map.B2(i) | 127));
+                if ((Map.B2(i) & 127) == 0) Map.SetB2(i, (byte)(Map.B2(i) | PlayerMark));
                 MapSurface.Pixels[i] = 16;
             }
     }
@@ -591,7 +591,7 @@ internal sealed partial class ThexderGame
             {
                 if (x >= MapW || y * MapW >= Map.Count) continue;
                 int i = y * MapW + x;
-                if ((Map.B2(i) & 127) == 0) Map.SetB2(i, (byte)(Map.B2(i) | 127));
+                if ((Map.B2(i) & 127) == 0) Map.SetB2(i, (byte)(Map.B2(i) | PlayerMark));
                 MapSurface.Pixels[i] = 16;
             }
         if (NetActive) NetStampRemoteMarks(); // other players mark the terrain the same way

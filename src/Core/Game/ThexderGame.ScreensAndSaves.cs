@@ -34,7 +34,7 @@ internal sealed partial class ThexderGame
                 banner = Art.Sprite("GAMEOVER");
                 // The frame counter only advances offline. When it reaches the limit, the game
                 // moves on without drawing the banner on that frame.
-                if (!NetActive && ++deathBannerFrames == ReserveParkX)
+                if (!NetActive && ++deathBannerFrames == 70)
                 {
                     deathBannerFrames = 0;
                     Advance();
@@ -115,7 +115,7 @@ internal sealed partial class ThexderGame
 
             LevelGfxReady = savedLevelGfx;
 
-            Screen.FillRect(0, ViewHeightPx, Screen.Width, 64, 0);   // strip below the map
+            Screen.FillRect(0, ViewHeightPx, Screen.Width, HudHeight, 0);   // strip below the map
             Art.Text.DrawText(Screen, "Player Name", ViewWidthPx / 2 - 88, 95);
             Art.Text.DrawText(Screen, "Click to Play", 56, ViewHeightPx + (int)(S * 2.5));
             ShakeOffset = (0, 0);
@@ -295,7 +295,7 @@ internal sealed partial class ThexderGame
         public void SaveThg()
         {
             // Layout: version 1 at offset 0, LastDifficulty at 2, five (world, level) u16 pairs at
-            // 4..23, and u32 key bindings from ReserveBringX.
+            // 4..23, and u32 key bindings from 24.
             var data = new byte[100];
             BinaryPrimitives.WriteUInt16LittleEndian(data, 1);
             BinaryPrimitives.WriteUInt16LittleEndian(data.AsSpan(2), (ushort)LastDifficulty);
@@ -307,7 +307,7 @@ internal sealed partial class ThexderGame
 
             for (var i = 0; i < KeyBindings.Length; i++)
             {
-                BinaryPrimitives.WriteUInt32LittleEndian(data.AsSpan(ReserveBringX + i * 4), (uint)KeyBindings[i]);
+                BinaryPrimitives.WriteUInt32LittleEndian(data.AsSpan(24 + i * 4), (uint)KeyBindings[i]);
             }
 
             WriteFile(PlayerFile(".thg"), data);
@@ -324,9 +324,9 @@ internal sealed partial class ThexderGame
             }
 
             var data = ReadFile(PlayerFile(".thg"));
-            // Progress only needs the bytes before ReserveBringX. Key bindings are read only from
+            // Progress only needs the bytes before 24. Key bindings are read only from
             // a full 100-byte file.
-            if (data is null || data.Length < ReserveBringX
+            if (data is null || data.Length < 24
                 || BinaryPrimitives.ReadUInt16LittleEndian(data) != 1)
             {
                 return;
@@ -344,7 +344,7 @@ internal sealed partial class ThexderGame
             {
                 for (var i = 0; i < KeyBindings.Length; i++)
                 {
-                    var binding = (int)BinaryPrimitives.ReadUInt32LittleEndian(data.AsSpan(ReserveBringX + i * 4));
+                    var binding = (int)BinaryPrimitives.ReadUInt32LittleEndian(data.AsSpan(24 + i * 4));
                     // Out-of-range bindings are skipped and keep their current value rather than
                     // being reset.
                     if (binding is >= 0 and < 62)
@@ -531,18 +531,17 @@ internal sealed partial class ThexderGame
             var hof = Enumerable.Range(0, 50).Select(_ => new HallOfFameEntry()).ToArray();
             var data = ReadFile(Path.Combine(SaveDirectory, HallOfFameFile));
             // An unreadable, short or wrong-version file yields the stock table, not an empty one.
-            if (data is null || data.Length < 2 + 50 * 112
+            if (data is null || data.Length < 2 + 50 * HofRecordSize
                 || BinaryPrimitives.ReadUInt16LittleEndian(data) != 1)
             {
                 return StockHallOfFame();
             }
 
-            const int recordBytes = 112;
             for (var i = 0; i < 50; i++)
             {
                 // Each 112-byte record holds a 52-byte name, a u32 level score at 52, a 52-byte
                 // name at 56 and a u32 cumulative score at 108.
-                var src = data.AsSpan(2 + i * recordBytes, recordBytes);
+                var src = data.AsSpan(2 + i * HofRecordSize, HofRecordSize);
                 hof[i].LevelName = CString(src[..52]);
                 hof[i].LevelScore = BinaryPrimitives.ReadUInt32LittleEndian(src[52..]);
                 hof[i].CumulativeName = CString(src[56..108]);
@@ -554,12 +553,11 @@ internal sealed partial class ThexderGame
 
         internal void SaveHallOfFame(HallOfFameEntry[] hof)
         {
-            const int recordBytes = 112;
-            var data = new byte[2 + 50 * recordBytes];
+            var data = new byte[2 + 50 * HofRecordSize];
             BinaryPrimitives.WriteUInt16LittleEndian(data, 1);
             for (var i = 0; i < 50; i++)
             {
-                var dst = data.AsSpan(2 + i * recordBytes, recordBytes);
+                var dst = data.AsSpan(2 + i * HofRecordSize, HofRecordSize);
                 WriteCString(dst[..52], hof[i].LevelName);
                 BinaryPrimitives.WriteUInt32LittleEndian(dst[52..], hof[i].LevelScore);
                 WriteCString(dst[56..108], hof[i].CumulativeName);

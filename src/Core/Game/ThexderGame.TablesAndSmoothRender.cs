@@ -70,7 +70,7 @@ sealed partial class ThexderGame
             return false;
         SceneFrame prev = this.scenePrevious;
         double back = 1.0 - Math.Clamp(alpha, 0.0, 1.0);
-        int limit = 8 * this.S; // teleports snap instead of sweeping the map
+        int limit = MaxStepCells * this.S; // teleports snap instead of sweeping the map
         // A generation change or a camera jump beyond the limit counts as a cut, so nothing is
         // interpolated across it.
         bool continuous = prev.Valid && prev.Generation == cur.Generation
@@ -206,9 +206,8 @@ sealed partial class ThexderGame
     void SceneObjectsAround(int camX, int camY)
     {
         if (!this.sceneOpen) return;
-        const int margin = 4;
-        for (int y = camY - margin; y < camY + ViewHeightCells + margin; y++)
-            for (int x = camX - margin; x < camX + ViewWidthCells + margin; x++)
+        for (int y = camY - ObjectMarginCells; y < camY + ViewHeightCells + ObjectMarginCells; y++)
+            for (int x = camX - ObjectMarginCells; x < camX + ViewWidthCells + ObjectMarginCells; x++)
             {
                 // Only the ring outside the visible window is added, extending four cells on each
                 // side.

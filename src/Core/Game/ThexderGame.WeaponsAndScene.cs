@@ -181,9 +181,9 @@ namespace Thexder.Core.Game
                         int netId = 0)
         {
             SpawnShot(type, x0, y0, x1, y1, damage, owner, speed, netId);
-            // Only types 8, 34 and NetEnemySlots spread. Type 34 adds two pairs (five shots) and
+            // Only types 8, 34 and 30 spread. Type 34 adds two pairs (five shots) and
             // the others add one pair (three shots).
-            if (type != 8 && type != 34 && type != NetEnemySlots) return;
+            if (type != 8 && type != 34 && type != 30) return;
 
             // These spans are divided by S but added to pixel targets. For example, a level shot
             // 160 pixels long with m = 1 gets side targets 160 / S pixels above and below.
@@ -206,7 +206,7 @@ namespace Thexder.Core.Game
                     ay = y1 - m * dx; by = y1 + m * dx;
                 }
                 var lane = (x0, y0);
-                if (type == NetEnemySlots)                      // SELF_ENEMTYPE
+                if (type == 30)
                 {
                     var e = Enemies[owner];
                     int f = e.Frame & 0xFFFF;
@@ -400,7 +400,7 @@ namespace Thexder.Core.Game
                         if (s.Owner == 53)
                         {
                             // Integer division: damage 12 becomes 2, and damage 4 becomes 0.
-                            if (Inv.IsActive(25) || Inv.IsActive(ReserveBringX))
+                            if (Inv.IsActive(25) || Inv.IsActive(24))
                                 DamagePlayer(s.Damage / 5);
                             else if (!Inv.IsActive(29)) DamagePlayer(s.Damage);
                         }
