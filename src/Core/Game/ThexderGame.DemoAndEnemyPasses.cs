@@ -496,20 +496,20 @@ internal sealed partial class ThexderGame
             var dir = r.Dir;
             var newX = x;
             var newY = y;
-            var pcx = (ushort)((w >> 1) + x);
+            var cx = (ushort)((w >> 1) + x);
             // The centre row is max(h / 2, h - 3). For h = 10 that is 7, for h = 4 it is 2.
-            var pcy = h >> 1;
-            if (pcy <= h - 3)
+            var cy = h >> 1;
+            if (cy <= h - 3)
             {
-                pcy = h - 3;
+                cy = h - 3;
             }
 
             if (LevelGfxReady)
             {
                 // Out of range the enemy gets no AI and no pending move, and an attack latch is
                 // dropped.
-                if (Math.Abs(pcx - EnemyPlayerCenterX) > halfW ||
-                    Math.Abs((ushort)(pcy + y) - EnemyPlayerCenterY) > range)
+                if (Math.Abs(cx - EnemyPlayerCenterX) > halfW ||
+                    Math.Abs((ushort)(cy + y) - EnemyPlayerCenterY) > range)
                 {
                     if (r.AtkLatch != 0)
                     {
@@ -729,21 +729,21 @@ internal sealed partial class ThexderGame
         else if ((f & 8) != 0)
         {
             sprite = type.SprTurn;
-            var doneT = false;
+            var turnDone = false;
             if ((dir & 1) == 0)
             {
                 frame = (frame + 1) & 0xffff;
                 if (type.TurnFrames * 2 - 1 <= frame)
                 {
-                    doneT = true;
+                    turnDone = true;
                 }
             }
             else if (frame == 0 || (frame = (frame - 1) & 0xffff) == 0)
             {
-                doneT = true;
+                turnDone = true;
             }
 
-            if (doneT)
+            if (turnDone)
             {
                 r.Flags = f & ~8;
             }
@@ -907,17 +907,17 @@ internal sealed partial class ThexderGame
             }
             else if (r.Type == 27)
             {
-                var frame2 = drawFrame;
-                var spr2 = sprite;
+                var leftPieceFrame = drawFrame;
+                var leftPieceSprite = sprite;
                 if (facingLeft)
                 {
-                    frame2 = 0;
-                    spr2 = type.SprFlinchL;
+                    leftPieceFrame = 0;
+                    leftPieceSprite = type.SprFlinchL;
                 }
 
                 // Type 27 is drawn in two parts: a 5-cell-wide left piece that can change sprite,
                 // and the rest from SprL at frame 0.
-                EnemyDraw(spr2, drawX, drawY, 5, drawH, frame2, lut);
+                EnemyDraw(leftPieceSprite, drawX, drawY, 5, drawH, leftPieceFrame, lut);
                 EnemyDraw(type.SprL, drawX + 5, drawY, drawW - 5, drawH, 0, lut);
             }
             else
@@ -1306,7 +1306,7 @@ internal sealed partial class ThexderGame
     private bool EnemyAttackDecide(EnemyRecord r, EnemyType type)
     {
         // The roll is taken before the type 42 early return, so every call uses one random draw.
-        var taunt = Random.Next();
+        var roll = Random.Next();
         if (r.Type == 42 && (r.Flags & 0x10) != 0)
         {
             return false;
@@ -1323,7 +1323,7 @@ internal sealed partial class ThexderGame
                 return true;
             }
 
-            if (r.AtkCooldown == 0 && r.AtkCount < 3 && taunt < a.Chance * 327)
+            if (r.AtkCooldown == 0 && r.AtkCount < 3 && roll < a.Chance * 327)
             {
                 r.AtkIdx = 0;
                 r.AtkCount = (r.AtkCount + 1) & 0xff;
@@ -1334,11 +1334,11 @@ internal sealed partial class ThexderGame
         {
             if (r.AtkCooldown == 0 && r.AtkCount < 3)
             {
-                if (taunt < type.Attacks[0].Chance * 327)
+                if (roll < type.Attacks[0].Chance * 327)
                 {
                     // The same roll picks attack 1 only if it also falls under attack 1's chance,
                     // so attack 1 is a subset of the attack-0 hit.
-                    r.AtkIdx = taunt < type.Attacks[1].Chance * 327 ? 1 : 0;
+                    r.AtkIdx = roll < type.Attacks[1].Chance * 327 ? 1 : 0;
                     r.AtkCount = (r.AtkCount + 1) & 0xff;
                     return true;
                 }

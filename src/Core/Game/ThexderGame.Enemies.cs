@@ -509,12 +509,12 @@ internal sealed partial class ThexderGame
                 int d = (short)dir;
                 int px = nx, py = ny;
                 // The corner turn passed to RotateDir is 1 for mode 12 and 2 for mode 11.
-                int nUD = (short)r.Mode == 12 ? 1 : 2;
-                if (!EnemyProbeTurned(d, nUD, px, py, fc.w, fc.h, false, fc.isPlatform))
+                int cornerTurn = (short)r.Mode == 12 ? 1 : 2;
+                if (!EnemyProbeTurned(d, cornerTurn, px, py, fc.w, fc.h, false, fc.isPlatform))
                 {
                     bool wall = EnemyNearWall(px, py, fc.w, fc.h);
-                    EnemyStep(d, nUD, fc.w, fc.h, ref px, ref py);
-                    if (wall) dir = RotateDir(d, nUD);
+                    EnemyStep(d, cornerTurn, fc.w, fc.h, ref px, ref py);
+                    if (wall) dir = RotateDir(d, cornerTurn);
                 }
                 else
                 {
@@ -533,10 +533,10 @@ internal sealed partial class ThexderGame
             }
             case 13:
             {
-                bool f13 = false;
+                bool fallOnly = false;
                 r.Animate = 0;
                 int newDir = dir;
-                int d13 = newDir;
+                int stepDir = newDir;
                 // AtkLatch is set once per attack and cleared below when the cycle returns to
                 // frame 0.
                 if (r.Attacking != 0 && r.AtkLatch == 0) r.AtkLatch = 1;
@@ -544,7 +544,7 @@ internal sealed partial class ThexderGame
                 {
                     r.Flags |= 16;
                     EnemyMirrorDir(ref newDir, ref fc);
-                    d13 = newDir;
+                    stepDir = newDir;
                 }
                 int hopHeight = typeEntry?.HopHeight ?? 4;
                 // Aux is the hop height climbed so far. Rising adds speed until HopHeight, then
@@ -554,16 +554,16 @@ internal sealed partial class ThexderGame
                     if (r.Aux == 0)
                     {
                         // A hop starts only when flag 16 is set and the animation is two frames
-                        // from its end. Otherwise the enemy just falls (f13).
+                        // from its end. Otherwise the enemy just falls (fallOnly).
                         if ((r.Flags & 16) == 0 || r.NFrames - frame != 2)
                         {
-                            f13 = true;
-                            d13 = 8;
+                            fallOnly = true;
+                            stepDir = 8;
                         }
                         else
                         {
-                            d13 = d13 & ~8 | 4;
-                            newDir = d13;
+                            stepDir = stepDir & ~8 | 4;
+                            newDir = stepDir;
                             r.Aux = fc.speed;
                         }
                     }
@@ -572,33 +572,33 @@ internal sealed partial class ThexderGame
                 }
                 else
                 {
-                    d13 = d13 & ~4 | 8;
-                    newDir = d13;
+                    stepDir = stepDir & ~4 | 8;
+                    newDir = stepDir;
                     r.Flags &= ~16;
                     r.Aux = r.Aux - fc.speed < 1 ? 0 : r.Aux - fc.speed;
                 }
-                (int x13, int y13) = EnemyStep(d13, fc);
+                (int stepX, int stepY) = EnemyStep(stepDir, fc);
                 // A failed descending step lands the hopper: Aux resets and the frame jumps to the
                 // last one. A failed rise turns into a fall.
-                if (x13 == fc.x && y13 == fc.y && !f13)
+                if (stepX == fc.x && stepY == fc.y && !fallOnly)
                 {
-                    if ((d13 & 4) == 0)
+                    if ((stepDir & 4) == 0)
                     {
                         r.Aux = 0;
                         frame = r.NFrames - 1 & 0xFFFF;
                     }
                     else
                     {
-                        d13 = d13 & ~4 | 8;
-                        newDir = d13;
+                        stepDir = stepDir & ~4 | 8;
+                        newDir = stepDir;
                         r.Aux = r.Aux - fc.speed & 0xFFFF;
-                        (x13, y13) = EnemyStep(d13, fc);
+                        (stepX, stepY) = EnemyStep(stepDir, fc);
                     }
                 }
                 // Ground is tested with the type's own size when it has one. While airborne, the
                 // last frame is held.
-                bool flat13 = BlockedD(x13, y13, typeEntry?.W ?? fc.w, typeEntry?.H ?? fc.h, fc.t, fc.isPlatform);
-                if (!flat13)
+                bool grounded = BlockedD(stepX, stepY, typeEntry?.W ?? fc.w, typeEntry?.H ?? fc.h, fc.t, fc.isPlatform);
+                if (!grounded)
                 {
                     frame = r.NFrames - 1 & 0xFFFF;
                 }
@@ -621,7 +621,7 @@ internal sealed partial class ThexderGame
                     EnemyMirrorDir(ref newDir, ref fc);
                 }
                 dir = newDir;
-                (nx, ny) = (x13, y13);
+                (nx, ny) = (stepX, stepY);
                 break;
             }
             case 14:
@@ -639,7 +639,7 @@ internal sealed partial class ThexderGame
             }
             case 15:
                 {
-                    int d15 = dir;
+                    int heading = dir;
                     if (r.Attacking == 0 || r.AtkLatch != 0)
                     {
                         if ((r.Flags & 16) == 0)
@@ -667,24 +667,24 @@ internal sealed partial class ThexderGame
                     {
                         r.AtkLatch = 1;
                         frame = 0;
-                        EnemyMirrorDir(ref d15, ref fc);
+                        EnemyMirrorDir(ref heading, ref fc);
                         r.Flags |= 16;
                         r.Aux = 0;
                     }
                     r.Animate = 0;
                     r.Frame = frame;
-                    dir = d15;
+                    dir = heading;
                 }
                 break;
             case 16:
                 if (r.Type != 0x14)
                 {
-                    int d16 = dir;
-                    EnemyAttackScan(ref frame, ref d16, true, fc);
+                    int heading = dir;
+                    EnemyAttackScan(ref frame, ref heading, true, fc);
                     r.Animate = 0;
                     if (atkFrames - frame == 1) r.AtkLatch = 0;
                     r.Frame = frame;
-                    dir = d16;
+                    dir = heading;
                 }
                 else
                 {
@@ -708,9 +708,9 @@ internal sealed partial class ThexderGame
                 break;
             case 17:
             {
-                int d17 = dir;
+                int heading = dir;
                 if (r.Attacking != 0 && r.AtkLatch == 0) r.Aux = 0;
-                EnemyAttackScan(ref frame, ref d17, true, fc);
+                EnemyAttackScan(ref frame, ref heading, true, fc);
                 r.Animate = 0;
                 // Type 55 holds frame 5. Aux, reset when the attack starts, counts steps there,
                 // and the latch clears on the fourth.
@@ -723,24 +723,24 @@ internal sealed partial class ThexderGame
                 else if (atkFrames - frame == 1) r.AtkLatch = 0;
                 r.Frame = frame;
                 (nx, ny) = EnemyStep(8, fc);
-                dir = d17;
+                dir = heading;
                 break;
             }
             case 18:
             {
-                int d18 = dir;
-                EnemyAttackScan(ref frame, ref d18, true, fc);
+                int heading = dir;
+                EnemyAttackScan(ref frame, ref heading, true, fc);
                 r.Animate = 0;
                 if (atkFrames - frame == 1) r.AtkLatch = 0;
                 r.Frame = frame;
-                int dh18 = 0;
+                int side = 0;
                 if (!enemyHit)
                 {
-                    if (fc.tcx < fc.pcx) dh18 = 2;
-                    if (fc.pcx < fc.tcx) dh18 = 1;
+                    if (fc.tcx < fc.pcx) side = 2;
+                    if (fc.pcx < fc.tcx) side = 1;
                 }
-                (nx, ny) = EnemyStep(dh18 | 8, fc);
-                dir = d18;
+                (nx, ny) = EnemyStep(side | 8, fc);
+                dir = heading;
                 break;
             }
             case 19:
@@ -830,24 +830,24 @@ internal sealed partial class ThexderGame
                     dir = dir | 8;
                     r.Flags |= 16;
                 }
-                int x23 = nx, y23 = ny;
+                int stepX = nx, stepY = ny;
                 if ((r.Flags & 16) == 0)
                 {
                     r.Aux = r.Aux + Random.Next() % 3 + 1 & 0xFFFF;
-                    (x23, y23) = EnemyStep(dir, fc);
-                    if (x23 == fc.x && y23 == fc.y)
+                    (stepX, stepY) = EnemyStep(dir, fc);
+                    if (stepX == fc.x && stepY == fc.y)
                     {
                         dir = dir != 1 ? 1 : 2;
-                        (x23, y23) = EnemyStep(dir, fc);
+                        (stepX, stepY) = EnemyStep(dir, fc);
                     }
                 }
                 else
                 {
                     // Rising needs y above 0x0E and falling needs y below 0x2C. Blocked while
                     // rising ends the phase; blocked while falling turns upward.
-                    if ((dir & 8) == 0) { if (fc.y > 0x0E) (x23, y23) = EnemyStep(dir, fc); }
-                    else { if (fc.y < 0x2C) (x23, y23) = EnemyStep(dir, fc); }
-                    if (x23 == fc.x && y23 == fc.y)
+                    if ((dir & 8) == 0) { if (fc.y > 0x0E) (stepX, stepY) = EnemyStep(dir, fc); }
+                    else { if (fc.y < 0x2C) (stepX, stepY) = EnemyStep(dir, fc); }
+                    if (stepX == fc.x && stepY == fc.y)
                     {
                         if ((dir & 8) == 0)
                         {
@@ -857,7 +857,7 @@ internal sealed partial class ThexderGame
                         }
                         else
                             dir = dir & ~8 | 4;
-                        (x23, y23) = EnemyStep(dir, fc);
+                        (stepX, stepY) = EnemyStep(dir, fc);
                     }
                 }
                 // Other headings leave the frame unchanged.
@@ -874,13 +874,13 @@ internal sealed partial class ThexderGame
                 }
                 r.Animate = 0;
                 r.Frame = frame;
-                (nx, ny) = (x23, y23);
+                (nx, ny) = (stepX, stepY);
                 break;
             }
             case 24:
             {
                 int held = r.Flags & 16;
-                int dx24 = nx, dy24 = ny;
+                int stepX = nx, stepY = ny;
                 // Flag 16 marks a down-right dive, started when Aux is a nonzero multiple of 3 and
                 // y < 0x3A. Flag 0x400 records that it has dropped. The dive ends when blocked or
                 // once y stops changing, turning left and bumping Aux.
@@ -888,8 +888,8 @@ internal sealed partial class ThexderGame
                 {
                     r.Flags |= 16;
                     dir = 10;
-                    (dx24, dy24) = EnemyStep(10, fc);
-                    if (dx24 == fc.x && dy24 == fc.y)
+                    (stepX, stepY) = EnemyStep(10, fc);
+                    if (stepX == fc.x && stepY == fc.y)
                     {
                         r.Flags &= ~16;
                         dir = 1;
@@ -906,24 +906,24 @@ internal sealed partial class ThexderGame
                 else
                 {
                     dir = 10;
-                    (dx24, dy24) = EnemyStep(10, fc);
-                    if (dx24 == fc.x && dy24 == fc.y)
+                    (stepX, stepY) = EnemyStep(10, fc);
+                    if (stepX == fc.x && stepY == fc.y)
                     {
                         r.Flags &= ~(16 | 0x400);
                         dir = 1;
                         r.Aux = r.Aux + 1 & 0xFFFF;
                     }
-                    else if ((r.Flags & 0x400) == 0 && fc.y < dy24)
+                    else if ((r.Flags & 0x400) == 0 && fc.y < stepY)
                         r.Flags |= 0x400;
-                    else if ((r.Flags & 0x400) != 0 && dy24 == fc.y)
+                    else if ((r.Flags & 0x400) != 0 && stepY == fc.y)
                     {
                         r.Flags &= ~(16 | 0x400);
                         dir = 1;
                         r.Aux = r.Aux + 1 & 0xFFFF;
                     }
                 }
-                nx = dx24;
-                ny = dy24;
+                nx = stepX;
+                ny = stepY;
                 break;
             }
             case 25:
