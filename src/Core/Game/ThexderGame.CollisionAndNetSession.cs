@@ -361,8 +361,8 @@ internal sealed partial class ThexderGame
         // This works on a copy, so the direction rewrites in MoveSteps don't reach the caller.
         // With isPlayer false no form rules apply, but the physics override still turns non-move
         // directions into falling.
-        int up = dir;
-        MoveSteps(ref up, steps, ref x, ref y, w, h, false, checkEnemy, raw);
+        int dirCopy = dir;
+        MoveSteps(ref dirCopy, steps, ref x, ref y, w, h, false, checkEnemy, raw);
         return (x, y);
     }
 
@@ -550,7 +550,7 @@ internal sealed partial class ThexderGame
         foreach (EnemyRecord e in Enemies) { e.State = 0; e.Type = 6; }
         foreach (LevelObject o in Objects) o.Kind = 0;
         // Fifty zero bytes blank a platform or pool enemy record. Object records are 18 bytes.
-        foreach (EnemyRecord p2 in Platforms) p2.Read(new byte[50]);
+        foreach (EnemyRecord platform in Platforms) platform.Read(new byte[50]);
         foreach (EnemyRecord o in netEnemyPool) o.Read(new byte[50]);
         foreach (LevelObject o in netObjPool) o.Read(new byte[18]);
 
@@ -567,24 +567,24 @@ internal sealed partial class ThexderGame
 
         var picked = new List<int>();
         int eIdx = 1, oIdx = 0, pIdx = 0;
-        for (int p1 = 0; p1 < 16; p1++)
+        for (int slot = 0; slot < 16; slot++)
         {
-            int v;
+            int block;
             // Draws from 0-31 without repeats, so 16 of the 32 blocks are each used once. Only 16
             // are taken, so a fresh value always exists.
-            do { v = Random.Next() & 31; } while (picked.Contains(v));
-            picked.Add(v);
-            // Destination slots run eight across and two down. For p1 = 11, dstX = 3 * 40 = 120
+            do { block = Random.Next() & 31; } while (picked.Contains(block));
+            picked.Add(block);
+            // Destination slots run eight across and two down. For slot = 11, dstX = 3 * 40 = 120
             // and dstY = ViewHeightCells.
-            int dstX = (p1 & 7) * 40, dstY = p1 < 8 ? 0 : ViewHeightCells;
+            int dstX = (slot & 7) * 40, dstY = slot < 8 ? 0 : ViewHeightCells;
             // Values 16-31 come from the second segment file. blk uses the same eight-across,
             // two-down layout in the source map.
-            int file = v >= 16 ? 1 : 0, blk = v & 15;
+            int file = block >= 16 ? 1 : 0, blk = block & 15;
             int srcX = (blk & 7) * 40, srcY = blk < 8 ? 0 : ViewHeightCells;
             // Coordinates are taken as 16-bit, so a value that wrapped below zero becomes large
             // and falls outside. The test accepts the 40x34 source block: x offsets 0-39 and y
             // offsets 0-33.
-            bool InBlock(int x, int id) => (ushort)x - srcX is >= 0 and <= 39 && (ushort)id - srcY is >= 0 and <= 33;
+            bool InBlock(int x, int y) => (ushort)x - srcX is >= 0 and <= 39 && (ushort)y - srcY is >= 0 and <= 33;
 
             // Both maps are 320 cells wide with four bytes per cell, so each row of a block is one
             // 160-byte copy.

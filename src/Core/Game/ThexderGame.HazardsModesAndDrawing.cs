@@ -630,13 +630,13 @@ sealed partial class ThexderGame
         // wake close enemies only while more than six slots are free,
         // and at most six per pass, so they cannot all open fire on the
         // same frame.
-        int active = 0;
-        // Despite its name, active counts free slots. Waking stops once only six are left free.
+        int freeSlots = 0;
+        // Waking stops once only six slots are left free.
         for (int slot = 1; slot < EnemyCount; slot++)
-            if (Enemies[slot].State == 0) active++;
+            if (Enemies[slot].State == 0) freeSlots++;
         int bringLimit = ReserveFreeSlots;
         int brought = 0;
-        for (int i = 0; i < EnemyReserve.Count && active > bringLimit && brought < bringLimit; i++)
+        for (int i = 0; i < EnemyReserve.Count && freeSlots > bringLimit && brought < bringLimit; i++)
         {
             EnemyRecord t = EnemyReserve[i];
             int dx = Math.Abs(t.X + t.W / 2 - px);
@@ -652,7 +652,7 @@ sealed partial class ThexderGame
             EnemyOccupancy(slot, true, true);
             // Stepping i back keeps the next reserve entry from being skipped after the removal.
             EnemyReserve.RemoveAt(i--);
-            active--;
+            freeSlots--;
             brought++;
         }
     }

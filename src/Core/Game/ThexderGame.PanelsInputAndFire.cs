@@ -555,36 +555,35 @@ internal sealed partial class ThexderGame
         // A saved scan point outside the current view restarts the sweep at the player's column;
         // facing right starts four cells further right.
         if (scanY < camY || camY + viewH <= scanY || scanX < camX || camX + viewW <= scanX) { scanX = p.X; scanY = camY; if (facing == 2) scanX = p.X + 4; }
-        // yy holds the map column and xx the row. The scan sweeps columns outward from the player
-        // in the facing direction, top to bottom in each, and resumes just below the last hit kept
-        // in scanX/scanY.
-        int yy = scanX, xx = scanY;
+        // The scan sweeps columns outward from the player in the facing direction, top to bottom in
+        // each, and resumes just below the last hit kept in scanX/scanY.
+        int col = scanX, row = scanY;
         for (int guard = 0; guard < 100000; guard++)
         {
             if (facing == 2) startX = 4;
-            xx += 1;
-            if (scanFacing != facing) { yy = p.X + startX; scanFacing = facing; xx = camY; scanX = yy; scanY = camY; }
-            if (camY + viewH <= xx) { yy += facing == 2 ? 1 : -1; xx = camY; if (camX + viewW <= yy || yy < camX) { yy = p.X + startX; xx = camY; } }
-            if (!(facing == 2 && yy >= p.X + startX && yy < camX + viewW && xx >= camY && xx <= camY + viewH || facing != 2 && yy >= camX && yy <= p.X && xx >= camY && camY + viewH > xx))
-            { yy = p.X + startX; scanFacing = facing; xx = camY; scanX = yy; scanY = camY; }
-            while (xx < camY + viewH)
+            row += 1;
+            if (scanFacing != facing) { col = p.X + startX; scanFacing = facing; row = camY; scanX = col; scanY = camY; }
+            if (camY + viewH <= row) { col += facing == 2 ? 1 : -1; row = camY; if (camX + viewW <= col || col < camX) { col = p.X + startX; row = camY; } }
+            if (!(facing == 2 && col >= p.X + startX && col < camX + viewW && row >= camY && row <= camY + viewH || facing != 2 && col >= camX && col <= p.X && row >= camY && camY + viewH > row))
+            { col = p.X + startX; scanFacing = facing; row = camY; scanX = col; scanY = camY; }
+            while (row < camY + viewH)
             {
-                int offset = xx * MapW + yy;
-                if (offset >= 0 && offset < Map.Count && (Map.B2(offset) & 128) != 0 && (!SmartAiming || Map.Tile(offset) != 0 && LineOfFire(mx, my, camX, camY, yy, xx, 1, 1)))
+                int offset = row * MapW + col;
+                if (offset >= 0 && offset < Map.Count && (Map.B2(offset) & 128) != 0 && (!SmartAiming || Map.Tile(offset) != 0 && LineOfFire(mx, my, camX, camY, col, row, 1, 1)))
                 {
                     // The +2 aims a little inside the cell's top-left corner rather than at its
                     // edge.
-                    tx = (yy - camX) * S + 2; ty = (xx - camY) * S + 2;
-                    scanFacing = facing; scanX = yy; scanY = xx; return true;
+                    tx = (col - camX) * S + 2; ty = (row - camY) * S + 2;
+                    scanFacing = facing; scanX = col; scanY = row; return true;
                 }
-                xx += 1;
+                row += 1;
             }
 
             // Only after the first column is each further column scanned from the bottom row. The
             // loop stops once it returns to the saved point, so a full sweep with no hit ends
             // instead of repeating.
-            xx = resetScan || yy != scanX ? camY + viewH - 1 : scanY;
-            if (yy == scanX && xx == scanY) break;
+            row = resetScan || col != scanX ? camY + viewH - 1 : scanY;
+            if (col == scanX && row == scanY) break;
             resetScan = false;
         }
         tx = ty = 0; return false;

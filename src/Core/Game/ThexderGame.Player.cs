@@ -38,38 +38,38 @@ internal sealed partial class ThexderGame
         int left = (p.X - camX) * S, top = (p.Y - camY) * S;
         int pw = FormW[p.Form] * S;
         // Values are truncated. S = 3 gives 7, 10 and 19.
-        int s2 = (int)(S * 2.5), s3 = (int)(S * 3.5), s52 = (int)(S * 6.5);
-        bool left_facing = p.SpriteSet == 1 || p.SpriteSet == 4;
-        if (left_facing)
+        int twoAndHalf = (int)(S * 2.5), threeAndHalf = (int)(S * 3.5), sixAndHalf = (int)(S * 6.5);
+        bool planeSprite = p.SpriteSet == 1 || p.SpriteSet == 4;
+        if (planeSprite)
         {
             // Frame/2 picks one of eight directions; frame 16 and above gives (0,0).
             return (p.Frame / 2) switch
             {
-                0 => (left + 5 * S, top + s2),
+                0 => (left + 5 * S, top + twoAndHalf),
                 1 => (left + 4 * S, top + S),
-                2 => (left + s2, top),
+                2 => (left + twoAndHalf, top),
                 3 => (left + S, top + S),
-                4 => (left, top + s2),
+                4 => (left, top + twoAndHalf),
                 5 => (left + S, top + 4 * S),
-                6 => (left + s2, top + 5 * S),
+                6 => (left + twoAndHalf, top + 5 * S),
                 7 => (left + 4 * S, top + 4 * S),
                 _ => (0, 0),
             };
         }
-        bool faces_left = p.SpriteSet switch { >= 0 and <= 2 or 24 or >= 29 and <= 31 or >= 38 and <= 40 => true, _ => false };
-        int x = faces_left ? left + 2 : left + pw - 2, y = top;
+        bool facesLeft = p.SpriteSet switch { >= 0 and <= 2 or 24 or >= 29 and <= 31 or >= 38 and <= 40 => true, _ => false };
+        int x = facesLeft ? left + 2 : left + pw - 2, y = top;
         if (!Aimable(weapon))
-            return (x, p.Frame <= 12 ? top + s2 : top + 2 * S);
+            return (x, p.Frame <= 12 ? top + twoAndHalf : top + 2 * S);
         if (p.Frame > 14)
             return (x, top + 2 * S); // down-tilt fires flat
         // Frames group in threes, 0–2 through 12–14. Larger frames have already returned above.
         switch (p.Frame / 3)
         {
-            case 0: x += faces_left ? S : -S; y = top + (S >> 1); break;
+            case 0: x += facesLeft ? S : -S; y = top + (S >> 1); break;
             case 1: break;
-            case 2: x += faces_left ? -(S >> 1) : (S >> 1); y = top + 2 * S; break;
-            case 3: y = top + s3; break;
-            case 4: x += faces_left ? 2 * S : -2 * S; y = top + s52; break;
+            case 2: x += facesLeft ? -(S >> 1) : (S >> 1); y = top + 2 * S; break;
+            case 3: y = top + threeAndHalf; break;
+            case 4: x += facesLeft ? 2 * S : -2 * S; y = top + sixAndHalf; break;
         }
         return (x, y);
     }
@@ -296,7 +296,7 @@ internal sealed partial class ThexderGame
         // Belts and slides never act on the plane.
         if (p.Form != 1)
         {
-            bool beltLeft = false, beltRight = false;
+            bool pushRight = false, pushLeft = false;
             for (int i = 0; i < w; i++)
             {
                 int t = Map.Wrap16((h + p.Y) * MapW + i + x);
@@ -304,12 +304,12 @@ internal sealed partial class ThexderGame
                 if (t < Map.Count + 1 && t < Map.Count)
                 {
                     int tile = Map.Tile(t);
-                    if (tile is >= 67 and <= 69) { beltLeft = true; break; }
-                    if (tile is >= 70 and <= 72) { beltRight = true; break; }
+                    if (tile is >= 67 and <= 69) { pushRight = true; break; }
+                    if (tile is >= 70 and <= 72) { pushLeft = true; break; }
                 }
             }
             // A belt takes priority over a slide and moves the body one step per call.
-            if (beltLeft | beltRight) PushPlayer(beltRight ? 1 : 2, 1);
+            if (pushRight | pushLeft) PushPlayer(pushLeft ? 1 : 2, 1);
             else if (OnSlideFloor(x, w))
             {
                 // A slide only goes left or right. After a still or diagonal move, the facing

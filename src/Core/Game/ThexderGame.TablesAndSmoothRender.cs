@@ -99,11 +99,11 @@ sealed partial class ThexderGame
         this.DrawWorldAt(target, camX, camY, visible);
         // This is how far the drawn camera trails the current one. Ops are stored against their
         // own camera, so adding this shift moves them with the eased or interpolated view.
-        int fgDoorX = cur.CamPxX - camX, fgDoorY = cur.CamPxY - camY;
+        int camLagX = cur.CamPxX - camX, camLagY = cur.CamPxY - camY;
         foreach (var op in cur.Ops)
         {
             var (sx, sy) = SceneFallback(op.Entity, op.Fallback);
-            int dx = sx - op.OpCamX + fgDoorX, dy = sy - op.OpCamY + fgDoorY;
+            int dx = sx - op.OpCamX + camLagX, dy = sy - op.OpCamY + camLagY;
             switch (op.Kind)
             {
                 case SceneOpKind.Sprite:
@@ -124,7 +124,7 @@ sealed partial class ThexderGame
             }
         }
         // Door layer drawn with the current frame's foreground camera.
-        this.DrawForegroundAt(target, cur.ForegroundCamX - fgDoorX, cur.ForegroundCamY - fgDoorY);
+        this.DrawForegroundAt(target, cur.ForegroundCamX - camLagX, cur.ForegroundCamY - camLagY);
         // The counter is drawn last, over the doors, at a fixed screen position.
         if (this.ShowFps) Art.Text.DrawNumber(target, this.fpsShown, 152, 0, 2, true, true, true);
         // The clip is restored to the full target for later drawing outside the view.
@@ -231,10 +231,10 @@ sealed partial class ThexderGame
     void DrawWorldAt(FrameBuffer target, int camPxX, int camPxY,
         List<(ScenePlatform Value, int Dx, int Dy)> platforms)
     {
-        bool InPlatform(int x, int s)
+        bool InPlatform(int x, int y)
         {
             foreach (var (Value, _, _) in platforms)
-                if (x >= Value.X && x < Value.X + Value.W && s >= Value.Y && s < Value.Y + Value.H) return true;
+                if (x >= Value.X && x < Value.X + Value.W && y >= Value.Y && y < Value.Y + Value.H) return true;
             return false;
         }
         // FloorDiv keeps the first cell correct when a camera coordinate is negative.
