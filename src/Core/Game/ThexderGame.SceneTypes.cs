@@ -32,7 +32,7 @@ internal sealed partial class ThexderGame
         /// place.
         /// </summary>
         public readonly List<SceneOp> Ops = [];
-        public readonly Dictionary<int, (int CamX, int CamY, int WeaponLength)> Positions = [];
+        public readonly Dictionary<int, (int X, int Y, int Serial)> Positions = [];
         public readonly Dictionary<int, ScenePlatform> Platforms = [];
     }
 }

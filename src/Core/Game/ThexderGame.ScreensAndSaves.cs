@@ -726,7 +726,7 @@ internal sealed partial class ThexderGame
             int netId)
         {
             var speed = ShotTypes[type].Speed;
-            var (ox, oy, ax, ay, shy) = ShotOrigin(rec, camX, camY, type, shooter, enemyTarget, x, y);
-            FireSpread(type, ox, oy, ax, ay, shy, owner, speed, netId);
+            var (ox, oy, tx, ty, damage) = ShotOrigin(rec, camX, camY, type, shooter, enemyTarget, x, y);
+            FireSpread(type, ox, oy, tx, ty, damage, owner, speed, netId);
         }
 }

@@ -11,7 +11,7 @@ namespace Thexder.Core.Game
         // ---------------------------------------------------------------------------------
 
         // Where a shot starts and where it is heading, in map pixels.
-        (int X, int Y, int Aim, int Frame, int Damage) ShotOrigin(
+        (int X, int Y, int TargetX, int TargetY, int Damage) ShotOrigin(
             PlayerState rec, int camX, int camY, int type, int owner, int enemyTarget, int reqX, int reqY)
         {
             int viewW = ViewWidthPx, viewH = ViewHeightPx;
@@ -287,11 +287,11 @@ namespace Thexder.Core.Game
                 s.X0 = s.X1 = s.X = x1; s.Y0 = s.Y = y1; s.Yf = y1; s.Y1 = ViewHeightPx + y1; s.Dx = 0; s.Dy = 1;
             }
 
-            if (ShotTypes_IsDirectional(type)) s.Frame = Direction8(s.Dx, s.Dy);
+            if (IsDirectionalShot(type)) s.Frame = Direction8(s.Dx, s.Dy);
             if (t.FlySpriteR != null && x0 < x1) s.FaceRight = 1;
         }
 
-        static bool ShotTypes_IsDirectional(int type) =>
+        static bool IsDirectionalShot(int type) =>
             Thexder.Core.Game.ShotTypes.IsDirectionalMissile(type);
 
         // Eight directions clockwise from 0 straight up: 2 right, 4 down, 6 left.
@@ -521,33 +521,33 @@ namespace Thexder.Core.Game
 
             // This runs only while keepGoing is still true, so a shot stopped by a wall never
             // records a target or enemy hit.
-            int testB2 = Map.B2(position) & 0x7F;
-            if (keepGoing && testB2 != 0)
+            int mark = Map.B2(position) & 0x7F;
+            if (keepGoing && mark != 0)
             {
                 // A cell marked with the shot's own owner takes this branch but never stops the
                 // shot, so a shot passes through whoever fired it.
-                if (testB2 == 127 || testB2 == 126 || testB2 == s.Owner)
+                if (mark == 127 || mark == 126 || mark == s.Owner)
                 {
-                    if ((s.Owner != 127 && testB2 == 127)
-                     || (s.Owner != 126 && testB2 == 126))
+                    if ((s.Owner != 127 && mark == 127)
+                     || (s.Owner != 126 && mark == 126))
                     {
                         // For the player's marker the shot must also land on a drawn pixel. A 126
                         // cell needs no pixel test.
-                        if (testB2 != 126 && !PlayerPixelHit(x, y))
+                        if (mark != 126 && !PlayerPixelHit(x, y))
                             return false;                       // near a drawn player cell,
                                                                 // but not on one of its ink
-                        if ((s.Owner != 127 && testB2 == 127)
-                         || (s.Owner != 126 && testB2 == 126))
+                        if ((s.Owner != 127 && mark == 127)
+                         || (s.Owner != 126 && mark == 126))
                         {
                             keepGoing = false;
-                            s.HitTarget = testB2;
-                            if (testB2 == 126) missCounter = 0;
+                            s.HitTarget = mark;
+                            if (mark == 126) missCounter = 0;
                         }
                     }
                 }
-                else if (testB2 < Enemies.Length)
+                else if (mark < Enemies.Length)
                 {
-                    var e = Enemies[testB2];
+                    var e = Enemies[mark];
                     // An enemy blocks while its state is 1, when it is type 6 with flag 0x20, or
                     // when its state is 2 with flag 0x20.
                     if (e.State == 1u ||
@@ -555,7 +555,7 @@ namespace Thexder.Core.Game
                         (e.State == 2u && (e.Flags & 0x20) != 0))
                     {
                         keepGoing = false;
-                        s.HitEnemy = testB2;
+                        s.HitEnemy = mark;
                         missCounter = 0;
                     }
                 }
