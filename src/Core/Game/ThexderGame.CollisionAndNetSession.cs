@@ -35,7 +35,7 @@ internal sealed partial class ThexderGame
             case "sol-warp2": p.Speed = 2; break;
             case "sol-offwego": FormMinWorld[1] = 1; break;
             case "sol-tanksforthememories": FormMinWorld[2] = 1; break;
-            case "k9c7m5": p.PhysicsOn = (byte)(p.PhysicsOn == 0 ? 1 : 0);  break;
+            case "k9c7m5": p.PhysicsOn = p.PhysicsOn == 0 ? 1 : 0;  break;
             case "sol-howfast": ShowFps = true;  break;
             case "sol-nofps": ShowFps = false;  break;
             case "sol-instantexit": p.PlayState = 2; break;
@@ -658,12 +658,12 @@ internal sealed partial class ThexderGame
         }
 
         int pickObjs = Math.Min(oIdx, 60);
-        int avail2 = Enumerable.Range(0, oIdx).Count(k => netObjPool[k].Kind != 0);
-        for (int k = 0; k < pickObjs && k < avail2; )
+        int availObjects = Enumerable.Range(0, oIdx).Count(k => netObjPool[k].Kind != 0);
+        for (int k = 0; k < pickObjs && k < availObjects; )
         {
             int r = Random.Next() % oIdx;
             // Kind 42 marks a picked object. A rejected draw retries without advancing k, and k <
-            // avail2 ends the loop before the live objects run out.
+            // availObjects ends the loop before the live objects run out.
             if (netObjPool[r].Kind is 0 or 42) continue;
             Objects[k].CopyFrom(netObjPool[r]);
             netObjPool[r].Kind = 42;
@@ -754,7 +754,7 @@ internal sealed partial class ThexderGame
         else
         {
             // Marks at the old position are erased before the player moves.
-            EraseMarks(pl.X, pl.Y, ThexderGame.FormW[pl.Form], ThexderGame.FormH[pl.Form]);
+            EraseMarks(pl.X, pl.Y, FormW[pl.Form], FormH[pl.Form]);
             pl.X = spawn.X;
             pl.Y = spawn.Y;
         }

@@ -28,7 +28,7 @@ sealed partial class ThexderGame
         // The camera is rebuilt from the remote ship, so the shot is aimed as in that player's
         // view. Math.Clamp throws when the map is smaller than the view.
         int camX = Math.Clamp(ship.X - (ViewWidthCells - 4) / 2, 0, MapW - ViewWidthCells);
-        int camY = Math.Clamp(ship.Y - ReserveBringY, 0, MapH - ViewHeightCells);
+        int camY = Math.Clamp(ship.Y - 14, 0, MapH - ViewHeightCells);
         // 127 is the shooter value NetAutoAim fires with. It replays as 126, the B2 mark
         // NetStampRemoteMarks puts on remote-ship cells, and the raw value is passed on as well.
         int shooter = fire.Shooter == 127 ? 126 : fire.Shooter;

@@ -229,7 +229,7 @@ internal sealed partial class ThexderGame
     /// <summary>The viewport's left edge in cells: the player at horizontal center when the level's art is loaded, otherwise starting at the player.</summary>
     public int CamX => Math.Clamp(LevelGfxReady ? Player.X - (ViewWidthCells - 4) / 2 : Player.X, 0, MapW - ViewWidthCells);
     /// <summary>The viewport's top edge in cells: the player 14 rows down once the level's art is loaded, top-aligned otherwise.</summary>
-    public int CamY => Math.Clamp(LevelGfxReady ? Player.Y - ReserveBringY : Player.Y, 0, MapH - ViewHeightCells);
+    public int CamY => Math.Clamp(LevelGfxReady ? Player.Y - 14 : Player.Y, 0, MapH - ViewHeightCells);
 
     /// <summary>True when the cell rectangle overlaps the current viewport.</summary>
     public bool OnScreen(int x, int y, int w, int h)
