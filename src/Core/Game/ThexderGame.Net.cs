@@ -182,7 +182,7 @@ sealed partial class ThexderGame
         Random.Reseed((uint)DateTimeOffset.UtcNow.ToUnixTimeSeconds());
         for (int tries = 0; tries < 50; tries++)
         {
-            int slot = Random.Next() % EnemyCount;
+            int slot = Random.Next() % 100;
             if (!netObjPresent[slot])
                 return slot;
         }
@@ -357,7 +357,7 @@ sealed partial class ThexderGame
                 netEnemyDeathTick[i]--;
             }
         }
-        for (int i = 0; i < EnemyCount; i++)
+        for (int i = 0; i < 100; i++)
         {
             if (netObjGuard[i] != 0 && netObjGuard[i] < 10)
                 netObjGuard[i]--;
@@ -420,10 +420,10 @@ sealed partial class ThexderGame
 
     void WriteObjects(BinaryWriter w)
     {
-        // 13 bytes hold 104 bits, so EnemyCount must not exceed 104. Object i is bit (i & 7) of
+        // 13 bytes hold 104 bits, enough for the 100 objects. Object i is bit (i & 7) of
         // byte i >> 3; for i = 10 that is byte 1, value 4.
         byte[] bits = new byte[13];
-        for (int i = 0; i < EnemyCount; i++)
+        for (int i = 0; i < 100; i++)
         {
             if (netObjPresent[i])
                 bits[i >> 3] |= (byte)(1 << (i & 7));
@@ -505,8 +505,8 @@ sealed partial class ThexderGame
         byte[] bits = r.ReadBytes(13);
         if (bits.Length < 13)
             throw new EndOfStreamException();
-        bool[] present = new bool[EnemyCount];
-        for (int i = 0; i < EnemyCount; i++)
+        bool[] present = new bool[100];
+        for (int i = 0; i < 100; i++)
             present[i] = (bits[i >> 3] & (1 << (i & 7))) != 0;
         return present;
     }
@@ -642,7 +642,7 @@ sealed partial class ThexderGame
         bool[] present = ReadObjects(r);
         if (NetParameters?.RegenObjects ?? false)
         {
-            for (int i = 0; i < EnemyCount; i++)
+            for (int i = 0; i < 100; i++)
             {
                 // An object counts as taken only if the host still has it, a client reports it
                 // gone, and it is not guarded. It then reappears in a random free slot.
@@ -659,7 +659,7 @@ sealed partial class ThexderGame
         {
             // Without regeneration objects only disappear here; a client's bits never bring one
             // back.
-            for (int i = 0; i < EnemyCount; i++)
+            for (int i = 0; i < 100; i++)
             {
                 if (!present[i])
                     netObjPresent[i] = false;
@@ -705,7 +705,7 @@ sealed partial class ThexderGame
         for (int i = 0; i < NetEnemySlots; i++)
             SetNetPos(i, positions[i].X, positions[i].Y, positions[i].Dir);
         // The host's object bits replace the local set completely.
-        Array.Copy(ReadObjects(r), netObjPresent, EnemyCount);
+        Array.Copy(ReadObjects(r), netObjPresent, 100);
         ReadBombs(r, 0);
     }
 
