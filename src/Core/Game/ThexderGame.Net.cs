@@ -28,7 +28,7 @@ sealed partial class ThexderGame
         // The camera is rebuilt from the remote ship, so the shot is aimed as in that player's
         // view. Math.Clamp throws when the map is smaller than the view.
         int camX = Math.Clamp(ship.X - (ViewWidthCells - 4) / 2, 0, MapW - ViewWidthCells);
-        int camY = Math.Clamp(ship.Y - ReserveBringY, 0, MapH - ViewHeightCells);
+        int camY = Math.Clamp(ship.Y - 14, 0, MapH - ViewHeightCells);
         // 127 is the shooter value NetAutoAim fires with. It replays as 126, the B2 mark
         // NetStampRemoteMarks puts on remote-ship cells, and the raw value is passed on as well.
         int shooter = fire.Shooter == 127 ? 126 : fire.Shooter;
@@ -182,7 +182,7 @@ sealed partial class ThexderGame
         Random.Reseed((uint)DateTimeOffset.UtcNow.ToUnixTimeSeconds());
         for (int tries = 0; tries < 50; tries++)
         {
-            int slot = Random.Next() % EnemyCount;
+            int slot = Random.Next() % 100;
             if (!netObjPresent[slot])
                 return slot;
         }
@@ -275,7 +275,7 @@ sealed partial class ThexderGame
         foreach (NetRemote remote in netRemotes)
         {
             // 120000 clock units make the two-minute limit.
-            if (remote.Id != 0 && now > remote.LastHeard + 120000L)
+            if (remote.Id != 0 && now > remote.LastHeard + NetKickMs)
             {
                 remote.Clear();
                 NetPlayersChanged?.Invoke();
@@ -321,7 +321,7 @@ sealed partial class ThexderGame
     void NetSendClientState()
     {
         PlayerState player = Player;
-        NetSend(1, 2, w =>
+        NetSend(NetHostId, MsgClientState, w =>
         {
             // Field order must match OnClientState: x, y, sprite set, frame, score, then fires,
             // enemy positions, objects and bombs. Sprite set comes before frame here but after it
@@ -357,12 +357,12 @@ sealed partial class ThexderGame
                 netEnemyDeathTick[i]--;
             }
         }
-        for (int i = 0; i < EnemyCount; i++)
+        for (int i = 0; i < 100; i++)
         {
             if (netObjGuard[i] != 0 && netObjGuard[i] < 10)
                 netObjGuard[i]--;
         }
-        NetSend(0, 3, w =>
+        NetSend(0, MsgWorldState, w =>
         {
             var ships = new List<(int Id, int X, int Y, uint Score, int Frame, int SpriteSet, int Colour)>
             {
@@ -420,10 +420,10 @@ sealed partial class ThexderGame
 
     void WriteObjects(BinaryWriter w)
     {
-        // 13 bytes hold 104 bits, so EnemyCount must not exceed 104. Object i is bit (i & 7) of
+        // 13 bytes hold 104 bits, enough for the 100 objects. Object i is bit (i & 7) of
         // byte i >> 3; for i = 10 that is byte 1, value 4.
         byte[] bits = new byte[13];
-        for (int i = 0; i < EnemyCount; i++)
+        for (int i = 0; i < 100; i++)
         {
             if (netObjPresent[i])
                 bits[i >> 3] |= (byte)(1 << (i & 7));
@@ -505,8 +505,8 @@ sealed partial class ThexderGame
         byte[] bits = r.ReadBytes(13);
         if (bits.Length < 13)
             throw new EndOfStreamException();
-        bool[] present = new bool[EnemyCount];
-        for (int i = 0; i < EnemyCount; i++)
+        bool[] present = new bool[100];
+        for (int i = 0; i < 100; i++)
             present[i] = (bits[i >> 3] & (1 << (i & 7))) != 0;
         return present;
     }
@@ -541,31 +541,31 @@ sealed partial class ThexderGame
                 {
                     switch (packet[0])
                     {
-                        case 1:
+                        case MsgSessionOver:
                             // Returning stops the loop, so no further messages are handled after
                             // the reset.
                             NetReset();
                             NetEnded?.Invoke("The host ended the network game.");
                             return;
-                        case 2:
+                        case MsgClientState:
                             if (NetMode == 1)
                                 OnClientState(from, remote, reader);
                             break;
-                        case 3:
+                        case MsgWorldState:
                             if (NetMode == 2)
                                 OnWorldState(reader);
                             break;
-                        case 4:
+                        case MsgChat:
                             NetChatReceived?.Invoke(remote?.Name ?? $"Player {from}", reader.ReadString());
                             break;
-                        case 5:
+                        case MsgRequestSetup:
                         {
                             NetGameParameters parameters = NetParameters;
                             if (NetMode == 1 && parameters != null)
                             {
-                                // Field order and types must match case 6: three int32 values,
+                                // Field order and types must match case MsgSetup: three int32 values,
                                 // then three booleans.
-                                NetSend(0, 6, w =>
+                                NetSend(0, MsgSetup, w =>
                                 {
                                     w.Write(parameters.GameNumber);
                                     w.Write(parameters.EnemyCount);
@@ -577,7 +577,7 @@ sealed partial class ThexderGame
                             }
                             break;
                         }
-                        case 6:
+                        case MsgSetup:
                             // Mode 3 waits for parameters and becomes a client (mode 2) once they
                             // arrive. The method returns, so the rest of the queue waits for the
                             // next call.
@@ -642,7 +642,7 @@ sealed partial class ThexderGame
         bool[] present = ReadObjects(r);
         if (NetParameters?.RegenObjects ?? false)
         {
-            for (int i = 0; i < EnemyCount; i++)
+            for (int i = 0; i < 100; i++)
             {
                 // An object counts as taken only if the host still has it, a client reports it
                 // gone, and it is not guarded. It then reappears in a random free slot.
@@ -659,7 +659,7 @@ sealed partial class ThexderGame
         {
             // Without regeneration objects only disappear here; a client's bits never bring one
             // back.
-            for (int i = 0; i < EnemyCount; i++)
+            for (int i = 0; i < 100; i++)
             {
                 if (!present[i])
                     netObjPresent[i] = false;
@@ -705,7 +705,7 @@ sealed partial class ThexderGame
         for (int i = 0; i < NetEnemySlots; i++)
             SetNetPos(i, positions[i].X, positions[i].Y, positions[i].Dir);
         // The host's object bits replace the local set completely.
-        Array.Copy(ReadObjects(r), netObjPresent, EnemyCount);
+        Array.Copy(ReadObjects(r), netObjPresent, 100);
         ReadBombs(r, 0);
     }
 

@@ -7,7 +7,7 @@ using Thexder.Core.Engine;
 
 namespace Thexder.Core.Game;
 
-/// <summary>Thexder's world state and per-frame simulation.</summary>
+/// <summary>Hazards and pickups, game modes and generated levels, and drawing of the playfield and HUD.</summary>
 sealed partial class ThexderGame
 {
     // ==================================================================
@@ -166,7 +166,7 @@ sealed partial class ThexderGame
                         int slot = FindLevelObject(p.X + x, p.Y + y);
                         if (slot >= 0)
                         {
-                            if (NetActive && slot < EnemyCount)
+                            if (NetActive && slot < 100)
                                 NetObjectTaken(slot);
                             Objects[slot].Kind = 0;
                         }
@@ -449,7 +449,7 @@ sealed partial class ThexderGame
 
         // The header is rebuilt from 98 zero bytes, so every field not set below is 0.
         Header.Load(new byte[98]);
-        Header.Version = 3;
+        Header.Version = LevelFileVersion;
         Header.StartX = data.StartX;
         Header.StartY = data.StartY;
         Header.ExitX = data.ExitX;
@@ -543,7 +543,7 @@ sealed partial class ThexderGame
         => type < 56 && EnemyTypeTable.IsBossType(type);
 
     /// <summary>
-    /// Thexder's difficulty scaling for the un-activated enemies in a
+    /// The difficulty scaling for the un-activated enemies in a
     /// freshly-loaded level: wrong-difficulty creatures are dropped,
     /// easy mode cuts the rest to a third, and the parscore budget is
     /// topped up with their points.
@@ -630,13 +630,13 @@ sealed partial class ThexderGame
         // wake close enemies only while more than six slots are free,
         // and at most six per pass, so they cannot all open fire on the
         // same frame.
-        int active = 0;
-        // Despite its name, active counts free slots. Waking stops once only six are left free.
+        int freeSlots = 0;
+        // Waking stops once only six slots are left free.
         for (int slot = 1; slot < EnemyCount; slot++)
-            if (Enemies[slot].State == 0) active++;
-        int bringLimit = 6;
+            if (Enemies[slot].State == 0) freeSlots++;
+        int bringLimit = ReserveFreeSlots;
         int brought = 0;
-        for (int i = 0; i < EnemyReserve.Count && active > bringLimit && brought < bringLimit; i++)
+        for (int i = 0; i < EnemyReserve.Count && freeSlots > bringLimit && brought < bringLimit; i++)
         {
             EnemyRecord t = EnemyReserve[i];
             int dx = Math.Abs(t.X + t.W / 2 - px);
@@ -652,7 +652,7 @@ sealed partial class ThexderGame
             EnemyOccupancy(slot, true, true);
             // Stepping i back keeps the next reserve entry from being skipped after the removal.
             EnemyReserve.RemoveAt(i--);
-            active--;
+            freeSlots--;
             brought++;
         }
     }
@@ -994,10 +994,10 @@ sealed partial class ThexderGame
         if (cells != hudCellsDrawn) HudFullRedraw = true;
         if (HudFullRedraw)
         {
-            Screen.FillRect(0, hudY, Screen.Width, 64, 0);
+            Screen.FillRect(0, hudY, Screen.Width, HudHeight, 0);
             Screen.BlitFrame(Art.Energy, 0, hudY, 320, 34, 0);
             // The clip is widened to the HUD's 64 rows so the boss-energy frame is not cut.
-            Screen.Clip = new Rect(0, 0, Screen.Width, hudY + 64);
+            Screen.Clip = new Rect(0, 0, Screen.Width, hudY + HudHeight);
             Screen.BlitFrame(Art.BossEnergy, 0, hudY + 35, 320, 34, 0);
             Screen.Clip = new Rect(0, 0, Screen.Width, Screen.Height);
         }

@@ -7,10 +7,10 @@ internal sealed partial class ThexderGame
         switch (item)
         {
             case 27:
-                MapPlot(Header.ExitX, Header.ExitY, 6, 6, on ? (byte)(115) : (byte)0);
+                MapPlot(Header.ExitX, Header.ExitY, 6, 6, on ? (byte)115 : (byte)0);
                 for (int i = 0; i < Map.Count; i++)
                 {
-                    if ((Map.B3(i) & 63) != 0) MapPlot(i % MapW, i / MapW, 2, 2, on ? (byte)(16) : (byte)0);
+                    if ((Map.B3(i) & 63) != 0) MapPlot(i % MapW, i / MapW, 2, 2, on ? (byte)16 : (byte)0);
                 }
 
                 ViewObjectsActive = on;
@@ -68,7 +68,7 @@ internal sealed partial class ThexderGame
     /// </summary>
     static Thexder.Core.Engine.Rect R(int l, int t, int r, int b) => new(l, t, r - l, b - t);
     public string ItemName(int id) => ExeStrings.TryGetValue(309 + id, out string s) ? s : "";
-    public string PlanetName(int world) => world >= 1 && world <= NetSlots && ExeStrings.TryGetValue(299 + world, out string s) ? s : "Thexder";
+    public string PlanetName(int world) => world >= 1 && world <= 10 && ExeStrings.TryGetValue(299 + world, out string s) ? s : "Thexder";
     public string DifficultyName(int d) => ExeStrings.TryGetValue(400 + d, out string s) ? s : $"Difficulty {d + 1}";
     public string MapTitle
     {
@@ -136,8 +136,8 @@ internal sealed partial class ThexderGame
     {
         PreparePanelColors();
         var s = EquipmentPanel; var t = Art.Text; s.Clear(0);
-        s.BlitFrame(Art.UiBitmap, 20, 16, ReserveParkY, 16, equipLeftLit ? 2 : 0);
-        s.BlitFrame(Art.UiBitmap, 79, 16, ReserveParkY, 16, equipRightLit ? 3 : 1);
+        s.BlitFrame(Art.UiBitmap, 20, 16, 44, 16, equipLeftLit ? 2 : 0);
+        s.BlitFrame(Art.UiBitmap, 79, 16, 44, 16, equipRightLit ? 3 : 1);
         for (int n = EquipmentListFirst + 1; n < EquipmentListFirst + 9; n++)
         {
             var f = SlotRects[(n - EquipmentListFirst) + 1];
@@ -313,7 +313,7 @@ internal sealed partial class ThexderGame
                 int i = y * MapW + x;
                 // 127 in the low seven bits marks a cell under the player's box; the mark is
                 // cleared with bit 7 kept, which is the bit that TryShootAwayCell looks for.
-                if (i < Map.Count && (Map.B2(i) & 127) == 127) Map.SetB2(i, (byte)(Map.B2(i) & 128));
+                if (i < Map.Count && (Map.B2(i) & 127) == PlayerMark) Map.SetB2(i, (byte)(Map.B2(i) & 128));
             }
         }
         if (deferredTankY is not 0) { p.Y = deferredTankY; deferredTankY = 0; }
@@ -477,7 +477,7 @@ internal sealed partial class ThexderGame
     {
         if (!Usable(p.Weapon, p.Form)) return;
         if (Inv.Count[p.Weapon] == 0) { Sounds.Play(95, false); return; }
-        if (Inv.Count[p.Weapon] == NetSlots) Sounds.Play(152, false);
+        if (Inv.Count[p.Weapon] == 10) Sounds.Play(152, false);
         // Ammo is taken before the bomb branch, so dropped bombs use a count too.
         Inv.Count[p.Weapon] -= 1;
         if (p.Weapon is 6 or 7) { DropBomb(p.Weapon); return; }
@@ -555,36 +555,35 @@ internal sealed partial class ThexderGame
         // A saved scan point outside the current view restarts the sweep at the player's column;
         // facing right starts four cells further right.
         if (scanY < camY || camY + viewH <= scanY || scanX < camX || camX + viewW <= scanX) { scanX = p.X; scanY = camY; if (facing == 2) scanX = p.X + 4; }
-        // yy holds the map column and xx the row. The scan sweeps columns outward from the player
-        // in the facing direction, top to bottom in each, and resumes just below the last hit kept
-        // in scanX/scanY.
-        int yy = scanX, xx = scanY;
+        // The scan sweeps columns outward from the player in the facing direction, top to bottom in
+        // each, and resumes just below the last hit kept in scanX/scanY.
+        int col = scanX, row = scanY;
         for (int guard = 0; guard < 100000; guard++)
         {
             if (facing == 2) startX = 4;
-            xx += 1;
-            if (scanFacing != facing) { yy = p.X + startX; scanFacing = facing; xx = camY; scanX = yy; scanY = camY; }
-            if (camY + viewH <= xx) { yy += facing == 2 ? 1 : -1; xx = camY; if (camX + viewW <= yy || yy < camX) { yy = p.X + startX; xx = camY; } }
-            if (!(facing == 2 && yy >= p.X + startX && yy < camX + viewW && xx >= camY && xx <= camY + viewH || facing != 2 && yy >= camX && yy <= p.X && xx >= camY && camY + viewH > xx))
-            { yy = p.X + startX; scanFacing = facing; xx = camY; scanX = yy; scanY = camY; }
-            while (xx < camY + viewH)
+            row += 1;
+            if (scanFacing != facing) { col = p.X + startX; scanFacing = facing; row = camY; scanX = col; scanY = camY; }
+            if (camY + viewH <= row) { col += facing == 2 ? 1 : -1; row = camY; if (camX + viewW <= col || col < camX) { col = p.X + startX; row = camY; } }
+            if (!(facing == 2 && col >= p.X + startX && col < camX + viewW && row >= camY && row <= camY + viewH || facing != 2 && col >= camX && col <= p.X && row >= camY && camY + viewH > row))
+            { col = p.X + startX; scanFacing = facing; row = camY; scanX = col; scanY = camY; }
+            while (row < camY + viewH)
             {
-                int offset = xx * MapW + yy;
-                if (offset >= 0 && offset < Map.Count && (Map.B2(offset) & 128) != 0 && (!SmartAiming || Map.Tile(offset) != 0 && LineOfFire(mx, my, camX, camY, yy, xx, 1, 1)))
+                int offset = row * MapW + col;
+                if (offset >= 0 && offset < Map.Count && (Map.B2(offset) & 128) != 0 && (!SmartAiming || Map.Tile(offset) != 0 && LineOfFire(mx, my, camX, camY, col, row, 1, 1)))
                 {
                     // The +2 aims a little inside the cell's top-left corner rather than at its
                     // edge.
-                    tx = (yy - camX) * S + 2; ty = (xx - camY) * S + 2;
-                    scanFacing = facing; scanX = yy; scanY = xx; return true;
+                    tx = (col - camX) * S + 2; ty = (row - camY) * S + 2;
+                    scanFacing = facing; scanX = col; scanY = row; return true;
                 }
-                xx += 1;
+                row += 1;
             }
 
             // Only after the first column is each further column scanned from the bottom row. The
             // loop stops once it returns to the saved point, so a full sweep with no hit ends
             // instead of repeating.
-            xx = resetScan || yy != scanX ? camY + viewH - 1 : scanY;
-            if (yy == scanX && xx == scanY) break;
+            row = resetScan || col != scanX ? camY + viewH - 1 : scanY;
+            if (col == scanX && row == scanY) break;
             resetScan = false;
         }
         tx = ty = 0; return false;

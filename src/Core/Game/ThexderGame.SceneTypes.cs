@@ -5,7 +5,7 @@ using Thexder.Core.Engine;
 namespace Thexder.Core.Game;
 
 /// <summary>
-/// Top-level Thexder game object.
+/// The types of the recorded scene: platforms, op kinds and frames.
 /// </summary>
 internal sealed partial class ThexderGame
 {
@@ -32,7 +32,7 @@ internal sealed partial class ThexderGame
         /// place.
         /// </summary>
         public readonly List<SceneOp> Ops = [];
-        public readonly Dictionary<int, (int CamX, int CamY, int WeaponLength)> Positions = [];
+        public readonly Dictionary<int, (int X, int Y, int Serial)> Positions = [];
         public readonly Dictionary<int, ScenePlatform> Platforms = [];
     }
 }

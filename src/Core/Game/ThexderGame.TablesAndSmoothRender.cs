@@ -10,15 +10,15 @@ namespace Thexder.Core.Game;
 
 sealed partial class ThexderGame
 {
-    /// <summary>PlayerType/FormW: Thexder, flying plane, and tank.</summary>
+    /// <summary>Width in cells of each form: Thexder, flying plane, and tank.</summary>
     public static readonly int[] FormW = [4, 5, 4];
-    /// <summary>PlayerType/FormH.</summary>
+    /// <summary>Height in cells of each form.</summary>
     public static readonly int[] FormH = [6, 5, 3];
-    /// <summary>PlayerType/FormSpeed.</summary>
+    /// <summary>Speed of each form.</summary>
     public static readonly int[] FormSpeed = [2, 2, 1];
-    /// <summary>PlayerType/FormDamageDivisor: damage taken by Thexder, plane, tank.</summary>
+    /// <summary>Divisor of the damage taken by Thexder, plane, tank.</summary>
     public static readonly int[] FormDamageDivisor = [1, 1, 3];
-    /// <summary>PlayerType/FormDefaultWeapon by player type.</summary>
+    /// <summary>Default weapon of each form.</summary>
     public static readonly int[] FormDefaultWeapon = [1, 1, 6];
 
     static readonly byte[] SwapSignature = "SWAPGAME1\0"u8.ToArray();
@@ -70,7 +70,7 @@ sealed partial class ThexderGame
             return false;
         SceneFrame prev = this.scenePrevious;
         double back = 1.0 - Math.Clamp(alpha, 0.0, 1.0);
-        int limit = 8 * this.S; // teleports snap instead of sweeping the map
+        int limit = MaxStepCells * this.S; // teleports snap instead of sweeping the map
         // A generation change or a camera jump beyond the limit counts as a cut, so nothing is
         // interpolated across it.
         bool continuous = prev.Valid && prev.Generation == cur.Generation
@@ -99,11 +99,11 @@ sealed partial class ThexderGame
         this.DrawWorldAt(target, camX, camY, visible);
         // This is how far the drawn camera trails the current one. Ops are stored against their
         // own camera, so adding this shift moves them with the eased or interpolated view.
-        int fgDoorX = cur.CamPxX - camX, fgDoorY = cur.CamPxY - camY;
+        int camLagX = cur.CamPxX - camX, camLagY = cur.CamPxY - camY;
         foreach (var op in cur.Ops)
         {
             var (sx, sy) = SceneFallback(op.Entity, op.Fallback);
-            int dx = sx - op.OpCamX + fgDoorX, dy = sy - op.OpCamY + fgDoorY;
+            int dx = sx - op.OpCamX + camLagX, dy = sy - op.OpCamY + camLagY;
             switch (op.Kind)
             {
                 case SceneOpKind.Sprite:
@@ -124,7 +124,7 @@ sealed partial class ThexderGame
             }
         }
         // Door layer drawn with the current frame's foreground camera.
-        this.DrawForegroundAt(target, cur.ForegroundCamX - fgDoorX, cur.ForegroundCamY - fgDoorY);
+        this.DrawForegroundAt(target, cur.ForegroundCamX - camLagX, cur.ForegroundCamY - camLagY);
         // The counter is drawn last, over the doors, at a fixed screen position.
         if (this.ShowFps) Art.Text.DrawNumber(target, this.fpsShown, 152, 0, 2, true, true, true);
         // The clip is restored to the full target for later drawing outside the view.
@@ -206,9 +206,8 @@ sealed partial class ThexderGame
     void SceneObjectsAround(int camX, int camY)
     {
         if (!this.sceneOpen) return;
-        const int margin = 4;
-        for (int y = camY - margin; y < camY + ViewHeightCells + margin; y++)
-            for (int x = camX - margin; x < camX + ViewWidthCells + margin; x++)
+        for (int y = camY - ObjectMarginCells; y < camY + ViewHeightCells + ObjectMarginCells; y++)
+            for (int x = camX - ObjectMarginCells; x < camX + ViewWidthCells + ObjectMarginCells; x++)
             {
                 // Only the ring outside the visible window is added, extending four cells on each
                 // side.
@@ -232,10 +231,10 @@ sealed partial class ThexderGame
     void DrawWorldAt(FrameBuffer target, int camPxX, int camPxY,
         List<(ScenePlatform Value, int Dx, int Dy)> platforms)
     {
-        bool InPlatform(int x, int s)
+        bool InPlatform(int x, int y)
         {
             foreach (var (Value, _, _) in platforms)
-                if (x >= Value.X && x < Value.X + Value.W && s >= Value.Y && s < Value.Y + Value.H) return true;
+                if (x >= Value.X && x < Value.X + Value.W && y >= Value.Y && y < Value.Y + Value.H) return true;
             return false;
         }
         // FloorDiv keeps the first cell correct when a camera coordinate is negative.
@@ -320,7 +319,7 @@ sealed partial class ThexderGame
         }
     }
 
-    /// <summary>DrawBottom: bit-6 cells (walkway doors) over every body.</summary>
+    /// <summary>Draws the bit-6 cells (walkway doors) over every body.</summary>
     void DrawForegroundAt(FrameBuffer target, int camPxX, int camPxY)
     {
         int firstX = FloorDiv(camPxX, this.S), firstY = FloorDiv(camPxY, this.S);

@@ -35,7 +35,7 @@ internal sealed partial class ThexderGame
             case "sol-warp2": p.Speed = 2; break;
             case "sol-offwego": FormMinWorld[1] = 1; break;
             case "sol-tanksforthememories": FormMinWorld[2] = 1; break;
-            case "k9c7m5": p.PhysicsOn = (byte)(p.PhysicsOn == 0 ? 1 : 0);  break;
+            case "k9c7m5": p.PhysicsOn = p.PhysicsOn == 0 ? 1 : 0;  break;
             case "sol-howfast": ShowFps = true;  break;
             case "sol-nofps": ShowFps = false;  break;
             case "sol-instantexit": p.PlayState = 2; break;
@@ -361,8 +361,8 @@ internal sealed partial class ThexderGame
         // This works on a copy, so the direction rewrites in MoveSteps don't reach the caller.
         // With isPlayer false no form rules apply, but the physics override still turns non-move
         // directions into falling.
-        int up = dir;
-        MoveSteps(ref up, steps, ref x, ref y, w, h, false, checkEnemy, raw);
+        int dirCopy = dir;
+        MoveSteps(ref dirCopy, steps, ref x, ref y, w, h, false, checkEnemy, raw);
         return (x, y);
     }
 
@@ -410,7 +410,7 @@ internal sealed partial class ThexderGame
         foreach ((int id, string name) in players) NetPlayerJoined(id, name);
         NetMode = 3;
         PauseCount++;   // hold the local simulation until the host's segment lands
-        NetSend(1, (byte)5, static _ => { });
+        NetSend(NetHostId, MsgRequestSetup, static _ => { });
     }
 
     public void NetPlayerJoined(int id, string name)
@@ -442,7 +442,7 @@ internal sealed partial class ThexderGame
         {
             // Only the host sends before leaving, and the send must happen before NetReset drops
             // netLink.
-            NetSend(0, (byte)1, static _ => { });
+            NetSend(0, MsgSessionOver, static _ => { });
         }
         NetReset();
     }
@@ -515,7 +515,7 @@ internal sealed partial class ThexderGame
         if ((NetMode is 1 or 2) && !string.IsNullOrWhiteSpace(text))
         {
             string line = text.Length > 80 ? text[..80] : text;
-            NetSend(to, 4, w => w.Write(line));
+            NetSend(to, MsgChat, w => w.Write(line));
         }
     }
 
@@ -550,7 +550,7 @@ internal sealed partial class ThexderGame
         foreach (EnemyRecord e in Enemies) { e.State = 0; e.Type = 6; }
         foreach (LevelObject o in Objects) o.Kind = 0;
         // Fifty zero bytes blank a platform or pool enemy record. Object records are 18 bytes.
-        foreach (EnemyRecord p2 in Platforms) p2.Read(new byte[50]);
+        foreach (EnemyRecord platform in Platforms) platform.Read(new byte[50]);
         foreach (EnemyRecord o in netEnemyPool) o.Read(new byte[50]);
         foreach (LevelObject o in netObjPool) o.Read(new byte[18]);
 
@@ -561,30 +561,30 @@ internal sealed partial class ThexderGame
         for (int f = 0; f < 2; f++)
         {
             encs[f] = Enumerable.Range(0, EnemyCount).Select(i => Record<EnemyRecord>(seg[f].Enemies, i, 50)).ToArray();
-            objs[f] = Enumerable.Range(0, EnemyCount).Select(i => Record<LevelObject>(seg[f].Objects, i, 18)).ToArray();
-            plats[f] = Enumerable.Range(0, NetEnemySlots).Select(i => Record<EnemyRecord>(seg[f].Platforms, i, 50)).ToArray();
+            objs[f] = Enumerable.Range(0, 100).Select(i => Record<LevelObject>(seg[f].Objects, i, 18)).ToArray();
+            plats[f] = Enumerable.Range(0, 30).Select(i => Record<EnemyRecord>(seg[f].Platforms, i, 50)).ToArray();
         }
 
         var picked = new List<int>();
         int eIdx = 1, oIdx = 0, pIdx = 0;
-        for (int p1 = 0; p1 < 16; p1++)
+        for (int slot = 0; slot < 16; slot++)
         {
-            int v;
+            int block;
             // Draws from 0-31 without repeats, so 16 of the 32 blocks are each used once. Only 16
             // are taken, so a fresh value always exists.
-            do { v = Random.Next() & 31; } while (picked.Contains(v));
-            picked.Add(v);
-            // Destination slots run eight across and two down. For p1 = 11, dstX = 3 * 40 = 120
+            do { block = Random.Next() & 31; } while (picked.Contains(block));
+            picked.Add(block);
+            // Destination slots run eight across and two down. For slot = 11, dstX = 3 * 40 = 120
             // and dstY = ViewHeightCells.
-            int dstX = (p1 & 7) * 40, dstY = p1 < 8 ? 0 : ViewHeightCells;
+            int dstX = (slot & 7) * 40, dstY = slot < 8 ? 0 : ViewHeightCells;
             // Values 16-31 come from the second segment file. blk uses the same eight-across,
             // two-down layout in the source map.
-            int file = v >= 16 ? 1 : 0, blk = v & 15;
+            int file = block >= 16 ? 1 : 0, blk = block & 15;
             int srcX = (blk & 7) * 40, srcY = blk < 8 ? 0 : ViewHeightCells;
             // Coordinates are taken as 16-bit, so a value that wrapped below zero becomes large
             // and falls outside. The test accepts the 40x34 source block: x offsets 0-39 and y
             // offsets 0-33.
-            bool InBlock(int x, int id) => (ushort)x - srcX is >= 0 and <= 39 && (ushort)id - srcY is >= 0 and <= 33;
+            bool InBlock(int x, int y) => (ushort)x - srcX is >= 0 and <= 39 && (ushort)y - srcY is >= 0 and <= 33;
 
             // Both maps are 320 cells wide with four bytes per cell, so each row of a block is one
             // 160-byte copy.
@@ -604,7 +604,7 @@ internal sealed partial class ThexderGame
                     eIdx++;
                 }
             // Objects start at 0, so this pool takes up to 100.
-            for (int i = 0; i < EnemyCount && oIdx <= 99; i++)
+            for (int i = 0; i < 100 && oIdx <= 99; i++)
             {
                 LevelObject o = objs[file][i];
                 if (!InBlock(o.X, o.Y)) continue;
@@ -658,12 +658,12 @@ internal sealed partial class ThexderGame
         }
 
         int pickObjs = Math.Min(oIdx, 60);
-        int avail2 = Enumerable.Range(0, oIdx).Count(k => netObjPool[k].Kind != 0);
-        for (int k = 0; k < pickObjs && k < avail2; )
+        int availObjects = Enumerable.Range(0, oIdx).Count(k => netObjPool[k].Kind != 0);
+        for (int k = 0; k < pickObjs && k < availObjects; )
         {
             int r = Random.Next() % oIdx;
             // Kind 42 marks a picked object. A rejected draw retries without advancing k, and k <
-            // avail2 ends the loop before the live objects run out.
+            // availObjects ends the loop before the live objects run out.
             if (netObjPool[r].Kind is 0 or 42) continue;
             Objects[k].CopyFrom(netObjPool[r]);
             netObjPool[r].Kind = 42;
@@ -682,8 +682,8 @@ internal sealed partial class ThexderGame
                 extra++;
             }
         }
-        // NetTick restores or removes the first EnemyCount objects according to this flag.
-        for (int k = 0; k < EnemyCount; k++) netObjPresent[k] = Objects[k].Kind != 0;
+        // NetTick restores or removes the first 100 objects according to this flag.
+        for (int k = 0; k < 100; k++) netObjPresent[k] = Objects[k].Kind != 0;
 
         Header.TileSheet = Random.Next() % 9;
         Header.Background = Random.Next() % 51;
@@ -707,8 +707,8 @@ internal sealed partial class ThexderGame
         Header.ExitOpen = 0;
         pl.Facing = 2;
         pl.Score = 0;
-        pl.Energy = EnemyCount;
-        pl.MaxEnergy = EnemyCount;
+        pl.Energy = 100;
+        pl.MaxEnergy = 100;
         HudFullRedraw = true;
         NetRespawn(instant: true);
     }
@@ -754,7 +754,7 @@ internal sealed partial class ThexderGame
         else
         {
             // Marks at the old position are erased before the player moves.
-            EraseMarks(pl.X, pl.Y, ThexderGame.FormW[pl.Form], ThexderGame.FormH[pl.Form]);
+            EraseMarks(pl.X, pl.Y, FormW[pl.Form], FormH[pl.Form]);
             pl.X = spawn.X;
             pl.Y = spawn.Y;
         }
@@ -818,7 +818,7 @@ internal sealed partial class ThexderGame
 
         // Objects present in the pool are put back on the map and marked;
         // absent ones are taken off.
-        for (int i = 0; i < EnemyCount; i++)
+        for (int i = 0; i < 100; i++)
         {
             LevelObject o = Objects[i];
             // An object flagged present but with Kind 0 is rebuilt from the pool and written back.

@@ -8,7 +8,7 @@ namespace Thexder.Core.Game;
 internal sealed partial class ThexderGame
 {
     /// <summary>
-    ///     Scripted input for the attract-mode demo (ports DemoInput). Returns true when a
+    ///     Scripted input for the attract-mode demo. Returns true when a
     ///     script step was consumed, false when there is no script or the script has ended.
     /// </summary>
     private bool DemoInput()
@@ -140,7 +140,7 @@ internal sealed partial class ThexderGame
     }
 
     /// <summary>
-    ///     Scripted fire for the attract-mode demo (DemoFire). Returns true and consumes the
+    ///     Scripted fire for the attract-mode demo. Returns true and consumes the
     ///     step when the script calls for a shot.
     /// </summary>
     private bool DemoFire()
@@ -184,7 +184,7 @@ internal sealed partial class ThexderGame
     }
 
     /// <summary>
-    ///     Ports EnemyTypeLoad, including the flying sphinx's pairing onto slot 26.
+    ///     Loads or unloads an enemy type, including the flying sphinx's pairing onto slot 26.
     /// </summary>
     private void EnemyTypeLoad(int id, bool load)
     {
@@ -368,8 +368,6 @@ internal sealed partial class ThexderGame
         }
     }
 
-// ------------------------------ pass 1: think ------------------------------
-
     /// <summary>Cell of an enemy: its pending move clamped to the map, else its current cell.</summary>
     private (int X, int Y) EnemyCell(int i)
     {
@@ -439,9 +437,6 @@ internal sealed partial class ThexderGame
     private int EnemyPlayerCenterX => (ushort)((FormW[Player.Form] >> 1) + Player.X);
     private int EnemyPlayerCenterY => (ushort)((FormH[Player.Form] >> 1) + Player.Y);
 
-// ------------------------------ pass 2: draw ------------------------------
-
-
     private void EnemyPlaySound(int id, int x, int y)
     {
         Sounds.PlayPositional(id, x, y, Player.X, Player.Y);
@@ -501,20 +496,20 @@ internal sealed partial class ThexderGame
             var dir = r.Dir;
             var newX = x;
             var newY = y;
-            var pcx = (ushort)((w >> 1) + x);
+            var cx = (ushort)((w >> 1) + x);
             // The centre row is max(h / 2, h - 3). For h = 10 that is 7, for h = 4 it is 2.
-            var pcy = h >> 1;
-            if (pcy <= h - 3)
+            var cy = h >> 1;
+            if (cy <= h - 3)
             {
-                pcy = h - 3;
+                cy = h - 3;
             }
 
             if (LevelGfxReady)
             {
                 // Out of range the enemy gets no AI and no pending move, and an attack latch is
                 // dropped.
-                if (Math.Abs(pcx - EnemyPlayerCenterX) > halfW ||
-                    Math.Abs((ushort)(pcy + y) - EnemyPlayerCenterY) > range)
+                if (Math.Abs(cx - EnemyPlayerCenterX) > halfW ||
+                    Math.Abs((ushort)(cy + y) - EnemyPlayerCenterY) > range)
                 {
                     if (r.AtkLatch != 0)
                     {
@@ -734,21 +729,21 @@ internal sealed partial class ThexderGame
         else if ((f & 8) != 0)
         {
             sprite = type.SprTurn;
-            var doneT = false;
+            var turnDone = false;
             if ((dir & 1) == 0)
             {
                 frame = (frame + 1) & 0xffff;
                 if (type.TurnFrames * 2 - 1 <= frame)
                 {
-                    doneT = true;
+                    turnDone = true;
                 }
             }
             else if (frame == 0 || (frame = (frame - 1) & 0xffff) == 0)
             {
-                doneT = true;
+                turnDone = true;
             }
 
-            if (doneT)
+            if (turnDone)
             {
                 r.Flags = f & ~8;
             }
@@ -912,17 +907,17 @@ internal sealed partial class ThexderGame
             }
             else if (r.Type == 27)
             {
-                var frame2 = drawFrame;
-                var spr2 = sprite;
+                var leftPieceFrame = drawFrame;
+                var leftPieceSprite = sprite;
                 if (facingLeft)
                 {
-                    frame2 = 0;
-                    spr2 = type.SprFlinchL;
+                    leftPieceFrame = 0;
+                    leftPieceSprite = type.SprFlinchL;
                 }
 
                 // Type 27 is drawn in two parts: a 5-cell-wide left piece that can change sprite,
                 // and the rest from SprL at frame 0.
-                EnemyDraw(spr2, drawX, drawY, 5, drawH, frame2, lut);
+                EnemyDraw(leftPieceSprite, drawX, drawY, 5, drawH, leftPieceFrame, lut);
                 EnemyDraw(type.SprL, drawX + 5, drawY, drawW - 5, drawH, 0, lut);
             }
             else
@@ -1126,7 +1121,7 @@ internal sealed partial class ThexderGame
         return frame;
     }
 
-    /// <summary>Ports EnemyPrimusWalkerDefeated: turns the player, or resets it to walker form.</summary>
+    /// <summary>Turns the player, or resets it to walker form.</summary>
     private void EnemyPrimusWalkerDefeated()
     {
         // In both branches StateFlags gets bit 64. Form 0 starts a turn; other forms are reset
@@ -1311,7 +1306,7 @@ internal sealed partial class ThexderGame
     private bool EnemyAttackDecide(EnemyRecord r, EnemyType type)
     {
         // The roll is taken before the type 42 early return, so every call uses one random draw.
-        var taunt = Random.Next();
+        var roll = Random.Next();
         if (r.Type == 42 && (r.Flags & 0x10) != 0)
         {
             return false;
@@ -1328,7 +1323,7 @@ internal sealed partial class ThexderGame
                 return true;
             }
 
-            if (r.AtkCooldown == 0 && r.AtkCount < 3 && taunt < a.Chance * 327)
+            if (r.AtkCooldown == 0 && r.AtkCount < 3 && roll < a.Chance * 327)
             {
                 r.AtkIdx = 0;
                 r.AtkCount = (r.AtkCount + 1) & 0xff;
@@ -1339,11 +1334,11 @@ internal sealed partial class ThexderGame
         {
             if (r.AtkCooldown == 0 && r.AtkCount < 3)
             {
-                if (taunt < type.Attacks[0].Chance * 327)
+                if (roll < type.Attacks[0].Chance * 327)
                 {
                     // The same roll picks attack 1 only if it also falls under attack 1's chance,
                     // so attack 1 is a subset of the attack-0 hit.
-                    r.AtkIdx = taunt < type.Attacks[1].Chance * 327 ? 1 : 0;
+                    r.AtkIdx = roll < type.Attacks[1].Chance * 327 ? 1 : 0;
                     r.AtkCount = (r.AtkCount + 1) & 0xff;
                     return true;
                 }

@@ -5,7 +5,7 @@ using Thexder.Core.Audio;
 namespace Thexder.Core.Game;
 
 /// <summary>
-/// One play of THEXDER: the <c>ThxMain.cpp</c> application driver (gameplay, level loading, scoring).
+/// Enemy moves and attacks, and the flow of a game: title, login, scoring, level transitions, menus and movies.
 /// </summary>
 internal sealed partial class ThexderGame
 {
@@ -173,7 +173,7 @@ internal sealed partial class ThexderGame
     private void EnemyFire(int index, EnemyRecord r, EnemyType type)
     {
         bool fire = false;
-        int aim = 127;
+        int aim = EnemyAimAtPlayer;
         int targetX = 0;
         int targetY = 0;
         // % 6 keeps the index inside the six weapon slots.
@@ -653,7 +653,7 @@ internal sealed partial class ThexderGame
         ShowIntroOrTitle();
     }
 
-    /// <summary>TwoEndCallBack between videos: first time plays the intro, afterwards the title screen.</summary>
+    /// <summary>Between videos: the first time plays the intro, afterwards the title screen.</summary>
     private void ShowIntroOrTitle()
     {
         if (IntroPending)
@@ -665,7 +665,7 @@ internal sealed partial class ThexderGame
             TitleScreen();
     }
 
-    /// <summary>SetUpTitleScreen: ends the session and shows the title screen.</summary>
+    /// <summary>Ends the session and shows the title screen.</summary>
     public void TitleScreen()
     {
         SessionActive = false;
@@ -688,7 +688,7 @@ internal sealed partial class ThexderGame
         ChooseMode();
     }
 
-    /// <summary>GameSelectProc: pick (or load) a saved game and start playing it.</summary>
+    /// <summary>Picks (or loads) a saved game and starts playing it.</summary>
     private bool GameSelect()
     {
         EndProcedural();
@@ -708,9 +708,9 @@ internal sealed partial class ThexderGame
             World = 1; Level = 1;
             LevelGfxReady = true;
             LoadLevel("W01L01.THL", true);
-            // A new game starts with energy, max energy and shield (item 1) all at EnemyCount.
-            Player.Weapon = 1; Player.Energy = EnemyCount; Player.MaxEnergy = EnemyCount;
-            Inv.Count[1] = EnemyCount;
+            // A new game starts with energy, max energy and shield (item 1) all at 100.
+            Player.Weapon = 1; Player.Energy = 100; Player.MaxEnergy = 100;
+            Inv.Count[1] = 100;
             SaveWorldStart();
             SaveSnapshot(false);
         }
@@ -763,15 +763,15 @@ internal sealed partial class ThexderGame
         // transition.
         if (Player.PlayState == PlayerState.Died && NetActive)
         {
-            deathBannerFrames = 0;          // NetDieNow: re-arm the respawn timer
-            Player.Energy = EnemyCount;
+            deathBannerFrames = 0;          // re-arms the respawn timer
+            Player.Energy = 100;
             NetRespawn(false);
             return;
         }
         if (Player.PlayState == PlayerState.Died)
         {
-            deathBannerFrames = 0;          // DieFrameCt = 0 re-arms the death timer
-            pendingTransition = 1;          // LevelTransitionProc below
+            deathBannerFrames = 0;          // re-arms the death timer
+            pendingTransition = 1;
             LevelTransition(false);
         }
         else if (Player.PlayState == PlayerState.Beat)
@@ -781,7 +781,7 @@ internal sealed partial class ThexderGame
         }
     }
 
-    /// <summary>ScoreScreen: after beating a level, show the score/bonus screen.</summary>
+    /// <summary>After beating a level, shows the score/bonus screen.</summary>
     public void ScoreScreen()
     {
         Player.PlayState = PlayerState.LevelOver;
@@ -813,7 +813,7 @@ internal sealed partial class ThexderGame
         host.ShowScoreButtons(true);
     }
 
-    /// <summary>ExposeFunc over the score window: repaints the score graphic.</summary>
+    /// <summary>Repaints the score graphic when the score window is exposed.</summary>
     public void RedrawScoreScreen()
     {
         if (Player.PlayState == PlayerState.LevelOver && scoreComputed)
@@ -895,16 +895,16 @@ internal sealed partial class ThexderGame
         World = 1; Level = 1;
         LoadLevel("W01L01.THL", true);
         ResetLevelStart(true);
-        Player.Energy = EnemyCount;
-        Player.MaxEnergy = EnemyCount;
-        Inv.Count[1] = EnemyCount;
+        Player.Energy = 100;
+        Player.MaxEnergy = 100;
+        Inv.Count[1] = 100;
         SaveWorldStart();
         SaveSnapshot(false);
         Player.PlayState = PlayerState.EndOfWorld2;
         PlayMovie("2w1.avi");
     }
 
-    /// <summary>EndGame: level transition proc.</summary>
+    /// <summary>Ends the level: goes on to the next one, restores the snapshot or restarts the world, then resumes play.</summary>
     public void LevelTransition(bool revert)
     {
         bool nextLevel = true;
@@ -924,7 +924,7 @@ internal sealed partial class ThexderGame
             }
             else if (Player.PlayState == PlayerState.Running)
             {
-                // CurrentLevelModified: restore the last snapshot, no level advance
+                // Restore the last snapshot, no level advance
                 if (LoadSnapshot(false))
                     nextLevel = false;
                 else
@@ -941,8 +941,8 @@ internal sealed partial class ThexderGame
             {
                 nextLevel = false;
                 if (Inv.Count[18] != 0) Inv.Count[18]--;
-                if (Player.Energy < EnemyCount) Player.Energy = EnemyCount;
-                if (Inv.Count[1] < EnemyCount) Inv.Count[1] = EnemyCount; // Shield
+                if (Player.Energy < 100) Player.Energy = 100;
+                if (Inv.Count[1] < 100) Inv.Count[1] = 100; // Shield
                 saveSnapshot = true;
             }
         }
@@ -955,12 +955,12 @@ internal sealed partial class ThexderGame
             LoadCurrentLevel();
             ResetLevelStart(true);
             // Editor play that was not running, or a missing snapshot, refills energy, max energy
-            // and shield to EnemyCount.
+            // and shield to 100.
             if ((!RealGame && playState != PlayerState.Running) || noData)
             {
-                Player.Energy = EnemyCount;
-                Player.MaxEnergy = EnemyCount;
-                Inv.Count[1] = EnemyCount;
+                Player.Energy = 100;
+                Player.MaxEnergy = 100;
+                Inv.Count[1] = 100;
             }
         }
         else
@@ -1072,9 +1072,9 @@ internal sealed partial class ThexderGame
         LevelTransition(false);
         if (!RealGame)
         {
-            Player.Energy = EnemyCount;
-            Player.MaxEnergy = EnemyCount;
-            Inv.Count[1] = EnemyCount;
+            Player.Energy = 100;
+            Player.MaxEnergy = 100;
+            Inv.Count[1] = 100;
         }
     }
 
@@ -1099,13 +1099,13 @@ internal sealed partial class ThexderGame
         LevelGfxReady = true;
         LoadLevel(path, false, level);
         ResetLevelStart(true);
-        Player.Energy = EnemyCount;
+        Player.Energy = 100;
         RealGame = false;
-        Player.MaxEnergy = EnemyCount;
-        Inv.Count[1] = EnemyCount;
+        Player.MaxEnergy = 100;
+        Inv.Count[1] = 100;
     }
 
-    /// <summary>SanctionLeaveGame(true, false): confirm "do you wish to save," then save and exit to the title screen.</summary>
+    /// <summary>Confirms "do you wish to save," then saves and exits to the title screen.</summary>
     public void MenuNewGame()
     {
         if (RealGame && SessionActive && host.AskYesNo("Do you wish to save this game?", "Thexder"))
@@ -1118,19 +1118,19 @@ internal sealed partial class ThexderGame
         ShowIntroOrTitle();
     }
 
-    /// <summary>SanctionLeaveGame(true, true): confirm, save if the player says so, and show the game select screen.</summary>
+    /// <summary>Confirms, saves if the player says so, and shows the game select screen.</summary>
     public void MenuChangeMode()
     {
         if (RealGame && SessionActive && Player.PlayState == PlayerState.Running
             && host.AskYesNo("Do you wish to save this game?", "Thexder"))
             SaveSnapshot(true);
         // The pause is held across the menu and the dialog.
-        PauseCount++;   // TWO_CHOOSEMODE pauses across the menu and the dialog
+        PauseCount++;
         HideScoreButtons();
         ChooseMode();
     }
 
-    /// <summary>SanctionLeaveGame: Thexder may exit right now (kiosk mode, no pending play state or no session).</summary>
+    /// <summary>The game may exit right now (kiosk mode, no pending play state or no session).</summary>
     public bool CanExit => KioskMode || Player.PlayState == PlayerState.Running || !SessionActive;
 
     public void SaveOnExit()
