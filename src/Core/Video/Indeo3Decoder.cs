@@ -257,7 +257,7 @@ internal sealed class Indeo3Decoder
 
         // One alt-quant byte for each of the 16 quantiser values. It is used only by modes 1 and
         // 4.
-        var altQuant = payload.Slice(AltQuantOffset, NullFrameDataSize);
+        var altQuant = payload.Slice(AltQuantOffset, 16);
         // Flags bit 9 chooses which of the two buffers this frame writes. The other buffer serves
         // as the motion reference.
         var displayBuffer = (flags >> BufferSelectShift) & 1;
@@ -1299,9 +1299,9 @@ internal sealed class Indeo3Decoder
         {
             // For example, v1 = 3 and v2 = -2 give -509. Added to pixels (10, 20) this yields (13,
             // 18).
-            Pairs[n] = (short)(v2 * MaxMotionVectors + v1);
+            Pairs[n] = (short)(v2 * 256 + v1);
             // For example, v1 = 1 and v2 = 2 give 0x02020101.
-            Quads[n] = (uint)(v2 * 0x0101_0000 + v1 * MaxMotionVectors + v1);
+            Quads[n] = (uint)(v2 * 0x0101_0000 + v1 * 256 + v1);
             n++;
         }
     }
@@ -1314,15 +1314,15 @@ internal sealed class Indeo3Decoder
     {
         private const int Shift = 16;
 
-        private static readonly int[] LumaTable = new int[MaxMotionVectors];
+        private static readonly int[] LumaTable = new int[256];
 
-        private static readonly int[] CrToR = new int[MaxMotionVectors];
+        private static readonly int[] CrToR = new int[256];
 
-        private static readonly int[] CrToG = new int[MaxMotionVectors];
+        private static readonly int[] CrToG = new int[256];
 
-        private static readonly int[] CbToG = new int[MaxMotionVectors];
+        private static readonly int[] CbToG = new int[256];
 
-        private static readonly int[] CbToB = new int[MaxMotionVectors];
+        private static readonly int[] CbToB = new int[256];
 
         private static readonly int[] NearWeight = [5, 7, 7, 5];
 
@@ -1330,7 +1330,7 @@ internal sealed class Indeo3Decoder
 
         static YuvToRgb()
         {
-            for (var value = 0; value < MaxMotionVectors; value++)
+            for (var value = 0; value < 256; value++)
             {
                 // The half-unit added to luma makes the later shift by 16 round to nearest instead
                 // of truncating.
