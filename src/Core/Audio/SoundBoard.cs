@@ -40,8 +40,7 @@ internal sealed class SoundBoard {
         // Seeding every channel with the construction time means channels 1 and 2 stay silent
         // until their interval has passed since construction. Channel 0 has no interval, so it is
         // unaffected.
-        long seeded = this.clock();
-        Array.Fill(channelLast, seeded);
+        Array.Fill(channelLast, this.clock());
     }
 
     /// <summary>The records, in id order.</summary>

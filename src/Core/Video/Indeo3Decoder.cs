@@ -985,8 +985,7 @@ internal sealed class Indeo3Decoder
                 {
                     // The first pair row: the even pixels of the source are doubled,
                     // and the top line is the average of the source and the line below.
-                    var even = DoubleEvenPixels(source);
-                    Fill64(b.Target, t + b.Pitch, b.Pitch, lines * 2 - 1, even);
+                    Fill64(b.Target, t + b.Pitch, b.Pitch, lines * 2 - 1, DoubleEvenPixels(source));
                     Write64(b.Target, t, Average64(Read64(b.Source, s), Read64(b.Target, t + b.Pitch)));
                 }
                 else
@@ -1020,8 +1019,7 @@ internal sealed class Indeo3Decoder
                 var source = Read64(b.Source, s);
                 if (firstBlockRow)
                 {
-                    var even = DoubleEvenPixels(source);
-                    Fill64(b.Target, t + b.Pitch, b.Pitch, 7, even);
+                    Fill64(b.Target, t + b.Pitch, b.Pitch, 7, DoubleEvenPixels(source));
                     Write64(b.Target, t, Average64(Read64(b.Source, s), Read64(b.Target, t + b.Pitch)));
                 }
                 else
