@@ -45,35 +45,35 @@ internal sealed class Skinner(Blueprint bp, WorldStyle style, ClassicLibrary lib
 
 			Part part = bp.Parts[bp.Owner[i]];
 
-			int god;
+			int tile;
 			switch (mat)
 			{
 				case Mat.Beam:
-					god = BeamTile(part, x, y);
+					tile = BeamTile(part, x, y);
 					break;
 				case Mat.Thin:
-					god = ThinTile(part, x, y);
+					tile = ThinTile(part, x, y);
 					break;
 				case Mat.Step:
 					{
 						// Alternating cells get the two different blocks.
 						bool hi = (y - part.Y & 1) == 0;
-						bool lt = (x - part.X & 1) == 0;
+						bool left = (x - part.X & 1) == 0;
 						// Parity counts from the part's corner, because & binds looser than -.
 						// With part.Y = 4, rows 4 and 6 take the top and row 5 takes the band.
 						int run = hi ? top : bottom;
-						god = lt ? Cap(style.LeftCap, run, run) : Cap(style.RightCap, run, run);
+						tile = left ? Cap(style.LeftCap, run, run) : Cap(style.RightCap, run, run);
 						break;
 					}
 				case Mat.Shoot:
-					god = shootTop;
+					tile = shootTop;
 					// Shoot bit on every cell.
 					cells[i * 4 + 2] |= 0x80;
 					break;
 				case Mat.Acid:
 					// The surface row uses 76–78 and deeper rows use 82–84, cycling with x; at x =
 					// 7 that gives 77 or 83.
-					god = (y == part.Y ? 76 : 82) + (x % 3);
+					tile = (y == part.Y ? 76 : 82) + (x % 3);
 					break;
 				case Mat.ConveyorLeft:
 				case Mat.ConveyorRight:
@@ -81,22 +81,22 @@ internal sealed class Skinner(Blueprint bp, WorldStyle style, ClassicLibrary lib
 						int run = mat == Mat.ConveyorRight ? 67 : 70;
 						// The left end takes run, the right end run + 2 and the middle run + 1. A
 						// single-cell conveyor counts as a left end.
-						god = bp.At(x - 1, y) != mat ? run : bp.At(x + 1, y) != mat ? run + 2 : run + 1;
+						tile = bp.At(x - 1, y) != mat ? run : bp.At(x + 1, y) != mat ? run + 2 : run + 1;
 						break;
 					}
 				case Mat.Slide:
 					// Same end and middle rule: 59 at the left end, 66 at the right end, 62
 					// between.
-					god = bp.At(x - 1, y) != mat ? 59 : bp.At(x + 1, y) != mat ? 66 : 62;
+					tile = bp.At(x - 1, y) != mat ? 59 : bp.At(x + 1, y) != mat ? 66 : 62;
 					break;
 				default:
-					god = MassTile(part, x, y);
+					tile = MassTile(part, x, y);
 					break;
 			}
 
 			// Only the tile byte is written; the other bytes keep what the caller put there, apart
 			// from the shoot bit.
-			cells[i * 4] = (byte)god;
+			cells[i * 4] = (byte)tile;
 		}
     }
 
@@ -163,7 +163,7 @@ internal sealed class Skinner(Blueprint bp, WorldStyle style, ClassicLibrary lib
 
     private int BottomFor(int top)
     {
-        return style.Below.TryGetValue(top, out TileOdds? graph) && !graph.IsEmpty ? graph.Top(20) : Odds(13).Top(20);
+        return style.Below.TryGetValue(top, out TileOdds? below) && !below.IsEmpty ? below.Top(20) : Odds(13).Top(20);
     }
 
     private static int Cap(Dictionary<int, TileOdds> caps, int run, int fallback)
@@ -171,12 +171,12 @@ internal sealed class Skinner(Blueprint bp, WorldStyle style, ClassicLibrary lib
 
     private int BeamTile(Part part, int x, int y)
     {
-		int god = PickTop(part.Id);
-		int under = Once(part.Id, 101, () => BottomFor(god));
+		int top = PickTop(part.Id);
+		int under = Once(part.Id, 101, () => BottomFor(top));
 
 		// The part's first row, and any cell with air directly above, show the top; all other
 		// cells show the band.
-		int band = (y == part.Y || bp.At(x, y - 1) == Mat.Air) ? god : under;
+		int band = (y == part.Y || bp.At(x, y - 1) == Mat.Air) ? top : under;
 		bool leftOpen = !bp.Solid(x - 1, y), rightOpen = !bp.Solid(x + 1, y);
 		// A cap is used only when exactly one side is open. Open on both sides or closed on both
 		// keeps the plain tile.
