@@ -150,10 +150,10 @@ internal sealed class Architect
             }
         }
         // Nominal floor line of each row; heights 13, 13, 15 give 15, 30, 47.
-        var geo = new int[rows];
+        var floorLine = new int[rows];
         for (int r = 0, top = TopBorder; r < rows; r++)
         {
-            geo[r] = top + heights[r];
+            floorLine[r] = top + heights[r];
             top += heights[r] + TopBorder;
         }
 
@@ -176,7 +176,7 @@ internal sealed class Architect
                 int top = r == 0 ? TopBorder : rooms[c, r - 1].FloorTop + thick[c, r - 1];
                 // At least MinClear rows of clearance; in the bottom row the map-edge clamp
                 // applies afterwards.
-                int floor = Math.Max(geo[r] + weave[c, r], top + MinClear);
+                int floor = Math.Max(floorLine[r] + weave[c, r], top + MinClear);
                 if (bottom)
                 {
                     floor = Math.Min(floor, bp.H - BottomBorder);
@@ -487,11 +487,11 @@ internal sealed class Architect
     {
         var (c, row) = end;
         // The end room pairs with the room above, or with the one below when it is in row 0.
-        int self = row > 0 ? row - 1 : row;
-        var upper = rooms[c, self]; var lower = rooms[c, self + 1];
+        int upperRow = row > 0 ? row - 1 : row;
+        var upper = rooms[c, upperRow]; var lower = rooms[c, upperRow + 1];
         // The floor between arena halves is never painted, so the link is dropped and BuildAscents
         // builds nothing through it.
-        south[c, self] = false;
+        south[c, upperRow] = false;
         upper.Arena = lower.Arena = true;
         lower.Top = upper.Top;
         // The lower half stands for the arena in Furnish, PlaceStartAndExit and Repair.
@@ -684,11 +684,11 @@ internal sealed class Architect
                 }
                 // Two columns per step, up to floor + 7 steps, plus one. Example: rise 12, floor 2
                 // gives min(12, 9) * 2 + 1 = 19.
-                int now = Math.Min(rise, 6 + floor + 1) * 2 + 1;
-                int carve = right ? sx + span - now : sx;
-                bp.Clear(carve, upper.FloorTop, now, floor);
+                int holeWidth = Math.Min(rise, 6 + floor + 1) * 2 + 1;
+                int carve = right ? sx + span - holeWidth : sx;
+                bp.Clear(carve, upper.FloorTop, holeWidth, floor);
                 lower.Busy.Add((sx - 2, sx + span + 2));
-                upper.Busy.Add((carve - 1, carve + now + 1));
+                upper.Busy.Add((carve - 1, carve + holeWidth + 1));
                 return true;
             }
         }
@@ -824,18 +824,18 @@ internal sealed class Architect
             }
             return;
         }
-        (double Weight, Action<Room> Build)[] menus =
+        (double Weight, Action<Room> Build)[] furniture =
         [
             (3, Platforms), (2, RaisedFloor), (2, StairsToGirder),
             (2, FloorBlock), (1.5, Hanger), (1, Partition), (1.4, Hazard)
         ];
-        var weights = menus.Select(f => f.Weight).ToList();
+        var weights = furniture.Select(f => f.Weight).ToList();
         // Piece count by weight, 0 to 3; 3 only in rooms wider than 44.
-        int strikes = rng.Weighted(0.15, 0.35, 0.35, room.W > 44 ? 0.15 : 0);
+        int pieces = rng.Weighted(0.15, 0.35, 0.35, room.W > 44 ? 0.15 : 0);
         int first = bp.Parts.Count;
-        for (int i = 0; i < strikes; i++)
+        for (int i = 0; i < pieces; i++)
         {
-            menus[rng.Weighted(weights)].Build(room);
+            furniture[rng.Weighted(weights)].Build(room);
         }
         furnished[room] = (first, bp.Parts.Count);
     }
@@ -898,11 +898,11 @@ internal sealed class Architect
                     return false;
             }
         }
-        var boss = bp.ArenaRoom ?? rooms[route[^1].C, route[^1].R];
+        var finalRoom = bp.ArenaRoom ?? rooms[route[^1].C, route[^1].R];
         if (!repairs.ContainsKey(-1))
         {
             repairs[-1] = 1;
-            Unfurnish(boss);
+            Unfurnish(finalRoom);
             return true;
         }
         return false;
@@ -1067,8 +1067,8 @@ internal sealed class Architect
         bool toRight = rng.Chance(0.5);
         for (int i = 0; i < height; i++)
         {
-            int slideX = toRight ? x + 2 * i : x + depth - 2 - 2 * i;
-            bp.Fill(slideX, room.FloorTop - 1 - i, 2, 2, Mat.Step, true);
+            int stepX = toRight ? x + 2 * i : x + depth - 2 - 2 * i;
+            bp.Fill(stepX, room.FloorTop - 1 - i, 2, 2, Mat.Step, true);
         }
         int deckX = toRight ? x + 2 * height : x;
         bp.Fill(deckX, room.FloorTop - height, width, 2, Mat.Beam);
@@ -1163,7 +1163,7 @@ internal sealed class Architect
     {
         // Four tries per remaining platform, shrinking as platforms land: 3 allow 12 tries, 8
         // after the first is placed.
-        for (int strikes = rng.Range(2, 4), tries = 0; strikes > 0 && tries < strikes * 4; tries++)
+        for (int remaining = rng.Range(2, 4), tries = 0; remaining > 0 && tries < remaining * 4; tries++)
         {
             int width = rng.Range(6, 14);
             int x = rng.Range(room.X + 4, room.Right - 4 - width);
@@ -1172,7 +1172,7 @@ internal sealed class Architect
             {
                 bool thin = rng.Chance(0.5);
                 bp.Fill(x, y, width, thin ? 1 : 2, thin ? Mat.Thin : Mat.Beam);
-                strikes--;
+                remaining--;
             }
         }
     }
