@@ -151,9 +151,9 @@ internal sealed class Walker
         // A position counts if its body overlaps the exit's 6 × 6 box.
         bool Hits(int form, int x, int y) => form switch
         {
-            0 => InBounds(x, y, 4, 6),
-            1 => InBounds(x, y, 5, 5),
-            _ => InBounds(x, y, 4, 3),
+            0 => OverlapsExit(x, y, 4, 6),
+            1 => OverlapsExit(x, y, 5, 5),
+            _ => OverlapsExit(x, y, 4, 3),
         };
         void Enter(int form, int x, int y)
         {
@@ -170,7 +170,7 @@ internal sealed class Walker
 
         // The overlap test is strict, so boxes that only touch don't count. With exitX = 10, a
         // 4-wide box at x = 4 misses.
-        bool InBounds(int x, int y, int bw, int bh) => x < exitX + 6 && exitX < x + bw
+        bool OverlapsExit(int x, int y, int bw, int bh) => x < exitX + 6 && exitX < x + bw
                                                     && y < exitY + 6 && exitY < y + bh;
 
         // Changing form: the first nearby offset with room for the change decides where every other
