@@ -95,18 +95,18 @@ internal sealed class ClassicLibrary
                 // tables.
                 if ((cells[off + 3] & 0x80) != 0)
                 {
-                    style.BackgroundTiles.Add((byte)tile, 1);
+                    style.BackgroundTiles.Add(tile, 1);
                     continue;
                 }
 
                 if ((cells[off + 3] & 0x40) == 0)
                 {
-                    style.SolidTiles.Add((byte)tile, 1);
+                    style.SolidTiles.Add(tile, 1);
                 }
 
                 if ((cells[off + 2] & 0x80) != 0)
                 {
-                    style.ShootTiles.Add((byte)tile, 1);
+                    style.ShootTiles.Add(tile, 1);
                 }
 
                 // Only structure tiles without the 0x80 flag in byte 2 teach shapes, so shootable
@@ -117,26 +117,26 @@ internal sealed class ClassicLibrary
                 }
 
                 int shape = ShapeOf((cx, cy) => Visible(cells, cx, cy), x, y);
-                style.Shape[shape].Add((byte)tile, 1);
-                global[shape].Add((byte)tile, 1);
+                style.Shape[shape].Add(tile, 1);
+                global[shape].Add(tile, 1);
                 // Shape 7 is open only above and 13 is open only below. This records which tile
                 // sits under a top piece when the cell beneath is a bottom piece. The y guard
                 // keeps the read one row down inside the plate.
                 if (shape == 7 && y + 1 < h && ShapeOf((cx, cy) => Visible(cells, cx, cy), x, y + 1) == 13)
                 {
-                    Odds(style.Below, (byte)tile).Add(cells[off + w * 4], 1);
+                    Odds(style.Below, tile).Add(cells[off + w * 4], 1);
                 }
 
                 // Open on the left but closed on the right marks the left end of a run, keyed by
                 // the tile to its right. The x guard keeps that neighbour in the same row.
                 if ((shape & 5) == 4 && x + 1 < w)
                 {
-                    Odds(style.LeftCap, cells[off + 4]).Add((byte)tile, 1);
+                    Odds(style.LeftCap, cells[off + 4]).Add(tile, 1);
                 }
 
                 if ((shape & 5) == 1 && x > 0)
                 {
-                    Odds(style.RightCap, cells[off - 4]).Add((byte)tile, 1);
+                    Odds(style.RightCap, cells[off - 4]).Add(tile, 1);
                 }
             }
         }
@@ -234,7 +234,6 @@ internal sealed class ClassicLibrary
                 var enemies = EnemyRecord.ReadArray(file.Enemies, 100);
 
                 var levelBodies = lib.LevelEnemies[(world, level)] = [];
-                var bodies = levelBodies;
                 var levelItems = lib.LevelItems[(world, level)] = [];
                 EnemyRecord? boss = null;
                 for (int s = 1; s < enemies.Length; s++)   // slot 0 is the player
@@ -281,13 +280,13 @@ internal sealed class ClassicLibrary
                     votes[(int)perch]++;
                     // This one copy is shared by Instances, AnyInstances and LevelEnemies, so
                     // changing it changes all three.
-                    var flown = new EnemyRecord();
-                    flown.CopyFrom(t);
+                    var instance = new EnemyRecord();
+                    instance.CopyFrom(t);
                     List<(EnemyRecord, Perch)> list = lib.Instances.TryGetValue((world, t.Type), out List<(EnemyRecord, Perch)>? listed) ? listed : lib.Instances[(world, t.Type)] = [];
-                    list.Add((flown, perch));
+                    list.Add((instance, perch));
                     List<(EnemyRecord, Perch)> all = lib.AnyInstances.TryGetValue(t.Type, out List<(EnemyRecord, Perch)>? any) ? any : lib.AnyInstances[t.Type] = [];
-                    all.Add((flown, perch));
-                    bodies.Add((flown, perch));
+                    all.Add((instance, perch));
+                    levelBodies.Add((instance, perch));
                 }
 
                 if (boss is not null)
