@@ -94,10 +94,10 @@ internal sealed class Populator
         var stands = walker.Stands;
         if (stands.Count == 0) return;
         var wanted = new List<(int type, int amount)>();
-        var counts = lib.ItemsAt(req.World, req.Level, req.Difficulty).Where(i => i.Type != EnergyCell).ToList();
+        var items = lib.ItemsAt(req.World, req.Level, req.Difficulty).Where(i => i.Type != EnergyCell).ToList();
         // The lower difficulties carry a little more
         double density = Area * (req.Difficulty <= 1 ? 1.10 : 1.0);
-        foreach (var item in counts)
+        foreach (var item in items)
             for (int times = (int)density + (rng.NextDouble() < density - (int)density ? 1 : 0), n = 0; n < times; n++)
                 wanted.Add((item.Type, item.Amount));
         // A short level never carries too little of what the ship is made of
@@ -171,16 +171,16 @@ internal sealed class Populator
     private void StoreRoom(Room room)
     {
         // What a vault holds, in the rooms the classic maps keep things in
-        var counts = lib.ItemsAt(req.World, req.Level, req.Difficulty)
+        var items = lib.ItemsAt(req.World, req.Level, req.Difficulty)
             .Where(i => i.Type != EnergyCell && i.Type != 1).ToList();
         // One entry stands for all the extra cells; extraCells limits how many actually get
         // placed.
-        if (extraCells > 0) counts.Add(new ItemInstance(EnergyCell, 1, 0));
-        if (counts.Count == 0) return;
+        if (extraCells > 0) items.Add(new ItemInstance(EnergyCell, 1, 0));
+        if (items.Count == 0) return;
         // Two to four picks, both ends included.
         for (int k = rng.Range(2, 4), n = 0; n < k; n++)
         {
-            var item = counts[rng.Next(counts.Count)];
+            var item = items[rng.Next(items.Count)];
             int type = item.Type, amount = item.Amount;
             if (type == EnergyCell)
             {
