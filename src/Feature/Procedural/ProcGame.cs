@@ -113,13 +113,13 @@ internal sealed class ProcGame : IProceduralGame
     public void RestoreInto(ThexderGame game)
     {
         var start = game.ProcWorldStart;
-        var shared = Settings.WorldStart;
+        var saved = Settings.WorldStart;
         // With fewer than three saved values the ship starts fresh.
-        if (shared is { Length: >= 3 })
+        if (saved is { Length: >= 3 })
         {
-            start.Weapon = shared[0];
-            start.Energy = shared[1];
-            start.MaxEnergy = shared[2];
+            start.Weapon = saved[0];
+            start.Energy = saved[1];
+            start.MaxEnergy = saved[2];
             if (Settings.Inventory != null)
             {
                 var bytes = Convert.FromBase64String(Settings.Inventory);
