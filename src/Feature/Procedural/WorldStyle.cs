@@ -47,8 +47,8 @@ internal sealed class WorldStyle
     public Dictionary<int, int> Roster { get; } = [];
 
     public List<EnemyRecord> Bosses { get; } = [];
-    /// <summary>Item type: (drop weight, difficulty flags).</summary>
-    public Dictionary<int, (double Weight, int DiffFlags)> Items { get; } = [];
+    /// <summary>Item type: (drop weight, usual amount).</summary>
+    public Dictionary<int, (double Weight, int Amount)> Items { get; } = [];
     /// <summary>
     /// Background and solid counts are summed, so 12 + 8 meets the default threshold of 20.
     /// </summary>
