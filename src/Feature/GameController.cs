@@ -97,7 +97,7 @@ internal sealed class GameController : IGameHost, IDisposable
     {
         var game = Game;
         if (!Settings.SmoothMotion || Minimized || !game.SceneValid || !game.SessionActive
-            || game.Player.PlayState != 0 || game.MoviePlaying)
+            || game.Player.PlayState != PlayerState.Running || game.MoviePlaying)
             return false;
         if (SmoothFrame.Width != game.ViewWidthPx || SmoothFrame.Height != game.ViewHeightPx)
             SmoothFrame = new(game.ViewWidthPx, game.ViewHeightPx);
@@ -182,7 +182,7 @@ internal sealed class GameController : IGameHost, IDisposable
         Game.Input.SetKey(vk, down);
         // There are 19 actions. Negative or out-of-range bindings are ignored, and a key bound to
         // several actions drives all of them.
-        for (int i = 0; i < 19; i++)
+        for (int i = 0; i < GameInput.ActionCount; i++)
         {
             int binding = Game.KeyBindings[i];
             if (binding >= 0 && binding < KeyTable.Length && KeyTable[binding] == vk)

@@ -986,7 +986,7 @@ internal sealed class Architect
         // A thin platform is one LedgeRise up, a thick one 8; rooms under 14 rows always get thin
         // ones.
         bool thin = rise < 14 || rng.Chance(0.4);
-        int y = room.FloorTop - (thin ? 7 : 8);
+        int y = room.FloorTop - (thin ? LedgeRise : 8);
         if (!bp.AreaIs(x - 1, y - (TopJump - 2), width + 2, TopJump, Mat.Air))
         {
             return;

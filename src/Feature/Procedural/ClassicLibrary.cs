@@ -42,12 +42,12 @@ internal sealed class ClassicLibrary
     /// </summary>
     private static bool Visible(byte[] cells, int x, int y)
     {
-        if (x < 0 || y < 0 || x >= 320 || y >= 68)
+        if (x < 0 || y < 0 || x >= LevelFile.MapWidth || y >= LevelFile.MapHeight)
         {
             return true;
         }
 
-        int off = (y * 320 + x) * 4;
+        int off = (y * LevelFile.MapWidth + x) * 4;
         return cells[off] != 0 && (cells[off + 3] & 0x80) == 0;
     }
 
@@ -56,12 +56,12 @@ internal sealed class ClassicLibrary
     /// </summary>
     private static bool Solid(byte[] cells, int x, int y)
     {
-        if (x < 0 || y < 0 || x >= 320 || y >= 68)
+        if (x < 0 || y < 0 || x >= LevelFile.MapWidth || y >= LevelFile.MapHeight)
         {
             return true;
         }
 
-        int off = (y * 320 + x) * 4;
+        int off = (y * LevelFile.MapWidth + x) * 4;
         return cells[off] != 0 && (cells[off + 3] & (0x80 | 0x40)) == 0;
     }
 
@@ -78,8 +78,8 @@ internal sealed class ClassicLibrary
     /// </summary>
     private static void LearnTiles(WorldStyle style, TileOdds[] global, byte[] cells)
     {
-        const int w = 320;
-        const int h = 68;
+        const int w = LevelFile.MapWidth;
+        const int h = LevelFile.MapHeight;
         for (int y = 0; y < h; y++)
         {
             for (int x = 0; x < w; x++)
@@ -231,7 +231,7 @@ internal sealed class ClassicLibrary
 
                 byte[] cells = file.Cells;
                 LearnTiles(style, lib.GlobalShape, cells);
-                var enemies = EnemyRecord.ReadArray(file.Enemies, 100);
+                var enemies = EnemyRecord.ReadArray(file.Enemies, LevelFile.EnemyCount);
 
                 var levelBodies = lib.LevelEnemies[(world, level)] = [];
                 var levelItems = lib.LevelItems[(world, level)] = [];
@@ -240,7 +240,7 @@ internal sealed class ClassicLibrary
                 {
                     EnemyRecord t = enemies[s];
                     // Only records in state 1 with a type below 56 are taken.
-                    if (t.State != 1u || t.Type >= 56)
+                    if (t.State != EnemyRecord.Alive || t.Type >= EnemyTypeTable.Count)
                     {
                         continue;
                     }
@@ -299,13 +299,13 @@ internal sealed class ClassicLibrary
                     }
                 }
 
-                EnemyRecord[] plates = EnemyRecord.ReadArray(file.Platforms, 30);
+                EnemyRecord[] plates = EnemyRecord.ReadArray(file.Platforms, LevelFile.PlatformCount);
                 for (int p = 0; p < plates.Length; p++)
                 {
                     EnemyRecord t = plates[p];
                     // Platforms count when their state is anything but 0, unlike enemies, which
                     // need state 1.
-                    if (t.State == 0u)
+                    if (t.State == EnemyRecord.Free)
                     {
                         continue;
                     }
@@ -319,11 +319,11 @@ internal sealed class ClassicLibrary
                 }
 
                 // The objects block is read as 100 records of 18 bytes each.
-                for (int o = 0; o < 100; o++)
+                for (int o = 0; o < LevelFile.ObjectCount; o++)
                 {
                     var rec = new LevelObject();
-                    rec.Read(file.Objects.AsSpan(o * 18, 18));
-                    if (rec.Kind != 1 || rec.Type is 19 or 26)
+                    rec.Read(file.Objects.AsSpan(o * LevelFile.ObjectRecordSize, LevelFile.ObjectRecordSize));
+                    if (rec.Kind != LevelObject.KindPickup || rec.Type is ItemType.Transporter or ItemType.PlatformSwitch)
                     {
                         continue;
                     }

@@ -102,8 +102,8 @@ internal sealed class Populator
                 wanted.Add((item.Type, item.Amount));
         // A short level never carries too little of what the ship is made of
         int floors = System.Math.Max(1, (int)System.Math.Round(Area));
-        while (wanted.Count(p => p.type == 21) < 2 * floors) wanted.Add((21, 25));
-        while (wanted.Count(p => p.type == 1) < 2 * floors) wanted.Add((1, 25));
+        while (wanted.Count(p => p.type == ItemType.Charge) < 2 * floors) wanted.Add((ItemType.Charge, 25));
+        while (wanted.Count(p => p.type == ItemType.Laser) < 2 * floors) wanted.Add((ItemType.Laser, 25));
         // Shuffled so the types that come last in the list aren't always the ones squeezed out
         // when space runs short.
         rng.Shuffle(wanted);
@@ -172,7 +172,7 @@ internal sealed class Populator
     {
         // What a vault holds, in the rooms the classic maps keep things in
         var items = lib.ItemsAt(req.World, req.Level, req.Difficulty)
-            .Where(i => i.Type != EnergyCell && i.Type != 1).ToList();
+            .Where(i => i.Type != EnergyCell && i.Type != ItemType.Laser).ToList();
         // One entry stands for all the extra cells; extraCells limits how many actually get
         // placed.
         if (extraCells > 0) items.Add(new ItemInstance(EnergyCell, 1, 0));
@@ -254,7 +254,7 @@ internal sealed class Populator
     {
         var record = new EnemyRecord();
         record.CopyFrom(template);
-        record.State = 1;
+        record.State = EnemyRecord.Alive;
         record.X = x;
         record.Y = y;
         record.W = w;

@@ -124,7 +124,7 @@ internal sealed class ProcGame : IProceduralGame
             {
                 var bytes = Convert.FromBase64String(Settings.Inventory);
                 // Save always writes exactly 264 bytes; anything shorter is ignored.
-                if (bytes.Length >= 264) start.Inventory.Read(bytes);
+                if (bytes.Length >= Inventory.ByteSize) start.Inventory.Read(bytes);
             }
         }
         else start.Energy = 0; // gives you the start-of-game ship
@@ -203,7 +203,7 @@ internal sealed class ProcGame : IProceduralGame
         Settings.Started = true;
         var start = game.ProcWorldStart;
         Settings.WorldStart = [start.Weapon, start.Energy, start.MaxEnergy];
-        var inventory = new byte[264];
+        var inventory = new byte[Inventory.ByteSize];
         start.Inventory.Write(inventory);
         Settings.Inventory = Convert.ToBase64String(inventory);
         Write();

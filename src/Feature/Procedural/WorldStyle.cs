@@ -22,7 +22,7 @@ internal sealed class WorldStyle
     public int TileSheet { get; set; }
     public int[] Backgrounds { get; } = new int[5];
 
-    public byte[] PlayerRecord { get; set; } = new byte[66];
+    public byte[] PlayerRecord { get; set; } = new byte[PlayerState.RecordSize];
     public double EnemiesPerLevel { get; set; }
     public double PlatformsPerLevel { get; set; }
 
