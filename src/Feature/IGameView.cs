@@ -23,7 +23,7 @@ namespace Thexder.Feature
         /// <summary>
         /// ChooseGame may return null, unlike ChooseDifficulty, which always yields a value.
         /// </summary>
-        int? ChooseGame(System.Collections.Generic.IReadOnlyList<(string Plane, string Caption)> rows, int preselect);
+        int? ChooseGame(System.Collections.Generic.IReadOnlyList<(string Name, string Caption)> rows, int preselect);
 
         int ChooseDifficulty(System.Collections.Generic.IReadOnlyList<string> names, int current);
 

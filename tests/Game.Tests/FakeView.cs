@@ -19,7 +19,7 @@ internal sealed class FakeView : IGameView
 
     public IReadOnlyList<string> Players = [];
     public string? LastPlayer;
-    public IReadOnlyList<(string Plane, string Caption)> GameRows = [];
+    public IReadOnlyList<(string Name, string Caption)> GameRows = [];
     public readonly List<string> Questions = new();
     public bool ScoreButtons;
     public (int World, int Level) HallOfFame;
@@ -61,7 +61,7 @@ internal sealed class FakeView : IGameView
 
     public void ShowMessage(string text, string caption) => Calls.Add(nameof(ShowMessage));
 
-    public int? ChooseGame(IReadOnlyList<(string Plane, string Caption)> rows, int preselect)
+    public int? ChooseGame(IReadOnlyList<(string Name, string Caption)> rows, int preselect)
     {
         Calls.Add(nameof(ChooseGame));
         GameRows = rows;
