@@ -6,7 +6,7 @@ namespace Thexder.Feature;
 /// <summary>What the game does while nobody is playing: cycles the thirty scripted demos,
 /// each after its five-second title card.</summary>
 /// <remarks>
-/// HOSTED, NOT IN CORE: this timing is tied to the frame timer. The game core only exposes the
+/// This timing is tied to the frame timer. The game core only exposes the
 /// three entry points it uses — <see cref="ThexderGame.KioskInit"/>,
 /// <see cref="ThexderGame.StartDemo"/> and the <see cref="ThexderGame.DemoMode"/> flag.
 /// </remarks>
@@ -160,18 +160,18 @@ internal sealed class DemoLoop
         // A bitmap without a palette falls back to a default Palette.
         var palette = (image.Palette ?? new Palette()).Colors;
         // Four bytes per pixel, so a 320 × 200 card takes 256,000 bytes.
-        var argb = new byte[image.Width * image.Height * 4];
+        var bgra = new byte[image.Width * image.Height * 4];
 
         for (var i = 0; i < image.Pixels.Length; i++)
         {
             // Each palette entry is written little-endian, so a 0xAARRGGBB value lands in memory
             // as B, G, R, A.
             System.Buffers.Binary.BinaryPrimitives.WriteUInt32LittleEndian(
-                argb.AsSpan(i * 4),
+                bgra.AsSpan(i * 4),
                 palette[image.Pixels[i]]);
         }
 
-        view.ShowDemoCard(argb, image.Width, image.Height);
+        view.ShowDemoCard(bgra, image.Width, image.Height);
         return true;
     }
 }
