@@ -23,11 +23,11 @@ internal sealed class ScreenPresenter
         bool recreated = false;
         // A zero-sized region still yields a 1×1 bitmap, because a WriteableBitmap needs a
         // positive size.
-        int cellX = Math.Max(1, region.Width), cellY = Math.Max(1, region.Height);
-        if (bitmap is null || bitmap.PixelWidth != cellX || bitmap.PixelHeight != cellY)
+        int width = Math.Max(1, region.Width), height = Math.Max(1, region.Height);
+        if (bitmap is null || bitmap.PixelWidth != width || bitmap.PixelHeight != height)
         {
             // Returning true tells the caller to rebind the new bitmap.
-            bitmap = new(cellX, cellY, 96, 96, PixelFormats.Bgra32, null);
+            bitmap = new(width, height, 96, 96, PixelFormats.Bgra32, null);
             recreated = true;
         }
         bitmap.Lock();
@@ -39,7 +39,7 @@ internal sealed class ScreenPresenter
             var table = palette.Colors;
             byte[] pixels = frame.Pixels;
             // The copy is clipped to the frame; bitmap pixels past its edge keep what they held.
-            int rows = Math.Min(cellY, frame.Height - region.Y), cols = Math.Min(cellX, frame.Width - region.X);
+            int rows = Math.Min(height, frame.Height - region.Y), cols = Math.Min(width, frame.Width - region.X);
             for (int y = 0; y < rows; y++)
             {
                 uint* row = back + y * stride;
@@ -48,7 +48,7 @@ internal sealed class ScreenPresenter
                     row[x] = table[pixels[source + x]];
             }
             // The whole bitmap is marked dirty, not just the copied part.
-            bitmap.AddDirtyRect(new(0, 0, cellX, cellY));
+            bitmap.AddDirtyRect(new(0, 0, width, height));
         }
         finally { bitmap.Unlock(); }
         return recreated;
