@@ -42,12 +42,12 @@ internal sealed class ClassicLibrary
     /// </summary>
     private static bool Visible(byte[] cells, int x, int y)
     {
-        if (x < 0 || y < 0 || x >= 320 || y >= 68)
+        if (x < 0 || y < 0 || x >= LevelFile.MapWidth || y >= LevelFile.MapHeight)
         {
             return true;
         }
 
-        int off = (y * 320 + x) * 4;
+        int off = (y * LevelFile.MapWidth + x) * 4;
         return cells[off] != 0 && (cells[off + 3] & 0x80) == 0;
     }
 
@@ -56,12 +56,12 @@ internal sealed class ClassicLibrary
     /// </summary>
     private static bool Solid(byte[] cells, int x, int y)
     {
-        if (x < 0 || y < 0 || x >= 320 || y >= 68)
+        if (x < 0 || y < 0 || x >= LevelFile.MapWidth || y >= LevelFile.MapHeight)
         {
             return true;
         }
 
-        int off = (y * 320 + x) * 4;
+        int off = (y * LevelFile.MapWidth + x) * 4;
         return cells[off] != 0 && (cells[off + 3] & (0x80 | 0x40)) == 0;
     }
 
@@ -78,8 +78,8 @@ internal sealed class ClassicLibrary
     /// </summary>
     private static void LearnTiles(WorldStyle style, TileOdds[] global, byte[] cells)
     {
-        const int w = 320;
-        const int h = 68;
+        const int w = LevelFile.MapWidth;
+        const int h = LevelFile.MapHeight;
         for (int y = 0; y < h; y++)
         {
             for (int x = 0; x < w; x++)
@@ -95,18 +95,18 @@ internal sealed class ClassicLibrary
                 // tables.
                 if ((cells[off + 3] & 0x80) != 0)
                 {
-                    style.BackgroundTiles.Add((byte)tile, 1);
+                    style.BackgroundTiles.Add(tile, 1);
                     continue;
                 }
 
                 if ((cells[off + 3] & 0x40) == 0)
                 {
-                    style.SolidTiles.Add((byte)tile, 1);
+                    style.SolidTiles.Add(tile, 1);
                 }
 
                 if ((cells[off + 2] & 0x80) != 0)
                 {
-                    style.ShootTiles.Add((byte)tile, 1);
+                    style.ShootTiles.Add(tile, 1);
                 }
 
                 // Only structure tiles without the 0x80 flag in byte 2 teach shapes, so shootable
@@ -117,26 +117,26 @@ internal sealed class ClassicLibrary
                 }
 
                 int shape = ShapeOf((cx, cy) => Visible(cells, cx, cy), x, y);
-                style.Shape[shape].Add((byte)tile, 1);
-                global[shape].Add((byte)tile, 1);
+                style.Shape[shape].Add(tile, 1);
+                global[shape].Add(tile, 1);
                 // Shape 7 is open only above and 13 is open only below. This records which tile
                 // sits under a top piece when the cell beneath is a bottom piece. The y guard
                 // keeps the read one row down inside the plate.
                 if (shape == 7 && y + 1 < h && ShapeOf((cx, cy) => Visible(cells, cx, cy), x, y + 1) == 13)
                 {
-                    Odds(style.Below, (byte)tile).Add(cells[off + w * 4], 1);
+                    Odds(style.Below, tile).Add(cells[off + w * 4], 1);
                 }
 
                 // Open on the left but closed on the right marks the left end of a run, keyed by
                 // the tile to its right. The x guard keeps that neighbour in the same row.
                 if ((shape & 5) == 4 && x + 1 < w)
                 {
-                    Odds(style.LeftCap, cells[off + 4]).Add((byte)tile, 1);
+                    Odds(style.LeftCap, cells[off + 4]).Add(tile, 1);
                 }
 
                 if ((shape & 5) == 1 && x > 0)
                 {
-                    Odds(style.RightCap, cells[off - 4]).Add((byte)tile, 1);
+                    Odds(style.RightCap, cells[off - 4]).Add(tile, 1);
                 }
             }
         }
@@ -231,17 +231,16 @@ internal sealed class ClassicLibrary
 
                 byte[] cells = file.Cells;
                 LearnTiles(style, lib.GlobalShape, cells);
-                var enemies = EnemyRecord.ReadArray(file.Enemies, 100);
+                var enemies = EnemyRecord.ReadArray(file.Enemies, LevelFile.EnemyCount);
 
                 var levelBodies = lib.LevelEnemies[(world, level)] = [];
-                var bodies = levelBodies;
                 var levelItems = lib.LevelItems[(world, level)] = [];
                 EnemyRecord? boss = null;
                 for (int s = 1; s < enemies.Length; s++)   // slot 0 is the player
                 {
                     EnemyRecord t = enemies[s];
                     // Only records in state 1 with a type below 56 are taken.
-                    if (t.State != 1u || t.Type >= 56)
+                    if (t.State != EnemyRecord.Alive || t.Type >= EnemyTypeTable.Count)
                     {
                         continue;
                     }
@@ -281,13 +280,13 @@ internal sealed class ClassicLibrary
                     votes[(int)perch]++;
                     // This one copy is shared by Instances, AnyInstances and LevelEnemies, so
                     // changing it changes all three.
-                    var flown = new EnemyRecord();
-                    flown.CopyFrom(t);
+                    var instance = new EnemyRecord();
+                    instance.CopyFrom(t);
                     List<(EnemyRecord, Perch)> list = lib.Instances.TryGetValue((world, t.Type), out List<(EnemyRecord, Perch)>? listed) ? listed : lib.Instances[(world, t.Type)] = [];
-                    list.Add((flown, perch));
+                    list.Add((instance, perch));
                     List<(EnemyRecord, Perch)> all = lib.AnyInstances.TryGetValue(t.Type, out List<(EnemyRecord, Perch)>? any) ? any : lib.AnyInstances[t.Type] = [];
-                    all.Add((flown, perch));
-                    bodies.Add((flown, perch));
+                    all.Add((instance, perch));
+                    levelBodies.Add((instance, perch));
                 }
 
                 if (boss is not null)
@@ -300,13 +299,13 @@ internal sealed class ClassicLibrary
                     }
                 }
 
-                EnemyRecord[] plates = EnemyRecord.ReadArray(file.Platforms, 30);
+                EnemyRecord[] plates = EnemyRecord.ReadArray(file.Platforms, LevelFile.PlatformCount);
                 for (int p = 0; p < plates.Length; p++)
                 {
                     EnemyRecord t = plates[p];
                     // Platforms count when their state is anything but 0, unlike enemies, which
                     // need state 1.
-                    if (t.State == 0u)
+                    if (t.State == EnemyRecord.Free)
                     {
                         continue;
                     }
@@ -320,11 +319,11 @@ internal sealed class ClassicLibrary
                 }
 
                 // The objects block is read as 100 records of 18 bytes each.
-                for (int o = 0; o < 100; o++)
+                for (int o = 0; o < LevelFile.ObjectCount; o++)
                 {
                     var rec = new LevelObject();
-                    rec.Read(file.Objects.AsSpan(o * 18, 18));
-                    if (rec.Kind != 1 || rec.Type is 19 or 26)
+                    rec.Read(file.Objects.AsSpan(o * LevelFile.ObjectRecordSize, LevelFile.ObjectRecordSize));
+                    if (rec.Kind != LevelObject.KindPickup || rec.Type is ItemType.Transporter or ItemType.PlatformSwitch)
                     {
                         continue;
                     }

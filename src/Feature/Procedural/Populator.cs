@@ -94,16 +94,16 @@ internal sealed class Populator
         var stands = walker.Stands;
         if (stands.Count == 0) return;
         var wanted = new List<(int type, int amount)>();
-        var counts = lib.ItemsAt(req.World, req.Level, req.Difficulty).Where(i => i.Type != EnergyCell).ToList();
+        var items = lib.ItemsAt(req.World, req.Level, req.Difficulty).Where(i => i.Type != EnergyCell).ToList();
         // The lower difficulties carry a little more
         double density = Area * (req.Difficulty <= 1 ? 1.10 : 1.0);
-        foreach (var item in counts)
+        foreach (var item in items)
             for (int times = (int)density + (rng.NextDouble() < density - (int)density ? 1 : 0), n = 0; n < times; n++)
                 wanted.Add((item.Type, item.Amount));
         // A short level never carries too little of what the ship is made of
         int floors = System.Math.Max(1, (int)System.Math.Round(Area));
-        while (wanted.Count(p => p.type == 21) < 2 * floors) wanted.Add((21, 25));
-        while (wanted.Count(p => p.type == 1) < 2 * floors) wanted.Add((1, 25));
+        while (wanted.Count(p => p.type == ItemType.Charge) < 2 * floors) wanted.Add((ItemType.Charge, 25));
+        while (wanted.Count(p => p.type == ItemType.Laser) < 2 * floors) wanted.Add((ItemType.Laser, 25));
         // Shuffled so the types that come last in the list aren't always the ones squeezed out
         // when space runs short.
         rng.Shuffle(wanted);
@@ -171,16 +171,16 @@ internal sealed class Populator
     private void StoreRoom(Room room)
     {
         // What a vault holds, in the rooms the classic maps keep things in
-        var counts = lib.ItemsAt(req.World, req.Level, req.Difficulty)
-            .Where(i => i.Type != EnergyCell && i.Type != 1).ToList();
+        var items = lib.ItemsAt(req.World, req.Level, req.Difficulty)
+            .Where(i => i.Type != EnergyCell && i.Type != ItemType.Laser).ToList();
         // One entry stands for all the extra cells; extraCells limits how many actually get
         // placed.
-        if (extraCells > 0) counts.Add(new ItemInstance(EnergyCell, 1, 0));
-        if (counts.Count == 0) return;
+        if (extraCells > 0) items.Add(new ItemInstance(EnergyCell, 1, 0));
+        if (items.Count == 0) return;
         // Two to four picks, both ends included.
         for (int k = rng.Range(2, 4), n = 0; n < k; n++)
         {
-            var item = counts[rng.Next(counts.Count)];
+            var item = items[rng.Next(items.Count)];
             int type = item.Type, amount = item.Amount;
             if (type == EnergyCell)
             {
@@ -254,7 +254,7 @@ internal sealed class Populator
     {
         var record = new EnemyRecord();
         record.CopyFrom(template);
-        record.State = 1;
+        record.State = EnemyRecord.Alive;
         record.X = x;
         record.Y = y;
         record.W = w;

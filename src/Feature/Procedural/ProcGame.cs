@@ -113,18 +113,18 @@ internal sealed class ProcGame : IProceduralGame
     public void RestoreInto(ThexderGame game)
     {
         var start = game.ProcWorldStart;
-        var shared = Settings.WorldStart;
+        var saved = Settings.WorldStart;
         // With fewer than three saved values the ship starts fresh.
-        if (shared is { Length: >= 3 })
+        if (saved is { Length: >= 3 })
         {
-            start.Weapon = shared[0];
-            start.Energy = shared[1];
-            start.MaxEnergy = shared[2];
+            start.Weapon = saved[0];
+            start.Energy = saved[1];
+            start.MaxEnergy = saved[2];
             if (Settings.Inventory != null)
             {
                 var bytes = Convert.FromBase64String(Settings.Inventory);
                 // Save always writes exactly 264 bytes; anything shorter is ignored.
-                if (bytes.Length >= 264) start.Inventory.Read(bytes);
+                if (bytes.Length >= Inventory.ByteSize) start.Inventory.Read(bytes);
             }
         }
         else start.Energy = 0; // gives you the start-of-game ship
@@ -203,7 +203,7 @@ internal sealed class ProcGame : IProceduralGame
         Settings.Started = true;
         var start = game.ProcWorldStart;
         Settings.WorldStart = [start.Weapon, start.Energy, start.MaxEnergy];
-        var inventory = new byte[264];
+        var inventory = new byte[Inventory.ByteSize];
         start.Inventory.Write(inventory);
         Settings.Inventory = Convert.ToBase64String(inventory);
         Write();

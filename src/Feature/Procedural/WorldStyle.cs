@@ -22,7 +22,7 @@ internal sealed class WorldStyle
     public int TileSheet { get; set; }
     public int[] Backgrounds { get; } = new int[5];
 
-    public byte[] PlayerRecord { get; set; } = new byte[66];
+    public byte[] PlayerRecord { get; set; } = new byte[PlayerState.RecordSize];
     public double EnemiesPerLevel { get; set; }
     public double PlatformsPerLevel { get; set; }
 
@@ -47,8 +47,8 @@ internal sealed class WorldStyle
     public Dictionary<int, int> Roster { get; } = [];
 
     public List<EnemyRecord> Bosses { get; } = [];
-    /// <summary>Item type: (drop weight, difficulty flags).</summary>
-    public Dictionary<int, (double Weight, int DiffFlags)> Items { get; } = [];
+    /// <summary>Item type: (drop weight, usual amount).</summary>
+    public Dictionary<int, (double Weight, int Amount)> Items { get; } = [];
     /// <summary>
     /// Background and solid counts are summed, so 12 + 8 meets the default threshold of 20.
     /// </summary>
