@@ -28,7 +28,7 @@ internal sealed class AudioService : IDisposable
             var deviceRate = device.AudioClient.MixFormat.SampleRate;
             // The game always mixes at 22050 Hz stereo (see MixerProvider). Shared-mode WASAPI
             // plays at the device's mix rate, so any other device rate needs resampling.
-            ISampleProvider format = deviceRate == 22050
+            ISampleProvider format = deviceRate == SoundMixer.OutputRate
                 ? source
                 : new WdlResamplingSampleProvider(source, deviceRate);
             // Shared mode, event-driven, 60 ms latency.
@@ -37,7 +37,7 @@ internal sealed class AudioService : IDisposable
             player.Play();
             output = player;
             Log.Information("Sound: WASAPI shared on {Device}, game mix {Rate} Hz resampled to {DeviceRate} Hz",
-                device.FriendlyName, 22050, deviceRate);
+                device.FriendlyName, SoundMixer.OutputRate, deviceRate);
         }
         catch (Exception ex)
         {
@@ -110,7 +110,7 @@ internal sealed class AudioService : IDisposable
         /// <summary>
         /// Must match what SoundMixer writes: interleaved stereo floats at 22050 Hz.
         /// </summary>
-        public WaveFormat WaveFormat { get; } = WaveFormat.CreateIeeeFloatWaveFormat(22050, 2);
+        public WaveFormat WaveFormat { get; } = WaveFormat.CreateIeeeFloatWaveFormat(SoundMixer.OutputRate, SoundMixer.OutputChannels);
 
         public int Read(float[] buffer, int offset, int count) => mixer.Read(buffer, offset, count);
     }
