@@ -88,7 +88,7 @@ internal sealed class GameSettings
         // A saved binding is only usable whole and in range; anything else is dropped so a stale
         // or hand-edited file rebinds a control instead of locking it out.
         if (KeyBindings is { } bindings
-            && (bindings.Length != 19
+            && (bindings.Length != Core.Game.GameInput.ActionCount
                 || bindings.Any(k => k is < 0 or >= 62)
                 || bindings.Distinct().Count() != bindings.Length))
         {
