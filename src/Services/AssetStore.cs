@@ -57,13 +57,13 @@ internal static class AssetStore
             var where = iso.Find(entry.Path);
             // A file absent from the image, or of another size there, is reported without copying
             // anything.
-            if (where is not { } span || span.Item2 != entry.Size)
+            if (where is not { } extent || extent.Size != entry.Size)
             {
                 missing.Add(entry);
             }
             else
             {
-                iso.CopyTo(span, target);
+                iso.CopyTo(extent, target);
                 if (!IsIntact(directory, entry))
                 {
                     missing.Add(entry);
