@@ -319,7 +319,7 @@ internal sealed class NetSession : INetLink, IDisposable
                 return;
             }
 
-            List<NetPlayer> list = [];
+            List<NetPlayer> roster = [];
             var admitted = false;
 
             // Checking the count and taking an id under one lock means two joiners racing for the
@@ -331,7 +331,7 @@ internal sealed class NetSession : INetLink, IDisposable
                 {
                     joined = new NetPlayer(nextId++, name);
                     players[joined.Id] = joined;
-                    list = players.Values.OrderBy(player => player.Id).ToList();
+                    roster = players.Values.OrderBy(player => player.Id).ToList();
                     admitted = true;
                 }
             }
@@ -351,9 +351,9 @@ internal sealed class NetSession : INetLink, IDisposable
                 w.Write(joined.Id);
                 w.Write(SessionName);
                 w.Write(MaxPlayers);
-                w.Write(list.Count);
+                w.Write(roster.Count);
 
-                foreach (var player in list)
+                foreach (var player in roster)
                 {
                     w.Write(player.Id);
                     w.Write(player.Name);
@@ -369,7 +369,7 @@ internal sealed class NetSession : INetLink, IDisposable
 
                 // Players admitted after the Welcome's roster was taken may have told the others
                 // before this peer was there to hear it.
-                foreach (var late in players.Values.Except(list))
+                foreach (var late in players.Values.Except(roster))
                 {
                     peer.Send(Kind.Joined, w => { w.Write(late.Id); w.Write(late.Name); });
                 }
