@@ -557,9 +557,7 @@ internal sealed class NetSession : INetLink, IDisposable
 
     private static async Task WriteFrameAsync(NetworkStream stream, Kind kind, Action<BinaryWriter> body, CancellationToken cancel)
     {
-        var bytes = BuildFrame(kind, body);
-
-        await stream.WriteAsync(bytes, cancel).ConfigureAwait(false);
+        await stream.WriteAsync(BuildFrame(kind, body), cancel).ConfigureAwait(false);
     }
 
     private static byte[] BuildFrame(Kind kind, Action<BinaryWriter> body)
