@@ -9,6 +9,7 @@ using System.Windows.Shapes;
 using System.Windows.Threading;
 using Wpf.Ui.Controls;
 using Serilog;
+using Thexder.Services.Network;
 using Button = Wpf.Ui.Controls.Button;
 using TextBlock = System.Windows.Controls.TextBlock;
 using TextBox = System.Windows.Controls.TextBox;
@@ -499,7 +500,7 @@ internal static class Dialogs
             IReadOnlyList<Thexder.Services.Network.NetSessionInfo> answers;
             // Listens for games on port 47624 for 1.5 seconds. A socket failure is treated as
             // finding nothing, so the dialog still opens.
-            try { answers = await Thexder.Services.Network.LanDiscovery.FindAsync(47624, TimeSpan.FromSeconds(1.5), default); }
+            try { answers = await Thexder.Services.Network.LanDiscovery.FindAsync(NetSession.DefaultPort, TimeSpan.FromSeconds(1.5), default); }
             catch (SocketException) { answers = Array.Empty<Thexder.Services.Network.NetSessionInfo>(); }
             found.Clear();
             found.AddRange(answers);
@@ -539,7 +540,7 @@ internal static class Dialogs
                 target = found[list.SelectedIndex].Host;
             if (target is null)
             { Message(window, "Select a game in the list, or type the address of the computer that created it.", "Network Games"); return; }
-            result = new NetChoice(false, target, "", null, 47624);
+            result = new NetChoice(false, target, "", null, NetSession.DefaultPort);
             window.DialogResult = true;
         };
         list.MouseDoubleClick += (_, e) =>
@@ -597,7 +598,7 @@ internal static class Dialogs
         scored.Unchecked += delegate { limit.IsEnabled = false; };
         createEnemies.Checked += delegate { enemies.IsEnabled = true; };
         createEnemies.Unchecked += delegate { enemies.IsEnabled = false; };
-        var port = Number(1024, 65535, 47624);
+        var port = Number(1024, 65535, NetSession.DefaultPort);
 
         var grid = new Grid();
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
@@ -636,7 +637,7 @@ internal static class Dialogs
                 createEnemies.IsChecked == true ? (int)(enemies.Value ?? 30) : 0,
                 scored.IsChecked == true ? (int)(limit.Value ?? 1000) : 0,
                 createEnemies.IsChecked == true, regenEnemies.IsChecked == true, regenObjects.IsChecked == true);
-            result = new NetChoice(true, null, name.Text.Trim(), parameters, (int)(port.Value ?? 47624));
+            result = new NetChoice(true, null, name.Text.Trim(), parameters, (int)(port.Value ?? NetSession.DefaultPort));
             window.DialogResult = true;
         };
         var panel = new StackPanel();
@@ -662,8 +663,8 @@ internal static class Dialogs
         // A bare address parses with port 0, which means no port was typed, so the game port is
         // used. IPv6 literals such as "::1" are handled here, before the colon split below would
         // cut them apart.
-        if (IPEndPoint.TryParse(text, out var exact)) return exact.Port == 0 ? new IPEndPoint(exact.Address, 47624) : exact;
-        string host = text; int port = 47624;
+        if (IPEndPoint.TryParse(text, out var exact)) return exact.Port == 0 ? new IPEndPoint(exact.Address, NetSession.DefaultPort) : exact;
+        string host = text; int port = NetSession.DefaultPort;
         int colon = text.LastIndexOf(':');
         // A suffix counts as a port only when it parses as 1 to 65535. For example, "gamepc:5000"
         // gives host "gamepc" and port 5000, while "gamepc" alone keeps port 47624. A leading

@@ -25,6 +25,7 @@ using Thexder.Feature;
 using Thexder.Feature.Procedural;
 using Thexder.Feature.Rendering;
 using Thexder.Services;
+using Thexder.Services.Network;
 using Thexder.Utils;
 using Wpf.Ui.Controls;
 using ContextMenu = System.Windows.Controls.ContextMenu;
@@ -236,14 +237,14 @@ public partial class MainWindow : FluentWindow, IGameView
                 controller.Net.Host(
                     "Test game",
                     new NetGameParameters(int.Parse(arg, CultureInfo.InvariantCulture), 10, 0, true, true, true),
-                    47624,
+                    NetSession.DefaultPort,
                     true);
                 ShowNetComm();
                 SyncMenus();
                 break;
             }
             case 'J': {
-                _ = controller.Net.JoinAsync(new IPEndPoint(IPAddress.Loopback, 47624), CancellationToken.None);
+                _ = controller.Net.JoinAsync(new IPEndPoint(IPAddress.Loopback, NetSession.DefaultPort), CancellationToken.None);
                 break;
             }
             case 'X': {
