@@ -889,7 +889,7 @@ public partial class MainWindow : FluentWindow, IGameView
         if (!smoothShown && playfieldPresenter.Present(front, new Thexder.Core.Engine.Rect(0, 0, front.Width, viewHeight), palette))
             Playfield.Source = playfieldPresenter.Bitmap;
         // The HUD is the 320 × 64 strip directly below the playfield in the same front buffer.
-        if (hudPresenter.Present(front, new Thexder.Core.Engine.Rect(0, viewHeight, 320, 64), palette))
+        if (hudPresenter.Present(front, new Thexder.Core.Engine.Rect(0, viewHeight, 320, ThexderGame.HudHeight), palette))
             Hud.Source = hudPresenter.Bitmap;
         Shake.X = controller.FrontShake.Item1;
         Shake.Y = controller.FrontShake.Item2;
@@ -920,12 +920,12 @@ public partial class MainWindow : FluentWindow, IGameView
         double scale = HudScale;
         Stage.Width = width;
         PlayfieldRow.Height = new GridLength(height);
-        HudRow.Height = new GridLength(64 * scale);
+        HudRow.Height = new GridLength(ThexderGame.HudHeight * scale);
         Hud.Width = 320 * scale;
         Hud.HorizontalAlignment = HorizontalAlignment.Center;
         // The stage is the playfield height plus the scaled HUD row; the Viewbox then scales the
         // whole stage uniformly.
-        Stage.Height = height + 64 * scale;
+        Stage.Height = height + ThexderGame.HudHeight * scale;
         shownFrame = -1;
     }
 
@@ -941,7 +941,7 @@ public partial class MainWindow : FluentWindow, IGameView
     {
         // Layouts are applied to a bordered window, so fullscreen is left first.
         if (WindowStyle == WindowStyle.None) SetFullscreen(false);
-        dock.ApplyLayout(work, Game.ViewWidthPx, Game.ViewHeightPx + 64 * HudScale, 58);
+        dock.ApplyLayout(work, Game.ViewWidthPx, Game.ViewHeightPx + ThexderGame.HudHeight * HudScale, 58);
         UpdatePanels();
     }
 
@@ -981,9 +981,9 @@ public partial class MainWindow : FluentWindow, IGameView
 
     private void CreatePanels()
     {
-        weaponsWindow = NewPanel(PanelSlot.Weapons, "Weapons", 144, 116, new Thickness(0));
-        equipmentWindow = NewPanel(PanelSlot.Equipment, "Equipment", 144, 116, new Thickness(0));
-        enemyWindow = NewPanel(PanelSlot.Enemy, "Enemy Status", 292, 292, new Thickness(10));
+        weaponsWindow = NewPanel(PanelSlot.Weapons, "Weapons", ThexderGame.PanelW, ThexderGame.PanelH, new Thickness(0));
+        equipmentWindow = NewPanel(PanelSlot.Equipment, "Equipment", ThexderGame.PanelW, ThexderGame.PanelH, new Thickness(0));
+        enemyWindow = NewPanel(PanelSlot.Enemy, "Enemy Status", ThexderGame.EnemyPanelSize, ThexderGame.EnemyPanelSize, new Thickness(10));
         mapWindow = NewPanel(PanelSlot.Map, "Map of Planet", 320, 68, new Thickness(0));
         weaponsWindow.LeftClick += (x, y, _) => Game.ClickWeaponsPanel(x, y);
         equipmentWindow.LeftClick += (x, y, dbl) => Game.ClickEquipmentPanel(x, y, dbl);
