@@ -318,7 +318,7 @@ internal partial class ControlsWindow : FluentWindow
         {
             key.Text = action == capturing ? "press a key" : KeyLabel(bindings[action]);
             key.FontSize = action == capturing ? 11 : 13.5;
-            cap.BorderBrush = action == capturing ? (Brush)Brand : CapEdge;
+            cap.BorderBrush = action == capturing ? Brand : CapEdge;
             if (captions.TryGetValue(action, out var glyph))
                 glyph.Visibility = glyph.Text == key.Text ? Visibility.Collapsed : Visibility.Visible;
         }
@@ -330,7 +330,7 @@ internal partial class ControlsWindow : FluentWindow
         foreach (Border chip in Templates.Children)
         {
             bool chosen = (string)chip.Tag == (layout ?? "Custom");
-            chip.Background = chosen ? (Brush)Brand : Solid(22, 28, 56);
+            chip.Background = chosen ? Brand : Solid(22, 28, 56);
             chip.BorderBrush = chosen ? Solid(255, 138, 120) : CapEdge;
             // Custom has no click handler, so it is dimmed unless the current keys match no
             // preset.

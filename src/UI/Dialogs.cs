@@ -854,7 +854,7 @@ internal static class Dialogs
     {
         var box = new NumberBox
         {
-            Minimum = 1, Maximum = 999999999, MaxDecimalPlaces = 0, Value = (double)seed,
+            Minimum = 1, Maximum = 999999999, MaxDecimalPlaces = 0, Value = seed,
         };
         box.ClearButtonEnabled = false;
         box.SpinButtonPlacementMode = NumberBoxSpinButtonPlacementMode.Hidden;
@@ -865,14 +865,14 @@ internal static class Dialogs
             Margin = new Thickness(6, 0, 0, 0),
             ToolTip = "A new random seed",
         };
-        again.Click += (_, _) => box.Value = (double)Thexder.Feature.Procedural.ProcGame.NewSeed();
+        again.Click += (_, _) => box.Value = Thexder.Feature.Procedural.ProcGame.NewSeed();
         var row = new DockPanel();
         DockPanel.SetDock(again, Dock.Right);
         row.Children.Add(again);
         row.Children.Add(box);
         // A cleared box reads as 1, and every value is held to 1 to 999,999,999. Numbers of that
         // size fit in a double exactly, so the conversions keep the seed unchanged.
-        return (row, () => (ulong)Math.Clamp(box.Value ?? 1, 1, 999999999), v => box.Value = (double)v, box);
+        return (row, () => (ulong)Math.Clamp(box.Value ?? 1, 1, 999999999), v => box.Value = v, box);
     }
 
     // The new-campaign form
