@@ -179,10 +179,9 @@ public partial class MainWindow : FluentWindow, IGameView
             case 'F': LogFocus(arg); break;
             case 'A': Activate(); break;
             case 's': {
-                string dst = uiScriptDir;
                 // Snapshots are numbered 000, 001, … in script order. An empty argument names the
                 // file "ui".
-                SaveWindowsSnapshot(Path.Combine(dst, $"{uiSnapshot++:000}-{(arg.Length == 0 ? "ui" : arg)}.png"));
+                SaveWindowsSnapshot(Path.Combine(uiScriptDir, $"{uiSnapshot++:000}-{(arg.Length == 0 ? "ui" : arg)}.png"));
                 break;
             }
             case 'K' or 'U': PostKey(int.Parse(arg, CultureInfo.InvariantCulture), c == 'K'); break;
@@ -217,8 +216,7 @@ public partial class MainWindow : FluentWindow, IGameView
             }
             case 'M': { // render a top-level menu's items
                 timer.Stop();
-                string label = arg, dst = uiScriptDir;
-                SaveMenuPicture(label, Path.Combine(dst, $"{uiSnapshot++:000}-menu-{arg}.png"), timer.Start);
+                SaveMenuPicture(arg, Path.Combine(uiScriptDir, $"{uiSnapshot++:000}-menu-{arg}.png"), timer.Start);
                 break;
             }
             case 'l': Login(arg); break;
@@ -321,8 +319,7 @@ public partial class MainWindow : FluentWindow, IGameView
     /// </summary>
     private void PreviewDialog(string name)
     {
-        string dst = uiScriptDir;
-        string path = Path.Combine(dst, $"{uiSnapshot++:000}-dialog-{name}.png");
+        string path = Path.Combine(uiScriptDir, $"{uiSnapshot++:000}-dialog-{name}.png");
         // While Preview is set, each dialog is shown, captured and closed by this hook instead of
         // waiting for the user. The finally clears it, so later dialogs behave normally again.
         Dialogs.Preview = window => {
