@@ -127,7 +127,7 @@ internal partial class CosmosScene : UserControl {
         // All three bodies share this light. At the disk centre, normal (0, 0, 1), the normalised
         // dot product is about -0.6, so the centre gets only the ambient term and the upper left
         // limb is lit.
-        var seventy = (-0.62, -0.5, -0.6);
+        var light = (-0.62, -0.5, -0.6);
         giantRadius = H * 0.4;
         // Centred at 0.88 of the height with a radius of 0.4, the giant runs 0.28 of the height
         // below the bottom edge.
@@ -135,7 +135,7 @@ internal partial class CosmosScene : UserControl {
         // The bitmap is capped at 340 px and stretched to the body's size, which bounds the
         // shading cost: at H = 1080 the giant is 864 px across but shaded at 340.
         giant = new Sphere(GasGiantSurface.Value, (int)Math.Min(2 * giantRadius, 340), tilt: 0.32,
-            towardsLight: seventy, rimColour: Color.FromRgb(111, 156, 255), ambient: 0.08);
+            towardsLight: light, rimColour: Color.FromRgb(111, 156, 255), ambient: 0.08);
         Place(BigPlanet, giant.Bitmap, giantCentre, giantRadius);
         // The haze stops at 0.8, 0.875 and 1 of the glow's radius of 1.15 giant radii, that is
         // 0.92, about 1.01 and 1.15 radii, so it peaks just past the planet's edge.
@@ -150,14 +150,14 @@ internal partial class CosmosScene : UserControl {
         Glow.CacheMode = new BitmapCache();
         moonRadius = giantRadius * 0.15;
         moon = new Sphere(MoonSurface.Value, (int)Math.Min(2 * moonRadius, 150), tilt: 0.1,
-            towardsLight: seventy, rimColour: Color.FromRgb(80, 88, 112), ambient: 0.06);
+            towardsLight: light, rimColour: Color.FromRgb(80, 88, 112), ambient: 0.06);
         // Two layers over one bitmap: the moon behind the giant and in front of it.
         MoonBehind.Source = MoonFront.Source = moon.Bitmap;
         MoonFront.Width = MoonFront.Height = MoonBehind.Width = MoonBehind.Height = moonRadius * 2;
         var farRadius = H * 0.045;
         var farCentre = new Point(W * 0.57, H * 0.2);
         far = new Sphere(DesertSurface.Value, (int)Math.Min(2 * farRadius, 96), tilt: -0.2,
-            towardsLight: seventy, rimColour: Color.FromRgb(255, 154, 112), ambient: 0.1);
+            towardsLight: light, rimColour: Color.FromRgb(255, 154, 112), ambient: 0.1);
         Place(FarPlanet, far.Bitmap, farCentre, farRadius);
         Rings(farCentre, farRadius);
         Draw(clock.Elapsed.TotalSeconds, force: true);
@@ -213,15 +213,15 @@ internal partial class CosmosScene : UserControl {
         starLayers.Clear();
         // Density is stars per square pixel, split over two layers: a 1920 by 1080 window gets 393
         // of the faintest per layer.
-        var leftovers = new[] {
+        var depths = new[] {
             (density: 0.00038, size: 1.0, speed: 0.004, colour: Color.FromRgb(184, 196, 255), brightness: 0.5),
             (density: 0.00018, size: 1.5, speed: 0.009, colour: Color.FromRgb(228, 233, 255), brightness: 0.75),
             (density: 0.00005, size: 2.4, speed: 0.016, colour: Colors.White, brightness: 1.0)
         };
         // Two tiled layers per depth, each twinkling on its own phase.
         var rng = new Random(1985);
-        foreach (var depth in leftovers)
-            for (int glyph = 0; glyph < 2; glyph++) {
+        foreach (var depth in depths)
+            for (int tile = 0; tile < 2; tile++) {
                 // Each star is a tiny stroke drawn with round caps.
                 var geometry = new StreamGeometry();
                 using (var points = geometry.Open()) {
@@ -258,12 +258,12 @@ internal partial class CosmosScene : UserControl {
     }
 
     private void Draw(double t, bool force) {
-        foreach (var (layer, movement, speed, depth, phase) in starLayers) {
+        foreach (var (layer, movement, speed, brightness, phase) in starLayers) {
             // The modulo keeps the offset within one tile width, which the tiled brush repeats;
             // the stars drift left.
             movement.X = -(t * speed % W);
             // The twinkle runs from 0.44 to 1 of the layer's brightness.
-            layer.Opacity = depth * (0.72 + 0.28 * Math.Sin(t * 0.9 + phase));
+            layer.Opacity = brightness * (0.72 + 0.28 * Math.Sin(t * 0.9 + phase));
         }
         int n = 0;
         foreach (var cloud in new[] { NebulaA, NebulaB, NebulaC }) {
@@ -286,9 +286,9 @@ internal partial class CosmosScene : UserControl {
             giantCentre.Y + dx * Math.Sin(tilt) + dy * Math.Cos(tilt));
         // A negative sine puts the moon on the upper half of the ellipse, the half behind the
         // giant.
-        bool towardsCamera = Math.Sin(phi) < 0;
-        MoonBehind.Visibility = towardsCamera ? Visibility.Visible : Visibility.Hidden;
-        MoonFront.Visibility = towardsCamera ? Visibility.Hidden : Visibility.Visible;
+        bool behindGiant = Math.Sin(phi) < 0;
+        MoonBehind.Visibility = behindGiant ? Visibility.Visible : Visibility.Hidden;
+        MoonFront.Visibility = behindGiant ? Visibility.Hidden : Visibility.Visible;
         foreach (var image in new[] { MoonBehind, MoonFront }) {
             Canvas.SetLeft(image, at.X - moonRadius); Canvas.SetTop(image, at.Y - moonRadius);
         }
@@ -303,11 +303,11 @@ internal partial class CosmosScene : UserControl {
             return;
         }
         if (shading is { IsCompleted: true } done) {
-            var (twisted, ditto, opposite) = done.Result;
+            var (shadedGiant, shadedMoon, shadedFar) = done.Result;
             // A set shaded for spheres that have since been replaced is dropped;
             // a current one is released once all three bitmaps took it.
-            if (twisted != giant || ditto != moon || opposite != far ||
-                twisted.Show(wait: false) & ditto.Show(wait: false) & opposite.Show(wait: false))
+            if (shadedGiant != giant || shadedMoon != moon || shadedFar != far ||
+                shadedGiant.Show(wait: false) & shadedMoon.Show(wait: false) & shadedFar.Show(wait: false))
                 shading = null;
         }
         // A pass starts at most once per 0.05 s, about 20 a second, and only when none is in
@@ -316,12 +316,12 @@ internal partial class CosmosScene : UserControl {
             lastPlanetFrame = t;
             // The bodies are captured so that a relayout during shading gives a set that no longer
             // matches and is dropped above.
-            var (twisted, ditto, opposite) = (giant, moon, far);
+            var (shadedGiant, shadedMoon, shadedFar) = (giant, moon, far);
             shading = Task.Run(() => {
-                twisted.Shade(t / 170d * TexW);
-                ditto.Shade(t / 95d * TexW);
-                opposite.Shade(t / 60d * TexW);
-                return (twisted, ditto, opposite);
+                shadedGiant.Shade(t / 170d * TexW);
+                shadedMoon.Shade(t / 95d * TexW);
+                shadedFar.Shade(t / 60d * TexW);
+                return (shadedGiant, shadedMoon, shadedFar);
             });
         }
     }
