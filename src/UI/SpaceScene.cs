@@ -151,9 +151,9 @@ internal partial class SpaceScene : UserControl
 	if (t < 3.5 || t >= 8.8)
 	{
 	// Brefs tirs de laser pendant la course.
-	bool push = t > 1.2 && t is < 1.32 or > 1.9 and < 2.02 or > 9.9 and < 10.02;
+	bool fires = t > 1.2 && t is < 1.32 or > 1.9 and < 2.02 or > 9.9 and < 10.02;
 	// Each laser burst lasts 0.12 s, about two frames at 15 fps.
-	return (Frame(run, runFrame % Math.Max(1, run.Length)), RunSpeed, 0, push);
+	return (Frame(run, runFrame % Math.Max(1, run.Length)), RunSpeed, 0, fires);
 	}
 	if (t < 4.3)
 	{

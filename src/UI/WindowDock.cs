@@ -100,26 +100,26 @@ internal sealed class WindowDock
 		double columnChrome = Column.Length * PanelWindow.TitleHeight;
 		// Content at scale 1 is 116 + 116 + 144 = 376.
 		double columnContent = Column.Sum(PictureHeight);
-		double scale = 0.5, panel = MinPanelScale;
+		double scale = 0.5, fittedPanelScale = MinPanelScale;
 		// K runs from 8.0 down to 0.5 in steps of 0.05. The panel scale is chosen so the column
 		// matches the window's height, e.g. 564 px of content gives 564 / 376 = 1.5. If nothing
 		// fits, K = 0.5 at the least panel scale.
 		for (int level = 160; level >= 10; level--)
 		{
 			double s = level / 20.0;                                        // app scale K
-			double backed = designHeight * s + chromeHeight;                // bars + content
-			double parts = Math.Clamp((backed - columnChrome) / columnContent, MinPanelScale, MaxPanelScale);
-			double width = ColumnSurfaceWidth * parts + designWidth * s;            // cells + panels
-			double height = Math.Max(backed, columnContent * parts + columnChrome) + Math.Round(68 * parts) + PanelWindow.TitleHeight;  // panels may be taller than the window
+			double mainHeight = designHeight * s + chromeHeight;                // bars + content
+			double trialPanelScale = Math.Clamp((mainHeight - columnChrome) / columnContent, MinPanelScale, MaxPanelScale);
+			double width = ColumnSurfaceWidth * trialPanelScale + designWidth * s;            // cells + panels
+			double height = Math.Max(mainHeight, columnContent * trialPanelScale + columnChrome) + Math.Round(68 * trialPanelScale) + PanelWindow.TitleHeight;  // panels may be taller than the window
 			// A margin of 16 px across and 8 px down is kept clear of the work area's edges.
 			if (width <= work.Width - 16 && height <= work.Height - 8)
 			{
 				scale = s;
-				panel = parts;
+				fittedPanelScale = trialPanelScale;
 				break;
 			}
 		}
-		PanelScale = panel;
+		PanelScale = fittedPanelScale;
 		// With the map unset, the footprint below uses 68 × scale, the same term the loop tested.
 		MapHeight = 0;    // unfilled; re-stretched to the new window at arrange
 		double windowWidth = designWidth * scale, windowHeight = designHeight * scale + chromeHeight;
