@@ -274,9 +274,9 @@ public partial class MainWindow : FluentWindow, IGameView
         bool extended = (vk is >= 0x21 and <= 0x2E);
         // Bits 0-15 hold the repeat count, 16-23 the scan code and 24 the extended flag. A key-up
         // adds bits 30 and 31 (previous state down, transition up).
-        long down0 = 1u | ((long)sc << 16) | (extended ? 1L << 24 : 0);
+        long downLParam = 1u | ((long)sc << 16) | (extended ? 1L << 24 : 0);
         NativeMethods.PostMessage(target, down ? WmKeyDown : WmKeyUp, (nint)vk,
-            (nint)(down0 + (down ? 0 : 0xC0000000u)));
+            (nint)(downLParam + (down ? 0 : 0xC0000000u)));
         LogFocusLine($"posted vk {vk} {(down ? "down" : "up")} to {DescribeWindow(target)}");
     }
 
@@ -688,10 +688,10 @@ public partial class MainWindow : FluentWindow, IGameView
         };
         string progress = "";
         if (saved is not null) {
-            var s0 = saved.Settings;
+            var campaign = saved.Settings;
             // A length of 0 means an endless campaign.
-            string length = s0.Length > 0 ? $"world {s0.Stage} of {s0.Length}" : $"world {s0.Stage} (endless)";
-            progress = $"{Game.PlanetName(saved.World)}, level {s0.Level}, {length} · {MapSizes.Name(s0.Size)} maps · {Game.DifficultyName(s0.Difficulty)} · seed {s0.Seed} · score {s0.TotalScore}";
+            string length = campaign.Length > 0 ? $"world {campaign.Stage} of {campaign.Length}" : $"world {campaign.Stage} (endless)";
+            progress = $"{Game.PlanetName(saved.World)}, level {campaign.Level}, {length} · {MapSizes.Name(campaign.Size)} maps · {Game.DifficultyName(campaign.Difficulty)} · seed {campaign.Seed} · score {campaign.TotalScore}";
         }
         var result = Dialogs.CampaignSetup(this, saved?.Settings, progress, def,
             [.. Enumerable.Range(0, 5).Select(Game.DifficultyName)]);
@@ -759,7 +759,7 @@ public partial class MainWindow : FluentWindow, IGameView
         var s = g.Settings;
         if (s.Kind == ProcKind.Single) {
             if (Dialogs.MapComplete(this, $"Map complete!\nScore {s.TotalScore}.")) {
-                var seq = new ProcSave {
+                var nextMap = new ProcSave {
                     Kind = ProcKind.Single,
                     Seed = ProcGame.NewSeed(),
                     Size = s.Size,
@@ -768,8 +768,8 @@ public partial class MainWindow : FluentWindow, IGameView
                 };
                 // A theme setting of 0 picks the theme from the new seed: for a non-negative seed,
                 // seed % 10 + 1 gives 1-10, so seed 4242 gives theme 3.
-                seq.Theme = Settings.ProcTheme == 0 ? (int)(seq.Seed % 10) + 1 : Settings.ProcTheme;
-                Game.StartProcedural(ProcGame.Create(seq, controller.Library, Game.SaveDirectory, Game.PlayerName, Game.PlanetName), false);
+                nextMap.Theme = Settings.ProcTheme == 0 ? (int)(nextMap.Seed % 10) + 1 : Settings.ProcTheme;
+                Game.StartProcedural(ProcGame.Create(nextMap, controller.Library, Game.SaveDirectory, Game.PlayerName, Game.PlanetName), false);
                 SyncMenus();
                 return;
             }
