@@ -88,12 +88,12 @@ internal partial class ControlsWindow : FluentWindow
         CloseButton.Content = edit ? "Cancel" : "Close";
         Status.Text = edit ? "Click a key, then press the new key for it. A key already in use swaps over." : Tips;
 
-        Templates.Children.Clear();
+        LayoutChips.Children.Clear();
         if (edit)
         {
-            Templates.Children.Add(Chip("Old School", () => Apply(KeyLayouts.OldSchool, "Old School: the keys of the 1995 game - arrows and keypad, Space fires.")));
-            Templates.Children.Add(Chip("Modern", () => Apply(KeyLayouts.Modern, "Modern: WASD to move with Q E Z C diagonals, Space fires, 1 2 3 change form, J L weapons, U O equipment, K uses it.")));
-            Templates.Children.Add(Chip("Custom", null));
+            LayoutChips.Children.Add(Chip("Old School", () => Apply(KeyLayouts.OldSchool, "Old School: the keys of the 1995 game - arrows and keypad, Space fires.")));
+            LayoutChips.Children.Add(Chip("Modern", () => Apply(KeyLayouts.Modern, "Modern: WASD to move with Q E Z C diagonals, Space fires, 1 2 3 change form, J L weapons, U O equipment, K uses it.")));
+            LayoutChips.Children.Add(Chip("Custom", null));
         }
         Build();
     }
@@ -325,9 +325,9 @@ internal partial class ControlsWindow : FluentWindow
         // A null name means no preset matches, which is shown as Custom.
         var layout = KeyLayouts.NameOf(bindings);
         Subheading.Text = editing ? "Layout: " + (layout ?? "Custom") : "Your keys · " + (layout ?? "Custom") + " layout";
-        // Every child of Templates must be a Border; its Tag must equal the name NameOf returns
+        // Every child of LayoutChips must be a Border; its Tag must equal the name NameOf returns
         // for it to be highlighted.
-        foreach (Border chip in Templates.Children)
+        foreach (Border chip in LayoutChips.Children)
         {
             bool chosen = (string)chip.Tag == (layout ?? "Custom");
             chip.Background = chosen ? Brand : Solid(22, 28, 56);
