@@ -412,14 +412,14 @@ public partial class MainWindow : FluentWindow, IGameView
         // Pixel size is the DIP size times the monitor scale: 300 × 200 at 150 % gives 450 × 300.
         // The bitmap is then made at 144 DPI so the DIP render fills it.
         int pixelWidth = (int)Math.Ceiling(size.Width * scale), pixelHeight = (int)Math.Ceiling(size.Height * scale);
-        var backed = new DrawingVisual();
-        using (var dc = backed.RenderOpen()) {
+        var backdrop = new DrawingVisual();
+        using (var dc = backdrop.RenderOpen()) {
             // The dark backdrop stops transparent areas from coming out transparent in the PNG.
             dc.DrawRectangle(new SolidColorBrush(Color.FromRgb(32, 32, 32)), null, new Rect(0, 0, size.Width, size.Height));
         }
         // RenderTargetBitmap rejects a zero size, so an empty window still yields a 1 × 1 image.
         var target = new RenderTargetBitmap(Math.Max(1, pixelWidth), Math.Max(1, pixelHeight), 96 * scale, 96 * scale, PixelFormats.Pbgra32);
-        target.Render(backed);
+        target.Render(backdrop);
         target.Render(content);
         var encoder = new PngBitmapEncoder();
         encoder.Frames.Add(BitmapFrame.Create(target));
