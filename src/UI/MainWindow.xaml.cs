@@ -25,6 +25,7 @@ using Thexder.Feature;
 using Thexder.Feature.Procedural;
 using Thexder.Feature.Rendering;
 using Thexder.Services;
+using Thexder.Services.Network;
 using Thexder.Utils;
 using Wpf.Ui.Controls;
 using ContextMenu = System.Windows.Controls.ContextMenu;
@@ -178,10 +179,9 @@ public partial class MainWindow : FluentWindow, IGameView
             case 'F': LogFocus(arg); break;
             case 'A': Activate(); break;
             case 's': {
-                string dst = uiScriptDir;
                 // Snapshots are numbered 000, 001, … in script order. An empty argument names the
                 // file "ui".
-                SaveWindowsSnapshot(Path.Combine(dst, $"{uiSnapshot++:000}-{(arg.Length == 0 ? "ui" : arg)}.png"));
+                SaveWindowsSnapshot(Path.Combine(uiScriptDir, $"{uiSnapshot++:000}-{(arg.Length == 0 ? "ui" : arg)}.png"));
                 break;
             }
             case 'K' or 'U': PostKey(int.Parse(arg, CultureInfo.InvariantCulture), c == 'K'); break;
@@ -216,8 +216,7 @@ public partial class MainWindow : FluentWindow, IGameView
             }
             case 'M': { // render a top-level menu's items
                 timer.Stop();
-                string label = arg, dst = uiScriptDir;
-                SaveMenuPicture(label, Path.Combine(dst, $"{uiSnapshot++:000}-menu-{arg}.png"), timer.Start);
+                SaveMenuPicture(arg, Path.Combine(uiScriptDir, $"{uiSnapshot++:000}-menu-{arg}.png"), timer.Start);
                 break;
             }
             case 'l': Login(arg); break;
@@ -236,14 +235,14 @@ public partial class MainWindow : FluentWindow, IGameView
                 controller.Net.Host(
                     "Test game",
                     new NetGameParameters(int.Parse(arg, CultureInfo.InvariantCulture), 10, 0, true, true, true),
-                    47624,
+                    NetSession.DefaultPort,
                     true);
                 ShowNetComm();
                 SyncMenus();
                 break;
             }
             case 'J': {
-                _ = controller.Net.JoinAsync(new IPEndPoint(IPAddress.Loopback, 47624), CancellationToken.None);
+                _ = controller.Net.JoinAsync(new IPEndPoint(IPAddress.Loopback, NetSession.DefaultPort), CancellationToken.None);
                 break;
             }
             case 'X': {
@@ -275,9 +274,9 @@ public partial class MainWindow : FluentWindow, IGameView
         bool extended = (vk is >= 0x21 and <= 0x2E);
         // Bits 0-15 hold the repeat count, 16-23 the scan code and 24 the extended flag. A key-up
         // adds bits 30 and 31 (previous state down, transition up).
-        long down0 = 1u | ((long)sc << 16) | (extended ? 1L << 24 : 0);
+        long downLParam = 1u | ((long)sc << 16) | (extended ? 1L << 24 : 0);
         NativeMethods.PostMessage(target, down ? WmKeyDown : WmKeyUp, (nint)vk,
-            (nint)(down0 + (down ? 0 : 0xC0000000u)));
+            (nint)(downLParam + (down ? 0 : 0xC0000000u)));
         LogFocusLine($"posted vk {vk} {(down ? "down" : "up")} to {DescribeWindow(target)}");
     }
 
@@ -320,8 +319,7 @@ public partial class MainWindow : FluentWindow, IGameView
     /// </summary>
     private void PreviewDialog(string name)
     {
-        string dst = uiScriptDir;
-        string path = Path.Combine(dst, $"{uiSnapshot++:000}-dialog-{name}.png");
+        string path = Path.Combine(uiScriptDir, $"{uiSnapshot++:000}-dialog-{name}.png");
         // While Preview is set, each dialog is shown, captured and closed by this hook instead of
         // waiting for the user. The finally clears it, so later dialogs behave normally again.
         Dialogs.Preview = window => {
@@ -414,14 +412,14 @@ public partial class MainWindow : FluentWindow, IGameView
         // Pixel size is the DIP size times the monitor scale: 300 × 200 at 150 % gives 450 × 300.
         // The bitmap is then made at 144 DPI so the DIP render fills it.
         int pixelWidth = (int)Math.Ceiling(size.Width * scale), pixelHeight = (int)Math.Ceiling(size.Height * scale);
-        var backed = new DrawingVisual();
-        using (var dc = backed.RenderOpen()) {
+        var backdrop = new DrawingVisual();
+        using (var dc = backdrop.RenderOpen()) {
             // The dark backdrop stops transparent areas from coming out transparent in the PNG.
             dc.DrawRectangle(new SolidColorBrush(Color.FromRgb(32, 32, 32)), null, new Rect(0, 0, size.Width, size.Height));
         }
         // RenderTargetBitmap rejects a zero size, so an empty window still yields a 1 × 1 image.
         var target = new RenderTargetBitmap(Math.Max(1, pixelWidth), Math.Max(1, pixelHeight), 96 * scale, 96 * scale, PixelFormats.Pbgra32);
-        target.Render(backed);
+        target.Render(backdrop);
         target.Render(content);
         var encoder = new PngBitmapEncoder();
         encoder.Frames.Add(BitmapFrame.Create(target));
@@ -690,10 +688,10 @@ public partial class MainWindow : FluentWindow, IGameView
         };
         string progress = "";
         if (saved is not null) {
-            var s0 = saved.Settings;
+            var campaign = saved.Settings;
             // A length of 0 means an endless campaign.
-            string length = s0.Length > 0 ? $"world {s0.Stage} of {s0.Length}" : $"world {s0.Stage} (endless)";
-            progress = $"{Game.PlanetName(saved.World)}, level {s0.Level}, {length} · {MapSizes.Name(s0.Size)} maps · {Game.DifficultyName(s0.Difficulty)} · seed {s0.Seed} · score {s0.TotalScore}";
+            string length = campaign.Length > 0 ? $"world {campaign.Stage} of {campaign.Length}" : $"world {campaign.Stage} (endless)";
+            progress = $"{Game.PlanetName(saved.World)}, level {campaign.Level}, {length} · {MapSizes.Name(campaign.Size)} maps · {Game.DifficultyName(campaign.Difficulty)} · seed {campaign.Seed} · score {campaign.TotalScore}";
         }
         var result = Dialogs.CampaignSetup(this, saved?.Settings, progress, def,
             [.. Enumerable.Range(0, 5).Select(Game.DifficultyName)]);
@@ -761,7 +759,7 @@ public partial class MainWindow : FluentWindow, IGameView
         var s = g.Settings;
         if (s.Kind == ProcKind.Single) {
             if (Dialogs.MapComplete(this, $"Map complete!\nScore {s.TotalScore}.")) {
-                var seq = new ProcSave {
+                var nextMap = new ProcSave {
                     Kind = ProcKind.Single,
                     Seed = ProcGame.NewSeed(),
                     Size = s.Size,
@@ -770,8 +768,8 @@ public partial class MainWindow : FluentWindow, IGameView
                 };
                 // A theme setting of 0 picks the theme from the new seed: for a non-negative seed,
                 // seed % 10 + 1 gives 1-10, so seed 4242 gives theme 3.
-                seq.Theme = Settings.ProcTheme == 0 ? (int)(seq.Seed % 10) + 1 : Settings.ProcTheme;
-                Game.StartProcedural(ProcGame.Create(seq, controller.Library, Game.SaveDirectory, Game.PlayerName, Game.PlanetName), false);
+                nextMap.Theme = Settings.ProcTheme == 0 ? (int)(nextMap.Seed % 10) + 1 : Settings.ProcTheme;
+                Game.StartProcedural(ProcGame.Create(nextMap, controller.Library, Game.SaveDirectory, Game.PlayerName, Game.PlanetName), false);
                 SyncMenus();
                 return;
             }
@@ -888,7 +886,7 @@ public partial class MainWindow : FluentWindow, IGameView
         if (!smoothShown && playfieldPresenter.Present(front, new Thexder.Core.Engine.Rect(0, 0, front.Width, viewHeight), palette))
             Playfield.Source = playfieldPresenter.Bitmap;
         // The HUD is the 320 × 64 strip directly below the playfield in the same front buffer.
-        if (hudPresenter.Present(front, new Thexder.Core.Engine.Rect(0, viewHeight, 320, 64), palette))
+        if (hudPresenter.Present(front, new Thexder.Core.Engine.Rect(0, viewHeight, 320, ThexderGame.HudHeight), palette))
             Hud.Source = hudPresenter.Bitmap;
         Shake.X = controller.FrontShake.Item1;
         Shake.Y = controller.FrontShake.Item2;
@@ -919,12 +917,12 @@ public partial class MainWindow : FluentWindow, IGameView
         double scale = HudScale;
         Stage.Width = width;
         PlayfieldRow.Height = new GridLength(height);
-        HudRow.Height = new GridLength(64 * scale);
+        HudRow.Height = new GridLength(ThexderGame.HudHeight * scale);
         Hud.Width = 320 * scale;
         Hud.HorizontalAlignment = HorizontalAlignment.Center;
         // The stage is the playfield height plus the scaled HUD row; the Viewbox then scales the
         // whole stage uniformly.
-        Stage.Height = height + 64 * scale;
+        Stage.Height = height + ThexderGame.HudHeight * scale;
         shownFrame = -1;
     }
 
@@ -940,7 +938,7 @@ public partial class MainWindow : FluentWindow, IGameView
     {
         // Layouts are applied to a bordered window, so fullscreen is left first.
         if (WindowStyle == WindowStyle.None) SetFullscreen(false);
-        dock.ApplyLayout(work, Game.ViewWidthPx, Game.ViewHeightPx + 64 * HudScale, 58);
+        dock.ApplyLayout(work, Game.ViewWidthPx, Game.ViewHeightPx + ThexderGame.HudHeight * HudScale, 58);
         UpdatePanels();
     }
 
@@ -980,9 +978,9 @@ public partial class MainWindow : FluentWindow, IGameView
 
     private void CreatePanels()
     {
-        weaponsWindow = NewPanel(PanelSlot.Weapons, "Weapons", 144, 116, new Thickness(0));
-        equipmentWindow = NewPanel(PanelSlot.Equipment, "Equipment", 144, 116, new Thickness(0));
-        enemyWindow = NewPanel(PanelSlot.Enemy, "Enemy Status", 292, 292, new Thickness(10));
+        weaponsWindow = NewPanel(PanelSlot.Weapons, "Weapons", ThexderGame.PanelW, ThexderGame.PanelH, new Thickness(0));
+        equipmentWindow = NewPanel(PanelSlot.Equipment, "Equipment", ThexderGame.PanelW, ThexderGame.PanelH, new Thickness(0));
+        enemyWindow = NewPanel(PanelSlot.Enemy, "Enemy Status", ThexderGame.EnemyPanelSize, ThexderGame.EnemyPanelSize, new Thickness(10));
         mapWindow = NewPanel(PanelSlot.Map, "Map of Planet", 320, 68, new Thickness(0));
         weaponsWindow.LeftClick += (x, y, _) => Game.ClickWeaponsPanel(x, y);
         equipmentWindow.LeftClick += (x, y, dbl) => Game.ClickEquipmentPanel(x, y, dbl);
