@@ -1,3 +1,5 @@
+using Thexder.Core.Assets;
+
 namespace Thexder.Core.Game;
 
 internal sealed partial class ThexderGame
@@ -561,8 +563,8 @@ internal sealed partial class ThexderGame
         for (int f = 0; f < 2; f++)
         {
             encs[f] = Enumerable.Range(0, EnemyCount).Select(i => Record<EnemyRecord>(seg[f].Enemies, i, 50)).ToArray();
-            objs[f] = Enumerable.Range(0, 100).Select(i => Record<LevelObject>(seg[f].Objects, i, 18)).ToArray();
-            plats[f] = Enumerable.Range(0, 30).Select(i => Record<EnemyRecord>(seg[f].Platforms, i, 50)).ToArray();
+            objs[f] = Enumerable.Range(0, LevelFile.ObjectCount).Select(i => Record<LevelObject>(seg[f].Objects, i, 18)).ToArray();
+            plats[f] = Enumerable.Range(0, LevelFile.PlatformCount).Select(i => Record<EnemyRecord>(seg[f].Platforms, i, 50)).ToArray();
         }
 
         var picked = new List<int>();
@@ -604,7 +606,7 @@ internal sealed partial class ThexderGame
                     eIdx++;
                 }
             // Objects start at 0, so this pool takes up to 100.
-            for (int i = 0; i < 100 && oIdx <= 99; i++)
+            for (int i = 0; i < LevelFile.ObjectCount && oIdx <= 99; i++)
             {
                 LevelObject o = objs[file][i];
                 if (!InBlock(o.X, o.Y)) continue;
@@ -683,7 +685,7 @@ internal sealed partial class ThexderGame
             }
         }
         // NetTick restores or removes the first 100 objects according to this flag.
-        for (int k = 0; k < 100; k++) netObjPresent[k] = Objects[k].Kind != 0;
+        for (int k = 0; k < LevelFile.ObjectCount; k++) netObjPresent[k] = Objects[k].Kind != 0;
 
         Header.TileSheet = Random.Next() % 9;
         Header.Background = Random.Next() % 51;
@@ -818,7 +820,7 @@ internal sealed partial class ThexderGame
 
         // Objects present in the pool are put back on the map and marked;
         // absent ones are taken off.
-        for (int i = 0; i < 100; i++)
+        for (int i = 0; i < LevelFile.ObjectCount; i++)
         {
             LevelObject o = Objects[i];
             // An object flagged present but with Kind 0 is rebuilt from the pool and written back.

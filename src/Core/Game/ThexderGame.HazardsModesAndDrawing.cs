@@ -166,7 +166,7 @@ sealed partial class ThexderGame
                         int slot = FindLevelObject(p.X + x, p.Y + y);
                         if (slot >= 0)
                         {
-                            if (NetActive && slot < 100)
+                            if (NetActive && slot < LevelFile.ObjectCount)
                                 NetObjectTaken(slot);
                             Objects[slot].Kind = 0;
                         }

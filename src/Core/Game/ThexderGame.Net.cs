@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using Thexder.Core.Assets;
 using Thexder.Core.Engine;
 
 namespace Thexder.Core.Game;
@@ -182,7 +183,7 @@ sealed partial class ThexderGame
         Random.Reseed((uint)DateTimeOffset.UtcNow.ToUnixTimeSeconds());
         for (int tries = 0; tries < 50; tries++)
         {
-            int slot = Random.Next() % 100;
+            int slot = Random.Next() % LevelFile.ObjectCount;
             if (!netObjPresent[slot])
                 return slot;
         }
@@ -357,7 +358,7 @@ sealed partial class ThexderGame
                 netEnemyDeathTick[i]--;
             }
         }
-        for (int i = 0; i < 100; i++)
+        for (int i = 0; i < LevelFile.ObjectCount; i++)
         {
             if (netObjGuard[i] != 0 && netObjGuard[i] < 10)
                 netObjGuard[i]--;
@@ -423,7 +424,7 @@ sealed partial class ThexderGame
         // 13 bytes hold 104 bits, enough for the 100 objects. Object i is bit (i & 7) of
         // byte i >> 3; for i = 10 that is byte 1, value 4.
         byte[] bits = new byte[13];
-        for (int i = 0; i < 100; i++)
+        for (int i = 0; i < LevelFile.ObjectCount; i++)
         {
             if (netObjPresent[i])
                 bits[i >> 3] |= (byte)(1 << (i & 7));
@@ -505,8 +506,8 @@ sealed partial class ThexderGame
         byte[] bits = r.ReadBytes(13);
         if (bits.Length < 13)
             throw new EndOfStreamException();
-        bool[] present = new bool[100];
-        for (int i = 0; i < 100; i++)
+        bool[] present = new bool[LevelFile.ObjectCount];
+        for (int i = 0; i < LevelFile.ObjectCount; i++)
             present[i] = (bits[i >> 3] & (1 << (i & 7))) != 0;
         return present;
     }
@@ -642,7 +643,7 @@ sealed partial class ThexderGame
         bool[] present = ReadObjects(r);
         if (NetParameters?.RegenObjects ?? false)
         {
-            for (int i = 0; i < 100; i++)
+            for (int i = 0; i < LevelFile.ObjectCount; i++)
             {
                 // An object counts as taken only if the host still has it, a client reports it
                 // gone, and it is not guarded. It then reappears in a random free slot.
@@ -659,7 +660,7 @@ sealed partial class ThexderGame
         {
             // Without regeneration objects only disappear here; a client's bits never bring one
             // back.
-            for (int i = 0; i < 100; i++)
+            for (int i = 0; i < LevelFile.ObjectCount; i++)
             {
                 if (!present[i])
                     netObjPresent[i] = false;
@@ -705,7 +706,7 @@ sealed partial class ThexderGame
         for (int i = 0; i < NetEnemySlots; i++)
             SetNetPos(i, positions[i].X, positions[i].Y, positions[i].Dir);
         // The host's object bits replace the local set completely.
-        Array.Copy(ReadObjects(r), netObjPresent, 100);
+        Array.Copy(ReadObjects(r), netObjPresent, LevelFile.ObjectCount);
         ReadBombs(r, 0);
     }
 
