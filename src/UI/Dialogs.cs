@@ -479,7 +479,7 @@ internal static class Dialogs
     public static NetChoice? NetworkGames(Window? owner, string playerName)
     {
         var window = NewWindow(owner, "Network Games", 460);
-        var found = new List<Thexder.Services.Network.NetSessionInfo>();
+        var found = new List<NetSessionInfo>();
         var list = new ListBox { Height = 132 };
         list.SetResourceReference(FrameworkElement.StyleProperty, "CompactList");
         list.ItemContainerStyle = Application.Current?.TryFindResource("CompactListItem") as Style;
@@ -497,11 +497,11 @@ internal static class Dialogs
             // refill found and the list at the same time.
             refresh.IsEnabled = false;
             status.Text = "Searching the local network…";
-            IReadOnlyList<Thexder.Services.Network.NetSessionInfo> answers;
+            IReadOnlyList<NetSessionInfo> answers;
             // Listens for games on port 47624 for 1.5 seconds. A socket failure is treated as
             // finding nothing, so the dialog still opens.
-            try { answers = await Thexder.Services.Network.LanDiscovery.FindAsync(NetSession.DefaultPort, TimeSpan.FromSeconds(1.5), default); }
-            catch (SocketException) { answers = Array.Empty<Thexder.Services.Network.NetSessionInfo>(); }
+            try { answers = await LanDiscovery.FindAsync(NetSession.DefaultPort, TimeSpan.FromSeconds(1.5), default); }
+            catch (SocketException) { answers = Array.Empty<NetSessionInfo>(); }
             found.Clear();
             found.AddRange(answers);
             list.Items.Clear();
