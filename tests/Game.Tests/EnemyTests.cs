@@ -387,6 +387,7 @@ public sealed class EnemyTests : IDisposable
         var controller = new GameController(new GameSettings(), data, null, new FakeView());
         controllers.Add(controller);
         var game = controller.Game;
+        game.Random.Reseed(1);
         game.MenuLoadLevel(Path.Combine(data, "W01L01.THL"), 1);
         // A plane with no heading under the autopilot (item 30) holds still where it starts.
         game.Player.PlaneDir = game.Player.LastDir = 0;
