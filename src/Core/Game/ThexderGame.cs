@@ -656,11 +656,10 @@ internal sealed partial class ThexderGame
         if (!backup.AsSpan(0, SwapSignature.Length).SequenceEqual(SwapSignature))
             return false;
 
-        demoSwap = new byte[SwapSize - CellMap.ClassicByteSize + Map.ByteSize];
         demoSwapMap = (Map.Width, Map.Height);
         // The running game is saved before the file's image is loaded over it. StopDemo restores
         // from this copy, so these two steps must not swap order.
-        WriteSwap(demoSwap);
+        demoSwap = CaptureSwap();
         ReadSwap(backup);
         SessionActive = true;
         LevelGfxReady = true;
