@@ -1,5 +1,6 @@
 using System.IO;
 
+using Thexder.Core.Assets;
 using Thexder.Core.Audio;
 
 namespace Thexder.Core.Game;
@@ -1092,7 +1093,7 @@ internal sealed partial class ThexderGame
     public void MenuLoadLevel(string path, int difficulty)
     {
         // A file that does not load throws here, before the game changes.
-        var level = Thexder.Core.Assets.LevelFile.Load(path);
+        var level = LevelFile.Load(path);
         EndProcedural();
         Difficulty = difficulty;
         ParseLevelName(Path.GetFileName(path));
